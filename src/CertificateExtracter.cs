@@ -1,0 +1,43 @@
+using System;
+
+namespace ZenvoZa
+{
+    public class CertificateExtracter
+    {
+        /// <summary>
+        /// Any failure returns null, which BootStart treats as no usable card.
+        /// </summary>
+        public byte [] Extract()
+        {
+            try
+            {
+                ApduCommands Apr = new ApduCommands();
+                string RetCert = Apr.RunScript("88040400000000", 0x802);
+                byte[] Cert = this.CertArray(RetCert);
+
+                return Cert;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        private byte[] CertArray(string CertString)
+        {
+            // Two hex characters per byte, and the trailing two bytes are dropped; 10 hex
+            // characters yield 3 bytes.
+            int CertLenght = CertString.Length / 2;
+            CertLenght = CertLenght - 2;
+
+            byte[] y = new byte[CertLenght];
+
+            for (int i = 0, j = 0; i < CertLenght; i++, j += 2)
+            {
+                string hexa = CertString.Substring(j, 2);
+                y[i] = Convert.ToByte(hexa, 16);
+            }
+            return y;
+        }
+    }
+}

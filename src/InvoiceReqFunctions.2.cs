@@ -1,0 +1,183 @@
+using ZenvoZa;
+using System;
+using System.Collections.Generic;
+
+namespace ZenvoZa
+{
+    /// <summary>
+    /// Builds the hex request the card signs: a length prefix, header fields, tax entries and a
+    /// trailing 0000.
+    /// </summary>
+    public class InvoiceReqFunctions
+    {
+        public string InvReq(string BuyerId, int InvoiceType, int TransactioType, double TotalAmount, List<TaxCategoriAmaunt> Taxes)
+        {
+            string Ret = "";
+
+            Ret += DateStamp();
+
+            Ret += UserPib();
+
+            Ret += BuyerIdenty(BuyerId);
+
+            // Types are written as one byte in hex, assuming a value of 0 to 9, for example 3
+            // gives "03".
+            Ret += "0" + InvoiceType.ToString();
+
+            Ret += "0" + TransactioType.ToString();
+
+            Ret += TotalArray(TotalAmount);
+
+            // Count byte; more than 255 entries would not fit in two hex digits.
+            Ret += Taxes.Count.ToString("x2");
+
+            Ret += TaxAmounts(Taxes);
+
+            // The length counts the payload bytes only, before the 0000 trailer is appended.
+            var retRen = CountBytes(Ret)+Ret+"0000";
+
+            return retRen;
+        }
+
+        private string DateStamp()
+        {
+            DateTime dt = DateTime.UtcNow+GLOBALS.NTP_DIFERENCE;
+
+            ulong ts = (ulong)(new DateTimeOffset(dt).ToUnixTimeMilliseconds());
+
+            byte[] ds = BitConverter.GetBytes(ts);
+
+            string dss = "";
+
+            // Written most significant byte first, giving 16 hex characters of Unix milliseconds.
+            for (int j = (ds.Length-1); j >=0; j--)
+            {
+                dss += ds[j].ToString("x2");
+            }
+
+            return dss;
+        }
+
+        private string UserPib()
+        {
+            char[] pibC = GLOBALS.PIB.ToCharArray();
+
+            // Left-pads to 20 bytes; "3" plus a digit gives the ASCII hex for that digit, so this
+            // assumes a numeric PIB of at most 20 characters.
+            int noll = 20-pibC.Length;
+
+            string res = "";
+
+            for(int i = 0; i < noll; i++)
+            {
+                res += "00";
+            }
+
+            for (int j = 0; j < pibC.Length; j++)
+            {
+                res = res + "3" + pibC[j].ToString();
+            }
+
+            return res;
+        }
+
+        private string BuyerIdenty(string BuyerId)
+        {
+            string ret = "";
+
+            if (BuyerId != "")
+            {
+                byte[] bId = System.Text.Encoding.ASCII.GetBytes(BuyerId);
+               
+                // A buyer ID longer than 20 bytes gets no padding and makes the field longer than
+                // 20.
+                int leng = 20 - bId.Length;
+                
+                for(int i = 0; i < leng; i++)
+                {
+                    ret += "00";
+                }
+
+                for (int i = 0; i < bId.Length; i++)
+                {
+                    ret += bId[i].ToString("x2");
+                }
+            }
+            else
+            {
+                for (int i = 0; i < 20; i++)
+                {
+                    ret += "00";
+                }
+            } 
+
+            return ret;
+        }
+
+        private string TotalArray(double Total)
+        {
+            Total = Math.Round(Total,4,MidpointRounding.AwayFromZero);
+
+            // Fixed point with four decimals: 12.5 becomes 125000, and the cast truncates any
+            // leftover fraction.
+            double tmpQ = Total * 10000;
+
+            ulong TotalArray = (ulong)tmpQ;
+
+            byte[] tot = BitConverter.GetBytes(TotalArray);
+            
+            return Conv8To7(tot);
+        }
+
+        private string TaxAmounts(List<TaxCategoriAmaunt> Taxes)
+        {
+           string ret = "";
+
+            foreach( TaxCategoriAmaunt tca in Taxes)
+            {
+                // The category ID is written as one byte in hex, followed by a 7-byte amount.
+                ret += tca.CategoryId.ToString("x2");
+
+                double rounedAmount = Math.Round(tca.CategoryAmount, 4, MidpointRounding.AwayFromZero);
+
+                rounedAmount *= 10000;
+
+                ulong tax = (ulong)rounedAmount;
+
+                var unsignedTax = BitConverter.GetBytes(tax);
+
+                ret += Conv8To7(unsignedTax);
+            }
+
+            return ret;
+        }
+
+        private string Conv8To7(byte[] LongBytes)
+        {
+            string ret = "";
+
+            // Drops the top byte of a little-endian ulong and writes the other 7 bytes big-endian,
+            // so values must be below 2^56.
+            for (int i = LongBytes.Length - 2; i >= 0; i--)
+            {
+                ret += LongBytes[i].ToString("x2");
+            }
+
+            return ret;
+        }
+
+        private string CountBytes(string Ret)
+        {
+            int leng = Ret.Length / 2;
+
+            short l = (short)leng;
+
+            byte[] len = BitConverter.GetBytes(l);
+
+            // A 3-byte big-endian length; for example 300 bytes gives "00012c".
+            string dtLen = "00" + len[1].ToString("x2") + len[0].ToString("x2");
+
+            return dtLen;
+        }
+    }
+}

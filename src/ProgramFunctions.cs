@@ -1,0 +1,1258 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+
+namespace ZenvoZa
+{
+    /// <summary>
+    /// Console menu actions for the card, audits, logs and licensing. Each instance keeps its own
+    /// wrong-PIN counter.
+    /// </summary>
+    internal class ProgramFunctions
+    {
+        public string Command = "";
+
+        /// <summary>
+        /// Number of wrong PINs since the last accepted one on this instance. CheckPin forces it to
+        /// 5 when the card reports it is blocked.
+        /// </summary>
+        private int Traj = 0;
+
+        public void FullCrossLine()
+        {
+            ConsoleManager.WriteLine("  ###########################################################");
+        }
+
+        public void PartialCrossLine()
+        {
+            ConsoleManager.WriteLine("  #                                                         #");
+        }
+
+        public void FullStarLine()
+        {
+            ConsoleManager.WriteLine("**********************************************************************");
+        }
+
+        public void FullNegLine()
+        {
+            ConsoleManager.WriteLine("-------------------------------------------------------------------------");
+        }
+
+        public void ShowCommands()
+        {
+            PartialCrossLine();
+            ConsoleManager.WriteLine("  #     Komande:                                            #");
+            PartialCrossLine();
+            ConsoleManager.WriteLine("  #     [0] - help -- Lista komandi                         #");
+            ConsoleManager.WriteLine("  #     [1] - ver -- Verzija programa                       #");
+            ConsoleManager.WriteLine("  #     [2] - time -- Korekcija NTP vremenske razlike       #");
+            ConsoleManager.WriteLine("  #     [3] - pin -- Unos PIN koda                          #");
+            ConsoleManager.WriteLine("  #     [4] - audit -- Lokalni audit                        #");
+            ConsoleManager.WriteLine("  #     [5] - log -- Pregled log fajla                      #");
+            ConsoleManager.WriteLine("  #     [6] - info -- Informacija o proizvođaču             #");
+            ConsoleManager.WriteLine("  #     [7] - restart -- Ponovo pokretanje aplikacije       #");
+            ConsoleManager.Write("  #     [8] - licens -- ");
+            // Both labels are 21 characters, including the trailing space on the second, so the
+            // right border lines up.
+            if (Register.DEMO || Register.NEAR_END_LICENS)
+            {
+                ConsoleManager.Write("Licenciranje programa");
+            }
+            else
+            {
+                ConsoleManager.Write("Opšti podaci licence ");
+            }
+            ConsoleManager.WriteLine("               #");
+            ConsoleManager.WriteLine("  #     [9] - o -- Promena online/offline režima            #");
+            ConsoleManager.WriteLine("  #     [x] - exit -- Zatvaranje aplikacije                 #");
+            PartialCrossLine();
+        }
+
+        public void ShowCommandsOnly()
+        {
+            FullCrossLine();
+            ShowCommands();
+            FullCrossLine();
+        }
+
+        public void ShowInfo()
+        {
+            PartialCrossLine();
+            ConsoleManager.WriteLine("  #                    PRIMER DOO                           #");
+            ConsoleManager.WriteLine("  #                      NOVOSELO                           #");
+            ConsoleManager.WriteLine("  #                 Primerna ulica 1                        #");
+            ConsoleManager.WriteLine("  #                  Tel:011/000-000                        #");
+            ConsoleManager.WriteLine("  #                Mobil:060/00-00-000                      #");
+            ConsoleManager.Write("  #             Web: ");
+            ConsoleManager.ForegroundColor(StatusLevel.Link);
+            ConsoleManager.Write("https://www.vendor.example/");
+            ConsoleManager.ResetColor();
+            ConsoleManager.WriteLine("            #");
+            PartialCrossLine();
+        }
+
+        public void ShowInfoOnly()
+        {
+            FullCrossLine();
+            ShowInfo();
+            FullCrossLine();
+        }
+
+        public void ShowIntro()
+        {
+            ConsoleManager.Write("  Localhost link i port: ");
+            ConsoleManager.ForegroundColor(StatusLevel.Link);
+            ConsoleManager.WriteLine(AppConfiguration.url);
+            ConsoleManager.ResetColor();
+            ConsoleManager.WriteLine();
+
+            FullCrossLine();
+            PartialCrossLine();
+            ShowInfo();
+            ConsoleManager.WriteLine("  #                      ZenvoZa                         #");
+            ConsoleManager.Write("  #                     ver: " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(4) + " ");
+            // Each branch writes 4 characters ("DEMO", "VIP" plus a space, or 4 spaces) so the box
+            // border stays aligned. For VIP the colour is reset before the space so the highlight
+            // covers only the text.
+            if(Register.DEMO)
+            {
+                ConsoleManager.ForegroundColor(StatusLevel.Warning);
+                ConsoleManager.Write("DEMO");
+                ConsoleManager.ResetColor();
+            }
+            else if(Register.VipStatus)
+            {
+                ConsoleManager.BackgroundColor(StatusLevel.Free);
+                ConsoleManager.ForegroundColor(StatusLevel.Void);
+                ConsoleManager.Write("VIP");
+                ConsoleManager.ResetColor();
+                ConsoleManager.Write(" ");
+            }
+            else
+            {
+                ConsoleManager.Write("    ");
+            }
+            ConsoleManager.WriteLine("                   #");
+            ShowCommands();
+            // The message depends on RemDays: below 0 it is expired, below 7 it adds a tray
+            // warning, and below 30 it is shown in the warning colour.
+            if(Register.NEAR_END_LICENS)
+            {
+                ConsoleManager.Write("  #        ");
+                if (Register.RemDays < 0)
+                {
+                    TrayNotifier.ShowError("Registracija istekla", "Vaša registracija je istekla.", 10000);
+                    ConsoleManager.ForegroundColor(StatusLevel.Error);
+                    ConsoleManager.Write("    VAŠA REGISTRACIJA JE ISTEKLA");
+                    ConsoleManager.ResetColor();
+                    ConsoleManager.WriteLine("                 #");
+                    PartialCrossLine();
+                }
+                else if (Register.RemDays < 7)
+                {
+                    // The colour is set here and cleared inside ShowRemainingRegDays, after the
+                    // day count is written.
+                    ConsoleManager.ForegroundColor(StatusLevel.Error);
+                    TrayNotifier.ShowWarning("Registracija uskoro ističe", "Vaša registracija ističe za " + Register.RemDays.ToString() + " dana.", true, 8000);
+                    ShowRemainingRegDays();
+                }
+                else if (Register.RemDays < 30)
+                {
+                    ConsoleManager.ForegroundColor(StatusLevel.Warning);
+                    ShowRemainingRegDays();
+                }
+            }
+            FullCrossLine();
+        }
+        private void ShowRemainingRegDays()
+        {
+            ConsoleManager.Write("JOŠ " + Register.RemDays.ToString());
+            // Pads single-digit counts so the closing "#" stays aligned, for example "JOŠ 5  DANA"
+            // versus "JOŠ 15 DANA".
+            if(Register.RemDays < 10) ConsoleManager.Write(" ");
+            ConsoleManager.Write(" DANA DO ISTEKA VAŠE LICENCE");
+            ConsoleManager.ResetColor();
+            ConsoleManager.WriteLine("               #");
+            PartialCrossLine();
+        }
+
+        #region Komande
+        public void InitKartica()
+        {
+            if (GLOBALS.CARD_HAVE)
+            {
+                ConsoleManager.WriteLine("------------------------------------------------------------------------");
+                ConsoleManager.WriteLine();
+                ConsoleManager.WriteLine("  Gde se nalaze komande za inicijalizaciju?");
+                ConsoleManager.WriteLine("  enter - Izaberi lokaciju");
+                ConsoleManager.WriteLine(" ");
+                ConsoleManager.WriteLine("------------------------------------------------------------------------");
+                ConsoleManager.WriteLine();
+
+                string tempInit = ConsoleManager.ReadLine();
+
+                InitChoice(tempInit);
+            }
+            else
+            {
+                ConsoleManager.ErrorMessage("Nema kartice.");
+            }
+        }
+        private void InitChoice(string ans)
+        {
+            switch (ans)
+            {
+                // Both "0" and a bare Enter choose the disk. Any other answer re-prompts by
+                // recursion.
+                case "0":
+                    InitFromDisk();
+                    break;
+
+                case "":
+                    InitFromDisk();
+                    break;
+
+                default:
+                    ConsoleManager.WriteLine("Molim vas odaberite jednu od navedenih akcija");
+                    InitKartica();
+                    break;
+            }
+        }
+        /// <summary>
+        /// Looks for the commands file first at
+        /// &lt;drive&gt;\&lt;serial&gt;\&lt;serial&gt;.commands, then at
+        /// &lt;drive&gt;\&lt;serial&gt;.commands. For serial "ABC" on E:\ that is
+        /// E:\ABC\ABC.commands, then E:\ABC.commands.
+        /// </summary>
+        private void InitFromDisk()
+        {
+            var Driver = DriverList();
+            // "" from DriverList means no valid drive was chosen, so the prompt starts over.
+            if (Driver == "")
+            {
+                InitKartica();
+            }
+            else
+            {
+                var path = Path.Combine(Driver, GLOBALS.CARD_SERIAL_NUM);
+                path = Path.Combine(path, GLOBALS.CARD_SERIAL_NUM + ".commands");
+
+                var path1 = Path.Combine(Driver, GLOBALS.CARD_SERIAL_NUM + ".commands");
+
+                if (File.Exists(path))
+                {
+                    StreamReader com = new StreamReader(path);
+                    string Com = com.ReadToEnd();
+                    com.Close();
+
+                    BootFunctions ExecCmd = new BootFunctions();
+                    ExecCmd.ExecCommands(Com, Driver);
+                }
+                else if (File.Exists(path1))
+                {
+                    StreamReader com = new StreamReader(path1);
+                    string Com = com.ReadToEnd();
+                    com.Close();
+
+                    BootFunctions ExecCmd = new BootFunctions();
+                    ExecCmd.ExecCommands(Com, Driver);
+                }
+                else
+                {
+                    ConsoleManager.ErrorMessage("Na izabranom uredjaju ne postoje komande za inicijalizaciju.");
+                    InitKartica();
+                }
+
+            }
+        }
+        public void Pin()
+        {
+            if (GLOBALS.CARD_HAVE)
+            {
+                ConsoleManager.WriteLine(" ");
+                ConsoleManager.WriteLine("  ####################################################################");
+                ConsoleManager.WriteLine("  #                                                                  #");
+                ConsoleManager.WriteLine("  #     Molim vas ukucajte vaš Pin kod -- Pin kod je od 4 broja      #");
+                ConsoleManager.WriteLine("  #                                                                  #");
+                ConsoleManager.WriteLine("  ####################################################################");
+                ConsoleManager.WriteLine(" ");
+
+                string test = ConsoleManager.ReadLine();
+
+                CheckPin(test);
+            }
+            else
+            {
+                ConsoleManager.ErrorMessage("Nema kartice,");
+            }
+        }
+        /// <summary>
+        /// Checks a PIN against the card. Any reply other than "9000" counts as a wrong attempt.
+        /// Wrong attempts prompt again through Pin(), so each retry adds a stack frame until the
+        /// PIN is accepted or the application exits.
+        /// </summary>
+        private void CheckPin(string pin)
+        {
+            // Input of the wrong length returns without touching Traj, so it never counts toward
+            // blocking.
+            if (pin.Length != 4)
+            {
+                ConsoleManager.WarningMessage("Uneti PIN kod nije od 4 cifre.");
+                return;
+            }
+
+            PinCheck pc = new PinCheck();
+            string test = pc.IsPinGood(pin);
+            if (test == "9000")
+            {
+                GLOBALS.PIN_OK = true;
+                GLOBALS.PIN = pin;
+                // Traj is reset only here, so wrong attempts add up across calls on this instance
+                // until a PIN is accepted.
+                Traj = 0;
+
+                GLOBALS.CheckForcedWinAuthenticate();
+
+                TaxCoreApi tapp = new TaxCoreApi();
+                tapp.RequestToken();
+            }
+            else
+            {
+                // The code treats this reply as a blocked card: it marks CARD_BLOCKED and jumps
+                // straight to the exit path.
+                if (test == "6310")
+                {
+                    Traj = 5;
+                    GLOBALS.CARD_BLOCKED = true;
+                }
+                // The check runs before the increment. After four wrong PINs Traj is 4, so the
+                // fifth wrong PIN closes the application. A "6310" reply sets Traj to 5, so it
+                // closes on the first occurrence.
+                if (Traj >= 4)
+                {
+                    ConsoleManager.WriteLine();
+                    ConsoleManager.ForegroundColor(StatusLevel.Error);
+                    ConsoleManager.WriteLine("  !!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!");
+                    ConsoleManager.WriteLine("  !                                                                  !");
+                    ConsoleManager.WriteLine("  !                  VAŠA KARTICA JE BLOKIRANA                       !");
+                    ConsoleManager.WriteLine("  !                  Molim vas vratite vašu karticu                  !");
+                    ConsoleManager.WriteLine("  !                  Poreskoj Upravi, da se odblokira.               !");
+                    ConsoleManager.WriteLine("  !                                                                  !");
+                    ConsoleManager.WriteLine("  !                  Aplikacija će se zatvoriti.                     !");
+                    ConsoleManager.WriteLine("  !                  Pritisnite bilo koje dugme.                     !");
+                    ConsoleManager.WriteLine("  !                                                                  !");
+                    ConsoleManager.WriteLine("  !!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!");
+                    ConsoleManager.ResetColor();
+                    ConsoleManager.ReadKey();
+                    GLOBALS.POWER = false;
+                    Environment.Exit(0);
+                }
+                Traj++;
+                ConsoleManager.WriteLine();
+                ConsoleManager.ForegroundColor(StatusLevel.Warning);
+                ConsoleManager.WriteLine("  !!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!");
+                ConsoleManager.WriteLine("  !                                                                  !");
+                ConsoleManager.WriteLine("  !     Izgleda, da ste pogrešno ukucali Pin.                        !");
+                ConsoleManager.WriteLine("  !     Molim vas ukucajte ponovo.                                   !");
+                ConsoleManager.WriteLine("  !     Ako pogrešite 5 puta vaša kartica biće blokirana.            !");
+                ConsoleManager.WriteLine("  !     Pogrešeno: " + Traj + " Puta                                            !");
+                ConsoleManager.WriteLine("  !                                                                  !");
+                ConsoleManager.WriteLine("  !!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!");
+                ConsoleManager.ResetColor();
+                ConsoleManager.WriteLine();
+                Pin();
+            }
+        }
+        public void PrgVer()
+        {
+            ConsoleManager.WriteLine();
+            ConsoleManager.WriteLine("  ####################################################################");
+            ConsoleManager.WriteLine();
+            ConsoleManager.Write("  " + GLOBALS.MRC + " – ");
+            if (Register.DEMO)
+                ConsoleManager.Write("DEMO ");
+            ConsoleManager.Write("verzija: " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(4));
+            ConsoleManager.WriteLine();
+            ConsoleManager.WriteLine();
+            ConsoleManager.WriteLine("  ####################################################################");
+            ConsoleManager.WriteLine();
+        }
+        /// <summary>
+        /// Only flags change here. The card swap is left to whatever reads POWER and RESTART.
+        /// </summary>
+        public void ResetApplikacija()
+        {
+            ConsoleManager.WriteLine("Molim vas promenite vašu karticu i pritisnite enter");
+            ConsoleManager.ReadLine();
+            GLOBALS.PIN_OK = false;
+            GLOBALS.POWER = false;
+            GLOBALS.RESTART = true;
+        }
+        public void AuditCommand()
+        {
+            ConsoleManager.WriteLine("------------------------------------------------------------------------");
+            ConsoleManager.WriteLine(" ");
+            ConsoleManager.WriteLine("  [0] - Pripremi fiskalne račune za prenos u PU");
+            ConsoleManager.WriteLine("  [1] - Zaključi fiskalne račune vraćene iz PU");
+            ConsoleManager.WriteLine("  [2] - Ispisati sve račune");
+            ConsoleManager.WriteLine("  [3] - Nazad");
+            ConsoleManager.WriteLine(" ");
+            ConsoleManager.WriteLine("------------------------------------------------------------------------");
+            ConsoleManager.WriteLine(" ");
+
+            string tempAudit = ConsoleManager.ReadLine();
+
+            AuditChoice(tempAudit);
+        }
+        private void AuditChoice(string ans)
+        {
+            switch (ans)
+            {
+                case "0":
+                    StartAudit();
+                    break;
+
+                case "1":
+                    FinishAudit();
+                    break;
+
+                case "2":
+                    StartCopyAllAudit();
+                    break;
+
+                case "3":
+                    // Clearing Command returns to the main prompt without running anything.
+                    Command = "";
+                    break;
+
+                // Any other answer shows the menu again by recursion, so repeated wrong answers
+                // deepen the call stack.
+                default:
+                    ConsoleManager.WriteLine("Molim vas odaberite jednu od navedenih akcija");
+                    AuditCommand();
+                    break;
+            }
+        }
+        private void StartCopyAllAudit()
+        {
+            var Driver = DriverList();
+            if (Driver == "")
+            {
+                AuditCommand();
+                return;
+            }
+            AllAudit(Driver);
+        }
+
+        public void StartAudit()
+        {
+            var Driver = DriverList();
+            if (Driver == "")
+            {
+                AuditCommand();
+            }
+            else
+            {
+                ConsoleManager.WriteLine("Lokalni audit počeo");
+                GLOBALS.ErrLog("Lokalni audit počeo");
+                var au = AuditDane(Driver);
+                if (au == "")
+                {
+                    GLOBALS.ErrLog("Lokalni audit napravljen. Molim vas prenesite podatke u PU");
+                    ConsoleManager.WriteLine("Lokalni audit napravljen. Molim vas prenesite podatke u PU. Kada se vratite iz PU, napravite završetak audita");
+                }
+                else
+                {
+                    ConsoleManager.WriteLine(au);
+                    GLOBALS.ErrLog(au);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Lists all drives and reads an index. Returns the chosen drive's root name, or "" for
+        /// empty, non-numeric or out-of-range input. Every caller treats "" as going back. For
+        /// example, with 3 drives only 0, 1 and 2 are accepted.
+        /// </summary>
+        public string DriverList()
+        {
+            var myDrives = DriveInfo.GetDrives();
+            for (int i = 0; i < myDrives.Length; i++)
+            {
+                ConsoleManager.WriteLine("[" + i.ToString() + "] - " + myDrives[i].DriveType.ToString() + "  " + myDrives[i].Name);
+            }
+            var tmp = ConsoleManager.ReadLine();
+            int choice;
+            try
+            {
+                // int.Parse throws on null, empty or non-numeric text. All of those become -1 and
+                // so return "".
+                choice = int.Parse(tmp);
+            }
+            catch (Exception)
+            {
+                choice = -1;
+            }
+
+            if (choice < 0 || choice > myDrives.Length - 1) return "";
+            return myDrives[choice].Name;
+        }
+        /// <summary>
+        /// Runs the export on the first removable drive only, without asking. HAVE stays true only
+        /// when no removable drive was found.
+        /// </summary>
+        public void AuditDireck()
+        {
+            bool HAVE = true;
+            var myDrives = System.IO.DriveInfo.GetDrives();
+            for (int i = 0; i < myDrives.Length; i++)
+            {
+                if (myDrives[i].DriveType == DriveType.Removable)
+                {
+                    HAVE = false;
+                    ConsoleManager.WriteLine("Lokalni audit počeo");
+                    GLOBALS.ErrLog("Lokalni audit počeo");
+                    var au = AuditDane(myDrives[i].Name);
+                    if (au == "")
+                    {
+                        GLOBALS.ErrLog("Lokalni audit napravljen. Molim vas prenesite podatke u PU");
+                        ConsoleManager.WriteLine("Lokalni audit napravljen. Molim vas prenesite podatke u PU. Kada se vratite iz PU, napravite završetak audita");
+                    }
+                    else
+                    {
+                        ConsoleManager.WriteLine(au);
+                        GLOBALS.ErrLog(au);
+                    }
+                    break;
+                }
+            }
+            if (HAVE)
+            {
+                ConsoleManager.ErrorMessage("Frustrirajući neuspeh zbog nepravilnog korišćenja.");
+            }
+            // Cleared on every path, whether or not a drive was found.
+            GLOBALS.HaveUsb = false;
+        }
+        /// <summary>
+        /// Exports every invoice of the current environment that has INAUDIT = 0 to Driver and
+        /// marks each one. Returns "" on success, or a message for the user and log. With a card,
+        /// it first runs any pending commands file from Driver.
+        /// </summary>
+        public string AuditDane(string Driver)
+        {
+            string Env = "";
+            if (GLOBALS.CARD_HAVE)
+            {
+                // Finish is false, so a missing commands file is skipped silently here rather than
+                // reported.
+                ExecComIf(Driver, false);
+                Env = GLOBALS.ENV_ID.ToString();
+            }
+            SQLControl sQLControl = new SQLControl();
+            // The Card table is read only when the card path left Env empty, for example when no
+            // card is present.
+            if (Env == "")
+            {
+                sQLControl.ExecQuery("SELECT EnvName FROM Card");
+                if (sQLControl.RecordCount > 0)
+                {
+                    if (sQLControl.DBDT.Rows[0]["EnvName"] != DBNull.Value)
+                    {
+                        Env = (string)sQLControl.DBDT.Rows[0]["EnvName"];
+                    }
+                }
+            }
+            if (Env == "")
+            {
+                return "Enviroment nije definisan";
+            }
+            // Single quotes are doubled because the value is spliced into a SQL string literal.
+            var tmpQuery = "SELECT * FROM Invs WHERE INAUDIT = 0 AND ENV = '" + Env.Replace("'", "''") + "';";
+            sQLControl.ExecQuery(tmpQuery);
+            if (sQLControl.RecordCount > 0)
+            {
+                ConsoleManager.WriteLine("Sačekajte. Čitam podatke iz baze...");
+                List<AuditPackData> Packs = new List<AuditPackData>();
+                for (int i = 0; i < sQLControl.DBDT.Rows.Count; i++)
+                {
+                    AuditPackData AP = new AuditPackData();
+                    // A row missing any of ID, AUDIT, GUID, INVNUM or INAUDIT is skipped. It keeps
+                    // INAUDIT = 0 and is picked up again by the next export.
+                    if (sQLControl.DBDT.Rows[i]["ID"] != DBNull.Value)
+                    {
+                        AP.Id = Convert.ToInt32(sQLControl.DBDT.Rows[i]["ID"]);
+                    }
+                    else
+                    {
+                        continue;
+                    }
+                    if (sQLControl.DBDT.Rows[i]["AUDIT"] != DBNull.Value)
+                    {
+                        AP.AuditData = (string)sQLControl.DBDT.Rows[i]["AUDIT"];
+                    }
+                    else
+                    {
+                        continue;
+                    }
+                    if (sQLControl.DBDT.Rows[i]["GUID"] != DBNull.Value)
+                    {
+                        AP.Guid = (string)sQLControl.DBDT.Rows[i]["GUID"];
+                    }
+                    else
+                    {
+                        continue;
+                    }
+                    if (sQLControl.DBDT.Rows[i]["INVNUM"] != DBNull.Value)
+                    {
+                        AP.InvNum = (string)sQLControl.DBDT.Rows[i]["INVNUM"];
+                    }
+                    else
+                    {
+                        continue;
+                    }
+                    if (sQLControl.DBDT.Rows[i]["INAUDIT"] != DBNull.Value)
+                    {
+                        AP.InAudit = Convert.ToByte(sQLControl.DBDT.Rows[i]["INAUDIT"]);
+                    }
+                    else
+                    {
+                        continue;
+                    }
+                    Packs.Add(AP);
+                    ConsoleManager.Write(".");
+                }
+                if (Packs.Count > 0)
+                {
+                    ConsoleManager.WriteLine("Kopiranje fajlova:");
+                    foreach (AuditPackData item in Packs)
+                    {
+                        // The file is written before the row is marked. If SaveOneAudit throws,
+                        // that invoice stays at INAUDIT = 0 and is exported again on the next run.
+                        SaveOneAudit(Driver, item);
+                        ConsoleManager.WriteLine(item.InvNum);
+                        string tmpUpdate = string.Format("UPDATE Invs SET INAUDIT = 1 WHERE ID = {0};", item.Id);
+                        sQLControl.ExecQuery(tmpUpdate);
+                    }
+                }
+                else
+                {
+                    return "Nema fajlova za audit.";
+                }
+            }
+            else
+            {
+                return "Nema fajlova za audit.";
+            }
+            if (GLOBALS.CARD_HAVE)
+            {
+                var testPath = Path.Combine(Driver, GLOBALS.CARD_SERIAL_NUM);
+                if (!Directory.Exists(testPath))
+                {
+                    // Without a <drive>\<serial> folder, the export counts as done, but no .arp
+                    // file is made and Pack is not updated.
+                    return "";
+                }
+                StartAuditMaker sam = new StartAuditMaker();
+                var ans = sam.StartAudit();
+                // An answer shorter than 10 characters is treated as a failed audit request, and
+                // no .arp file is written.
+                if (ans.Length < 10)
+                {
+                    var tmp = "Za " + GLOBALS.CARD_SERIAL_NUM + " arp file nije kreiran";
+                    ConsoleManager.WriteLine(tmp);
+                    GLOBALS.ErrLog(tmp);
+                }
+                else
+                {
+                    var path = Path.Combine(testPath, GLOBALS.CARD_SERIAL_NUM + ".arp");
+                    // Overwrites any earlier .arp file for this card.
+                    StreamWriter res = new StreamWriter(path, false);
+                    res.WriteLine(ans);
+                    res.Close();
+                    var tmp = "Za " + GLOBALS.CARD_SERIAL_NUM + " arp file napravljen na " + path;
+                    ConsoleManager.WriteLine(tmp);
+                    GLOBALS.ErrLog(tmp);
+                    ConsoleManager.WriteLine("Formiramo pack za ovaj audit...");
+                    var safeSerial = GLOBALS.CARD_SERIAL_NUM.Replace("'", "''");
+                    var tmpQuery1 = "SELECT * FROM Invs WHERE [GUID] = '" + safeSerial + "';";
+                    sQLControl.ExecQuery(tmpQuery1);
+                    if (sQLControl.RecordCount > 0)
+                    {
+                        // The ID list is comma-terminated, for example IDs 12 and 15 give
+                        // "12,15,".
+                        var testIds = "";
+                        for (int i = 0; i < sQLControl.DBDT.Rows.Count; i++)
+                        {
+                            if (Convert.ToByte(sQLControl.DBDT.Rows[i]["INAUDIT"]) == 1)
+                            {
+                                testIds += sQLControl.DBDT.Rows[i]["ID"]?.ToString() + ",";
+                            }
+                        }
+                        var tmpQueryPack = "SELECT * FROM Pack WHERE [GUID] = '" + safeSerial + "';";
+                        sQLControl.ExecQuery(tmpQueryPack);
+                        // Pack keeps one row per GUID: the existing row is updated, otherwise a
+                        // new row is inserted.
+                        if (sQLControl.RecordCount > 0)
+                        {
+                            tmpQueryPack = "UPDATE Pack SET INVIDS = '" + testIds.Replace("'", "''") + "' WHERE [GUID] = '" + safeSerial + "';";
+                            sQLControl.ExecQuery(tmpQueryPack);
+                            if (sQLControl.Exception != "")
+                            {
+                                ConsoleManager.WriteLine("Can't update Pack " + GLOBALS.CARD_SERIAL_NUM);
+                            }
+                        }
+                        else
+                        {
+                            tmpQueryPack = "INSERT INTO Pack ([GUID], INVIDS) VALUES ('" + safeSerial + "', '" + testIds.Replace("'", "''") + "');";
+                            sQLControl.ExecQuery(tmpQueryPack);
+                            if (sQLControl.Exception != "")
+                            {
+                                ConsoleManager.WriteLine("Can't insert Pack " + GLOBALS.CARD_SERIAL_NUM);
+                            }
+                        }
+                    }
+                }
+            }
+            return "";
+        }
+        /// <summary>
+        /// Copies every invoice in the table regardless of INAUDIT or environment, and leaves
+        /// INAUDIT unchanged.
+        /// </summary>
+        private void AllAudit(string Driver)
+        {
+            SQLControl sQLControl = new SQLControl();
+            var tmpQuery = "SELECT * FROM Invs;";
+            sQLControl.ExecQuery(tmpQuery);
+            if (sQLControl.RecordCount > 0)
+            {
+                ConsoleManager.WriteLine("Isčitavanje svih računa u toku...");
+                List<AuditPackData> Packs = new List<AuditPackData>();
+                for (int i = 0; i < sQLControl.DBDT.Rows.Count; i++)
+                {
+                    AuditPackData AP = new AuditPackData();
+                    if (sQLControl.DBDT.Rows[i]["ID"] != DBNull.Value)
+                    {
+                        AP.Id = Convert.ToInt32(sQLControl.DBDT.Rows[i]["ID"]);
+                    }
+                    else
+                    {
+                        continue;
+                    }
+                    if (sQLControl.DBDT.Rows[i]["AUDIT"] != DBNull.Value)
+                    {
+                        AP.AuditData = (string)sQLControl.DBDT.Rows[i]["AUDIT"];
+                    }
+                    else
+                    {
+                        continue;
+                    }
+                    if (sQLControl.DBDT.Rows[i]["GUID"] != DBNull.Value)
+                    {
+                        AP.Guid = (string)sQLControl.DBDT.Rows[i]["GUID"];
+                    }
+                    else
+                    {
+                        continue;
+                    }
+                    if (sQLControl.DBDT.Rows[i]["INVNUM"] != DBNull.Value)
+                    {
+                        AP.InvNum = (string)sQLControl.DBDT.Rows[i]["INVNUM"];
+                    }
+                    else
+                    {
+                        continue;
+                    }
+                    if (sQLControl.DBDT.Rows[i]["INAUDIT"] != DBNull.Value)
+                    {
+                        AP.InAudit = Convert.ToByte(sQLControl.DBDT.Rows[i]["INAUDIT"]);
+                    }
+                    else
+                    {
+                        continue;
+                    }
+                    Packs.Add(AP);
+                    ConsoleManager.Write(".");
+                }
+                if (Packs.Count > 0)
+                {
+                    ConsoleManager.WriteLine("Kopiranje fajlova:");
+                    foreach (AuditPackData item in Packs)
+                    {
+                        SaveOneAudit(Driver, item);
+                        ConsoleManager.WriteLine(item.InvNum);
+                    }
+                }
+            }
+        }
+        /// <summary>
+        /// Writes one invoice's audit JSON to &lt;drive&gt;\&lt;Guid&gt;\&lt;InvNum&gt;.json,
+        /// creating the folder if needed.
+        /// </summary>
+        private void SaveOneAudit(string Driver, AuditPackData Audit)
+        {
+            var path = Path.Combine(Driver, Audit.Guid);
+            if (!Directory.Exists(path))
+            {
+                Directory.CreateDirectory(path);
+            }
+            var fileName = Audit.InvNum + ".json";
+            var AuditPath = Path.Combine(path, fileName);
+            // An existing file is never overwritten, so exporting again keeps the first copy of
+            // each invoice.
+            if (!File.Exists(AuditPath))
+            {
+                StreamWriter res = new StreamWriter(AuditPath);
+                res.Write(Audit.AuditData);
+                res.Close();
+            }
+        }
+        /// <summary>
+        /// Closing an audit needs the card, because the commands file is looked up by the card
+        /// serial.
+        /// </summary>
+        private void FinishAudit()
+        {
+            ConsoleManager.WriteLine("----------------------------------------------------------");
+            ConsoleManager.WriteLine();
+            ConsoleManager.WriteLine("Izaberite particiju na kojoj se nalazi komand fajl!");
+            ConsoleManager.WriteLine();
+            var Driver = DriverList();
+            if (Driver == "")
+            {
+                AuditCommand();
+            }
+            else
+            {
+                if (GLOBALS.CARD_HAVE)
+                {
+                    ExecComIf(Driver, true);
+                }
+                else
+                {
+                    ConsoleManager.WarningMessage("Bez kartice ne možete zatvoriti audit.");
+                }
+            }
+        }
+        /// <summary>
+        /// Returns every card- and session-related global to its empty default.
+        /// </summary>
+        public void ResetGlobals()
+        {
+            GLOBALS.CARD_SERIAL_NUM = "";
+            GLOBALS.CARD_HAVE = false;
+            GLOBALS.PIB = "";
+            GLOBALS.PIN = "";
+            GLOBALS.PIN_OK = false;
+            GLOBALS.TOKEN = "";
+            GLOBALS.TokenLife = DateTime.Now;
+            GLOBALS.WORK_OFFLINE = false;
+            GLOBALS.CARD_BLOCKED = false;
+            GLOBALS.SE_BLOCKED = false;
+            GLOBALS.INIT_COMPLETE = false;
+            GLOBALS.CURRENT_TAX_LABELS = "";
+            GLOBALS.CURRENT_TAX = new Tax();
+            GLOBALS.ALL_TAX = new List<Tax>();
+            GLOBALS.VERIFY_URL = "";
+            GLOBALS.TAX_CORE_API = "";
+            GLOBALS.ENV_NAME = "";
+            GLOBALS.NTP_SERVER = "";
+            GLOBALS.NTP_DIFERENCE = TimeSpan.Zero;
+            GLOBALS.CARD_SERIAL_NUM = "";
+            GLOBALS.CERT_NAME = "";
+            GLOBALS.PREDUZECE = "";
+            GLOBALS.MESTO_PRODAJA = "";
+            GLOBALS.ADRESA = "";
+            GLOBALS.GRAD = "";
+            GLOBALS.OPSTINA = "";
+            GLOBALS.ENV_ID = 0;
+            GLOBALS.PORTAL_URI = "";
+            GLOBALS.LAST_INV_NUM = "";
+        }
+        /// <summary>
+        /// Runs the card's commands file from the root of Driver and writes the results next to it
+        /// as &lt;serial&gt;.results. Finish selects audit-closing behaviour: a missing file is
+        /// reported, and on full success the Audit folder is emptied.
+        /// </summary>
+        private void ExecComIf(string Driver, bool Finish)
+        {
+            var path = Path.Combine(Driver, GLOBALS.CARD_SERIAL_NUM + ".commands");
+            // When Finish is false and there is no commands file, nothing happens and no results
+            // file is written.
+            if (!File.Exists(path))
+            {
+                if (Finish)
+                {
+                    ConsoleManager.WarningMessage("Ne možemo da nađemo commands file na zadatoj particiji, molim vas proverite particiju, i karticu");
+                    AuditCommand();
+                    return;
+                }
+            }
+            else
+            {
+                StreamReader com = new StreamReader(path);
+                string Com = com.ReadToEnd();
+                com.Close();
+                List<TaxCoreCommand> Result = JsonConvert.DeserializeObject<List<TaxCoreCommand>>(Com);
+                List<TaxCoreCommandResult> sjmRes = new List<TaxCoreCommandResult>();
+                TaxCoreCommandExecutor jobCmd = new TaxCoreCommandExecutor();
+                if (Result.Count > 0)
+                {
+                    for (int i = 0; i < Result.Count; i++)
+                    {
+                        TaxCoreCommandResult tmp = jobCmd.ExecCommand(Result[i]);
+                        sjmRes.Add(tmp);
+                    }
+                }
+                // An empty command list writes no results file.
+                if (sjmRes.Count > 0)
+                {
+                    List<string> NotOk = new List<string>();
+                    bool AllOk = true;
+                    foreach (TaxCoreCommandResult item in sjmRes)
+                    {
+                        if (!item.success)
+                        {
+                            AllOk = false;
+                            NotOk.Add(item.commandId);
+                        }
+                    }
+                    // The results file is written whether or not every command succeeded. Only the
+                    // messages and the Audit cleanup differ.
+                    if (AllOk)
+                    {
+                        var json = JsonConvert.SerializeObject(sjmRes);
+                        var ResultCmd = Path.Combine(Driver, GLOBALS.CARD_SERIAL_NUM + ".results");
+                        StreamWriter res = new StreamWriter(ResultCmd, false);
+                        res.WriteLine(json);
+                        res.Close();
+                        if (Finish)
+                        {
+                            ConsoleManager.WriteLine("Lokalni audit završen, molim vas odnesite result file do Poreske Uprave.");
+                            GLOBALS.ErrLog("Lokalni audit završen");
+                            var AuditDir = Path.Combine(Driver, GLOBALS.CARD_SERIAL_NUM);
+                            AuditDir = Path.Combine(AuditDir, "Audit");
+                            // Only top-level files in <drive>\<serial>\Audit are deleted, and only
+                            // after every command succeeded during a finishing run.
+                            if (Directory.Exists(AuditDir))
+                            {
+                                string[] Files;
+                                Files = Directory.GetFiles(AuditDir);
+                                if (Files.Length != 0)
+                                {
+                                    foreach (string f in Files)
+                                    {
+                                        File.Delete(f);
+                                    }
+                                }
+                            }
+                        }
+                        else
+                        {
+                            ConsoleManager.WriteLine("Komande su izvršene, rezultati su ispisani, vratite to ponovo u PU");
+                        }
+
+                    }
+                    else
+                    {
+                        var tempNotOk = "";
+                        if (NotOk.Count > 0)
+                        {
+                            foreach (string item in NotOk)
+                            {
+                                tempNotOk = tempNotOk + item + " ";
+                            }
+                        }
+                        var json = JsonConvert.SerializeObject(sjmRes);
+                        var ResultCmd = Path.Combine(Driver, GLOBALS.CARD_SERIAL_NUM + ".results");
+                        StreamWriter res = new StreamWriter(ResultCmd, false);
+                        res.WriteLine(json);
+                        res.Close();
+                        var tmpRes = "Neke komande nisu uspešno izvršene,Id neuspešnih komandi: " + tempNotOk;
+                        ConsoleManager.WriteLine(tmpRes);
+                        GLOBALS.ErrLog(tmpRes);
+                    }
+                }
+            }
+        }
+        public void LogInit()
+        {
+            ConsoleManager.WriteLine("------------------------------------------------------------------------");
+            ConsoleManager.WriteLine(" ");
+            ConsoleManager.WriteLine("  Kako želite da pročitate log file?");
+            ConsoleManager.WriteLine("  [0] - Ispis na ekran");
+            ConsoleManager.WriteLine("  [1] - Napraviti tekst fajl na izabranoj particiji");
+            ConsoleManager.WriteLine("  [2] - Nazad");
+            ConsoleManager.WriteLine();
+            ConsoleManager.WriteLine("------------------------------------------------------------------------");
+            ConsoleManager.WriteLine();
+
+            string tempInit = ConsoleManager.ReadLine();
+
+            LogChoice(tempInit);
+        }
+        private void LogChoice(string ans)
+        {
+            switch (ans)
+            {
+                case "0":
+                    ConsolLog();
+                    break;
+
+                case "1":
+                    CopyLog();
+                    break;
+
+                // Clearing Command returns to the main prompt without running anything.
+                case "2":
+                    Command = "";
+                    break;
+
+                default:
+                    ConsoleManager.WriteLine("Molim vas odaberite jednu od navedenih akcija");
+                    LogInit();
+                    break;
+            }
+        }
+        /// <summary>
+        /// Prints nothing when the log file does not exist.
+        /// </summary>
+        private void ConsolLog()
+        {
+            var path = GLOBALS.GetErrorLogFilepath();
+            if (File.Exists(path))
+            {
+                StreamReader log = new StreamReader(path);
+                string txt = log.ReadToEnd();
+                log.Close();
+                ConsoleManager.WriteLine(txt);
+            }
+        }
+        /// <summary>
+        /// Copies the error log to the chosen drive, replacing any earlier copy. Nothing is written
+        /// when the source log is missing.
+        /// </summary>
+        private void CopyLog()
+        {
+            ConsoleManager.WriteLine("Birajte particiju");
+            ConsoleManager.WriteLine();
+            string Driver = DriverList();
+            if (Driver == "")
+            {
+                LogInit();
+                return;
+            }
+            var path = GLOBALS.GetLPFRLogFilepath(Driver);
+            var pathOld = GLOBALS.GetErrorLogFilepath();
+            if (File.Exists(pathOld))
+            {
+                StreamReader logold = new StreamReader(pathOld);
+                string txt = logold.ReadToEnd();
+                logold.Close();
+                if (File.Exists(path))
+                {
+                    File.Delete(path);
+                }
+                StreamWriter logNew = new StreamWriter(path);
+                logNew.Write(txt);
+                logNew.Close();
+                // The printed path is built separately from GetLPFRLogFilepath and relies on
+                // Driver, a drive root name, already ending in a separator.
+                ConsoleManager.WriteLine("Log file je napravjen na " + Driver +
+                    "LPFRLog" + Path.DirectorySeparatorChar + "LPFRLog.txt");
+            }
+        }
+        #endregion
+        ///// <summary>
+        ///// Pitanja vezana za registraciju
+        ///// </summary>
+        ///// <returns>
+        /////    Vraća datum registracije (LastDate za trajnu registraciju)
+        /////    ili praznu naresku ako registracija nije odobrena
+        ///// </returns>
+        public string pickRegistrationType()
+        {
+            ConsoleManager.WriteLine();
+            FullStarLine();
+            ConsoleManager.WriteLine("  Da li imate periodični ili trajni registracioni ključ?");
+            ConsoleManager.WriteLine("  [1] Registracija na određeni period");
+            ConsoleManager.WriteLine("  [2] Trajna licenca");
+            FullStarLine();
+            ConsoleManager.WriteLine();
+            string licenseType = ConsoleManager.ReadLine();
+
+            if(licenseType == "1")
+            {
+                string regDateStr = "";
+                ConsoleManager.WriteLine("\nUpišite datum važenja registracije kako ste se dogovorili sa proizvođačem.");
+                while (true)
+                {
+                    ConsoleManager.Write("\nDatum važenja registracije (npr.: ");
+                    ConsoleManager.ForegroundColor(StatusLevel.Free);
+                    // The date one year from today is only shown as a hint. An empty answer
+                    // cancels rather than accepting it.
+                    DateTime Default = DateTime.Today;
+                    Default= Default.AddYears(1);
+                    ConsoleManager.Write(Default.ToString("dd.MM.yyyy."));
+                    ConsoleManager.ResetColor();
+                    ConsoleManager.WriteLine("): ");
+                    string tmpDate = Console.ReadLine()?.Trim();
+                    if(string.IsNullOrEmpty(tmpDate))
+                    {
+                        break;
+                    }
+                    // A missing trailing dot is added, so "31.12.2030" becomes "31.12.2030." and
+                    // matches the "dd.MM.yyyy." format.
+                    if (tmpDate.Length < 11)
+                    {
+                        if(Operations.RightStr(tmpDate, 1) != ".") tmpDate += ".";
+                    }
+                    // The date must be strictly after today and before year 2200. Anything else
+                    // re-prompts.
+                    if (DateTime.TryParseExact(tmpDate, "dd.MM.yyyy.",
+                        System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None,
+                        out DateTime dtTest) && dtTest > DateTime.Today && dtTest.Year < 2200)
+                    {
+                        regDateStr = dtTest.ToString("yyyyMMdd");
+                        break;
+                    }
+                    ConsoleManager.WarningMessage("Invalidni format ili vrednost datuma.");
+                }
+                return regDateStr;
+            }
+            else if (licenseType == "2")
+            {
+                return Register.LastDate;
+            }
+            return "";
+        }
+        public void Licensing()
+        {
+            ConsoleManager.WriteLine();
+            FullStarLine();
+            ConsoleManager.WriteLine();
+            ConsoleManager.Write("  Naziv preduzeća na vašoj kartici je: ");
+            ConsoleManager.ForegroundColor(StatusLevel.Free);
+            ConsoleManager.Write(GLOBALS.PREDUZECE);
+            ConsoleManager.ResetColor();
+            ConsoleManager.WriteLine(".");
+            ConsoleManager.Write("  Vaš Poreski identifikacioni broj je: ");
+            ConsoleManager.ForegroundColor(StatusLevel.Free);
+            ConsoleManager.WriteLine(GLOBALS.PIB);
+            ConsoleManager.ResetColor();
+            ConsoleManager.WriteLine();
+            FullStarLine();
+            ConsoleManager.WriteLine();
+            ConsoleManager.WriteLine("Da li ste zadovoljni sa nazivom preduzeća sa kartice kao budući vlasnik registracije (D/N)?");
+            string regName;
+            // Only N asks for a custom name. Any other key keeps the company name from the card.
+            if (ConsoleManager.ReadKey(true) == ConsoleKey.N)
+            {
+                ConsoleManager.WriteLine();
+                ConsoleManager.WriteLine("Molim vas ukucajte ime ili naziv vlasnika, odnosno korisnika registracije:");
+                regName = ConsoleManager.ReadLine();
+                // An empty name cancels registration. A name shorter than 3 characters falls back
+                // to the card's company name.
+                if(regName == "") return;
+                if (regName.Length < 3) regName = GLOBALS.PREDUZECE;
+            }
+            else
+            {
+                regName = GLOBALS.PREDUZECE;
+            }
+            string regDateStr = pickRegistrationType();
+            if (regDateStr == "") return;
+            string vipStatus = "0";
+            // VIP is offered only for a periodic key and only when allowVipRegistration is set.
+            // Any key other than D leaves vipStatus at "0".
+            if (regDateStr != Register.LastDate && Register.allowVipRegistration)
+            {
+                ConsoleManager.WriteLine();
+                ConsoleManager.FreeMessage("VIP registracija dozvoljena.");
+                ConsoleManager.WriteLine("Da li ste VIP korisnik (D/N)?");
+                if (ConsoleManager.ReadKey(true) == ConsoleKey.D)
+                {
+                    vipStatus = "1";
+                }
+                ConsoleManager.WriteLine();
+            }
+            ConsoleManager.WriteLine();
+            FullStarLine();
+            ConsoleManager.WriteLine();
+            ConsoleManager.WriteLine("  Molim vas ukucajte licencu dobijenu od proizvođača programa");
+            ConsoleManager.WriteLine();
+            FullStarLine();
+            ConsoleManager.WriteLine();
+            string licKey = ConsoleManager.ReadLine();
+            if (Register.DoRegister(regName, regDateStr, licKey, vipStatus))
+            {
+                ConsoleManager.WriteLine();
+                FullStarLine();
+                ConsoleManager.WriteLine();
+                ConsoleManager.FreeMessage("  Uspešna registracija.");
+                ConsoleManager.WriteLine("  Hvala što ste legalan korisnik.");
+                ConsoleManager.WriteLine();
+                FullStarLine();
+                ConsoleManager.WriteLine();
+            }
+            else
+            {
+                ConsoleManager.WriteLine();
+                FullNegLine();
+                ConsoleManager.WriteLine();
+                ConsoleManager.WarningMessage("  Neuspešna registracija licence.");
+                ConsoleManager.WriteLine("  Pokušajte ponovo ili kontaktirajte proizvođača.");
+                ConsoleManager.WriteLine();
+                FullNegLine();
+                ConsoleManager.WriteLine();
+            }
+        }
+        public void ShowLicenseData()
+        {
+            ConsoleManager.WriteLine();
+            ConsoleManager.FreeMessage("Program je licenciran.");
+            if(Register.VipStatus)
+            {
+                ConsoleManager.WriteLine();
+                ConsoleManager.BackgroundColor(StatusLevel.Free);
+                ConsoleManager.ForegroundColor(StatusLevel.Void);
+                ConsoleManager.Write("VIP");
+                ConsoleManager.ResetColor();
+                ConsoleManager.WriteLine(" licenca");
+            }
+            ConsoleManager.WriteLine();
+            ConsoleManager.Write("Preduzeće: ");
+            ConsoleManager.FreeMessage(AppConfiguration.RegisteredOwner);
+            ConsoleManager.Write("PIB:       ");
+            ConsoleManager.FreeMessage(AppConfiguration.RegisteredTin);
+            string sRegExpDate;
+            string exSpace = "";
+            // Refreshes RemDays before it is read below.
+            Register.RemainingDays();
+            // A permanent licence shows "trajna", but the colour below still follows RemDays.
+            if(AppConfiguration.RegExpDate == Register.LastDate)
+            {
+                sRegExpDate = "trajna";
+            }
+            else if(Register.RemDays > -1)
+            {
+                sRegExpDate = Operations.ConvertyyyyMMddStringToDateTime(AppConfiguration.RegExpDate).ToString("dd.MM.yyyy.");
+                exSpace += " (" + Register.RemDays.ToString() + " dana)";
+            }
+            else
+            {
+                sRegExpDate = "istekla";
+            }
+            ConsoleManager.Write("Važi do:   ");
+            // Colour bands: more than 30 days Free, 15–30 Warning, 8–14 Note, 7 or fewer Error.
+            if (Register.RemDays > 30) ConsoleManager.ForegroundColor(StatusLevel.Free);
+            else if (Register.RemDays > 14) ConsoleManager.ForegroundColor(StatusLevel.Warning);
+            else if (Register.RemDays > 7) ConsoleManager.ForegroundColor(StatusLevel.Note);
+            else ConsoleManager.ForegroundColor(StatusLevel.Error);
+            ConsoleManager.WriteLine(sRegExpDate + exSpace);
+            ConsoleManager.ResetColor();
+            ConsoleManager.WriteLine();
+        }
+    }
+}

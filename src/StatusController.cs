@@ -1,0 +1,410 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Web.Http;
+
+namespace ZenvoZa
+{
+    public class StatusController : ApiController
+    {
+        /// <summary>
+        /// Always answers 200 OK. Device problems are reported inside the body as status codes, not
+        /// as HTTP errors. Serialized with default Newtonsoft settings, so null members appear as
+        /// null.
+        /// </summary>
+        public HttpResponseMessage Get()
+        {
+            StatusModel model = Status();
+            string ModelAsJSON = Newtonsoft.Json.JsonConvert.SerializeObject(model);
+
+            HttpResponseMessage httpResponseMessage = new HttpResponseMessage();
+            httpResponseMessage.StatusCode = HttpStatusCode.OK;
+            httpResponseMessage.Content = new StringContent(ModelAsJSON, Encoding.UTF8, "application/json");
+            return httpResponseMessage;
+        }
+
+        StatusModel Status()
+        {
+            StatusModel model = new StatusModel();
+            // Read once and shared by auditRequired and gsc, so the card is queried once and both
+            // values agree.
+            double precScope = NeedAudit();
+            model.isPinRequired = !GLOBALS.PIN_OK;
+            model.auditRequired = AuditBool(precScope);
+            // The "O" format is round-trip ISO 8601 local time with its offset.
+            model.sdcDateTime = DateTime.Now.ToString("O");
+            model.lastInvoiceNumber = GLOBALS.LAST_INV_NUM;
+            model.protocolVersion = "1.0.0.0";
+            model.secureElementVersion = SeVersion();
+            model.hardwareVersion = "0";
+            model.softwareVersion = "1.0.0";
+            model.deviceSerialNumber = GLOBALS.MRC;
+            model.make = "ZalvoLix Doo Subotica";
+            model.model = "Qualera_ЛПФР";
+            model.mssc = MsscCodes();
+            model.gsc = GscCodes(precScope);
+            model.supportedLanguages = Languages();
+            model.uid = GLOBALS.CARD_SERIAL_NUM;
+            model.taxCoreApi = TaxApi();
+            model.currentTaxRates = CurrRates();
+            model.allTaxRates = AllTax();
+            return model;
+        }
+
+        /// <summary>
+        /// Empty string unless a card is present and the PIN is accepted.
+        /// </summary>
+        private string TaxApi()
+        {
+            if (GLOBALS.CARD_HAVE && GLOBALS.PIN_OK)
+            {
+                return GLOBALS.TAX_CORE_API;
+            }
+            return "";
+        }
+
+        List<string> MsscCodes()
+        {
+            List<string> msscCodes = new List<string>();
+
+            return msscCodes;
+
+        }
+
+        /// <summary>
+        /// Always holds exactly one PIN code (0100 or 1500) and exactly one network code (0210 or
+        /// 0220). The list order follows the order of the checks.
+        /// </summary>
+        List<string> GscCodes(double prec)
+        {
+            List<string> gscCodes = new List<string>();
+
+            if (GLOBALS.PIN_OK)
+            {
+                string code = "0100";
+                gscCodes.Add(code);
+            }
+            else
+            {
+                string code = "1500";
+                gscCodes.Add(code);
+            }
+
+            if (GLOBALS.CARD_HAVE == false)
+            {
+                string code = "1300";
+                gscCodes.Add(code);
+            }
+
+            if (GLOBALS.INIT_COMPLETE == false && GLOBALS.CARD_HAVE == true)
+            {
+                string code = "2400";
+                gscCodes.Add(code);
+            }
+
+            // Same 75 threshold as AuditBool. For example, 750 filled of 1000 gives 75 and adds
+            // 1400. 900 of 1000 gives 90 and adds both 1400 and 1100.
+            if (prec >= 75)
+            {
+                string code = "1400";
+                gscCodes.Add(code);
+            }
+
+            if (prec >= 90)
+            {
+                string code = "1100";
+                gscCodes.Add(code);
+            }
+            if (HasNet())
+            {
+                string code = "0210";
+                gscCodes.Add(code);
+            }
+            else
+            {
+                string code = "0220";
+                gscCodes.Add(code);
+            }
+
+            return gscCodes;
+
+        }
+
+        /// <summary>
+        /// Returns null when there is no card or PIN, or when the current group has no categories.
+        /// If CURRENT_TAX is null with card and PIN present, it returns an object with an empty
+        /// category list instead.
+        /// </summary>
+        StatusModel.TaxRates CurrRates()
+        {
+            StatusModel.TaxRates currRates = new StatusModel.TaxRates();
+            currRates.taxCategories = new List<StatusModel.TaxRates.TaxCategorie>();
+
+            if (GLOBALS.CARD_HAVE && GLOBALS.PIN_OK)
+            {
+
+                if (GLOBALS.CURRENT_TAX != null)
+                {
+                    currRates.groupId = GLOBALS.CURRENT_TAX.groupId;
+                    currRates.validFrom = GLOBALS.CURRENT_TAX.validFrom;
+
+                    if (GLOBALS.CURRENT_TAX.taxCategories.Count > 0)
+                    {
+                        foreach (var Categorie in GLOBALS.CURRENT_TAX.taxCategories)
+                        {
+                            StatusModel.TaxRates.TaxCategorie taxCategorie = new StatusModel.TaxRates.TaxCategorie();
+                            taxCategorie.taxRates = new List<StatusModel.TaxRates.TaxCategorie.TaxRate>();
+                            taxCategorie.name = Categorie.name;
+                            taxCategorie.orderId = Categorie.orderId;
+
+                            // Mapping: 0 is TaxOnNet, 1 is TaxOnTotal, 2 is AmountPerQuantity. Any
+                            // other value leaves categoryType null.
+                            if (Categorie.categoryType == 0)
+                            {
+                                taxCategorie.categoryType = "TaxOnNet";
+                            }
+                            if (Categorie.categoryType == 2)
+                            {
+                                taxCategorie.categoryType = "AmountPerQuantity";
+                            }
+                            if (Categorie.categoryType == 1)
+                            {
+                                taxCategorie.categoryType = "TaxOnTotal";
+                            }
+
+                            foreach (var rates in Categorie.taxRates)
+                            {
+                                StatusModel.TaxRates.TaxCategorie.TaxRate taxRates = new StatusModel.TaxRates.TaxCategorie.TaxRate();
+                                taxRates.label = rates.label;
+                                taxRates.rate = rates.rate;
+                                taxCategorie.taxRates.Add(taxRates);
+                            }
+                            currRates.taxCategories.Add(taxCategorie);
+                        }
+                    }
+                    else
+                    {
+                        currRates = null;
+                    }
+                }
+            }
+            else
+            {
+                currRates = null;
+            }
+
+            return currRates;
+
+        }
+
+        /// <summary>
+        /// Returns an empty list, never null, when rates are unavailable.
+        /// </summary>
+        List<StatusModel.TaxRates> AllTax()
+        {
+            List<StatusModel.TaxRates> AllTaxList = new List<StatusModel.TaxRates>();
+
+            if (GLOBALS.CARD_HAVE == true && GLOBALS.PIN_OK == true)
+            {
+                if (GLOBALS.ALL_TAX != null)
+                {
+                    foreach (var tax in GLOBALS.ALL_TAX)
+                    {
+                        StatusModel.TaxRates taxRates = new StatusModel.TaxRates();
+                        taxRates.taxCategories = new List<StatusModel.TaxRates.TaxCategorie>();
+
+                        taxRates.groupId = tax.groupId;
+                        taxRates.validFrom = tax.validFrom;
+                        foreach (var Categorie in tax.taxCategories)
+                        {
+                            StatusModel.TaxRates.TaxCategorie taxCategorie = new StatusModel.TaxRates.TaxCategorie();
+                            taxCategorie.taxRates = new List<StatusModel.TaxRates.TaxCategorie.TaxRate>();
+                            taxCategorie.name = Categorie.name;
+                            taxCategorie.orderId = Categorie.orderId;
+
+                            if (Categorie.categoryType == 0)
+                            {
+                                taxCategorie.categoryType = "TaxOnNet";
+                            }
+                            if (Categorie.categoryType == 2)
+                            {
+                                taxCategorie.categoryType = "AmountPerQuantity";
+                            }
+                            if (Categorie.categoryType == 1)
+                            {
+                                taxCategorie.categoryType = "TaxOnTotal";
+                            }
+
+                            foreach (var rates in Categorie.taxRates)
+                            {
+                                StatusModel.TaxRates.TaxCategorie.TaxRate taxRates2 = new StatusModel.TaxRates.TaxCategorie.TaxRate();
+                                taxRates2.label = rates.label;
+                                taxRates2.rate = rates.rate;
+                                taxCategorie.taxRates.Add(taxRates2);
+                            }
+                            taxRates.taxCategories.Add(taxCategorie);
+
+                        }
+                        AllTaxList.Add(taxRates);
+                    }
+                }
+            }
+
+
+            return AllTaxList;
+        }
+
+        private List<string> Languages()
+        {
+            SQLControl SqlCon = new SQLControl();
+            // Quotes in the serial are doubled so it stays inside the SQL literal. A null serial
+            // is queried as an empty string.
+            SqlCon.ExecQuery(@"SELECT Environment FROM Card WHERE CardSerial = '" + (GLOBALS.CARD_SERIAL_NUM ?? "").Replace("'", "''") + "';");
+            List<string> languag = new List<string>();
+            // The query runs regardless, but its result is used only with card and PIN present.
+            // Only the first matching row is read.
+            if (GLOBALS.CARD_HAVE && GLOBALS.PIN_OK)
+            {
+                // After a failed query RecordCount is 0, so the list comes back empty.
+                if (SqlCon.RecordCount > 0)
+                {
+                    if (SqlCon.DBDT.Rows[0]["Environment"] != DBNull.Value)
+                    {
+                        string env = Convert.ToString(SqlCon.DBDT.Rows[0]["Environment"]);
+                        if (!String.IsNullOrWhiteSpace(env))
+                        {
+                            TaxCoreEnvironment LanguEnv = Newtonsoft.Json.JsonConvert.DeserializeObject<TaxCoreEnvironment>(env);
+                            foreach (string laguage in LanguEnv.supportedLanguages)
+                            {
+                                languag.Add(laguage);
+                            }
+                        }
+                    }
+                }
+            }
+            return languag;
+        }
+
+        double NeedAudit()
+        {
+            if (GLOBALS.CARD_HAVE && GLOBALS.PIN_OK)
+            {
+                ApduCommands Apdu = new ApduCommands();
+
+                // The reply is read as two 14-character fields, filled then total, so it must be
+                // at least 28 characters long.
+                var scopeResov = Apdu.RunScript("8814040000", 300);
+                if (String.IsNullOrEmpty(scopeResov))
+                {
+                    return 0;
+                }
+
+                StartAuditMaker SAM = new StartAuditMaker();
+
+                ulong ScopeFilled = SAM.Limits(scopeResov.Substring(0, 14));
+                ulong ScopeTotal = SAM.Limits(scopeResov.Substring(14, 14));
+
+                // This flag is set here but never cleared in this method.
+                if (ScopeFilled >= ScopeTotal)
+                {
+                    GLOBALS.SE_BLOCKED = true;
+                }
+
+                // Zero filled returns 0 without dividing, so nothing is logged.
+                if (ScopeFilled != 0)
+                {
+                    decimal Prec = ((decimal)ScopeFilled / (decimal)ScopeTotal) * 100;
+
+                    ConsoleManager.WriteLine();
+                    ConsoleManager.WriteLine("SE-napunjen: " + Prec.ToString("n") + "%");
+
+                    return (double)Prec;
+                }
+                return 0;
+            }
+            return 0;
+        }
+
+        bool AuditBool(double prec)
+        {
+            if (prec >= 75)
+            {
+                return true;
+            }
+            return false;
+        }
+
+        string SeVersion()
+        {
+            if (GLOBALS.CARD_HAVE && GLOBALS.PIN_OK)
+            {
+                // The reply is read as three 8-hex-digit fields, so it must be at least 24
+                // characters long.
+                string vLicApdu = ApduResoult("8809040000");
+                if (String.IsNullOrEmpty(vLicApdu))
+                {
+                    return "";
+                }
+
+                var ResultMv = vLicApdu.Substring(0, 8);
+                var ResultLv = vLicApdu.Substring(8, 8);
+                var ResultL = vLicApdu.Substring(16, 8);
+
+                var ResultMvbyte = ConvToByte(ResultMv, 4);
+
+                var ResultLvByte = ConvToByte(ResultLv, 4);
+
+                var ResultLBte = ConvToByte(ResultL, 4);
+
+                // The card sends big-endian values. BitConverter reads in host order, which is
+                // little-endian on Windows. For example, "0000000C" becomes bytes 00 00 00 0C, is
+                // reversed to 0C 00 00 00, and reads as 12.
+                Array.Reverse(ResultMvbyte);
+                Array.Reverse(ResultLvByte);
+                Array.Reverse(ResultLBte);
+
+                var Mv = BitConverter.ToInt32(ResultMvbyte, 0);
+                var Lv = BitConverter.ToInt32(ResultLvByte, 0);
+                var L = BitConverter.ToInt32(ResultLBte, 0);
+
+                return Mv.ToString() + "." + Lv.ToString() + "." + L.ToString();
+            }
+            return "";
+        }
+
+        string ApduResoult(string ApduCommand)
+        {
+            ApduCommands Apdu = new ApduCommands();
+            var Result = Apdu.RunScript(ApduCommand, 300);
+            return Result;
+        }
+
+        /// <summary>
+        /// Turns each pair of hex digits into one byte. Input needs an even length of at most 2 ×
+        /// BytLenght. Shorter input leaves the trailing bytes zero.
+        /// </summary>
+        byte[] ConvToByte(string ToConv, int BytLenght)
+        {
+            byte[] cArray = new byte[BytLenght];
+            for (int i = 0, z = 0; i < ToConv.Length; i += 2, z++)
+            {
+                string number = ToConv.Substring(i, 2);
+                cArray[z] = Convert.ToByte(number, 16);
+            }
+
+            return cArray;
+        }
+
+        bool HasNet()
+        {
+            return NetworkStateMonitor.CheckInternet();
+        }
+
+
+
+    }
+}

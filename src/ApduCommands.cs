@@ -7,81 +7,8 @@ namespace ZenvoZa
     /// Every public method opens a context, connects, sends the select command first, then
     /// disconnects and releases, so no connection is kept between calls.
     /// </summary>
-    public class ApduCommands
+    public partial class ApduCommands
     {
-        public string cardReaderUndefined = "Čitač kartice nije definisan";
-        public string contextIssue = "Problem sa context-om";
-        public string cardReaderIssue = "Problem sa čitačom kartice";
-        public string disconnectIssue = "Problem sa disconnect-om";
-        public string releaseContextIssue = "Problem sa relaseContext-om";
-        public string unsuccessfulCommand = "Komanda nije bila uspešna";
-        private SCardWrapper scWrapper = new SCardWrapper(SCardScopes.System, SCardShareModes.Shared, SCardProtocol.T1);
-
-        public string RunScript(string Com, int ByteLenght = 300)
-        {
-            // Spins until no other card call holds the flag; every exit below clears it, or later
-            // callers would spin forever.
-            while(GLOBALS.CARD_IN_USE) { }
-            GLOBALS.CARD_IN_USE = true;
-            string retStr = "";
-            try
-            {
-                // A reader name that is null, empty or a single space counts as undefined.
-                if (GLOBALS.READER == null)
-                {
-                    GLOBALS.CARD_IN_USE = false;
-                    ConsoleManager.WriteLine(cardReaderUndefined);
-                    return retStr;
-                }
-                else if (GLOBALS.READER == "" || GLOBALS.READER == " ")
-                {
-                    GLOBALS.CARD_IN_USE = false;
-                    ConsoleManager.WriteLine(cardReaderUndefined);
-                    return retStr;
-                }
-
-                if (!scWrapper.EstablishContext())
-                {
-                    GLOBALS.CARD_IN_USE = false;
-                    ConsoleManager.WriteLine(contextIssue);
-                    return retStr;
-                }
-
-                if (!scWrapper.ConnectReader(GLOBALS.READER))
-                {
-                    GLOBALS.CARD_IN_USE = false;
-                    ConsoleManager.WriteLine(cardReaderIssue);
-                    return retStr;
-                }
-
-                // The select reply is discarded; only the reply to Com is returned.
-                scWrapper.SendAPDU("00A4040010A000000748464A492D546178436F726500", ByteLenght);
-                retStr = scWrapper.SendAPDU(Com, ByteLenght);
-
-                if (!scWrapper.DisconnectReader())
-                {
-                    GLOBALS.CARD_IN_USE = false;
-                    ConsoleManager.WriteLine(disconnectIssue);
-                    return retStr;
-                }
-
-                if (!scWrapper.ReleaseContext())
-                {
-                    GLOBALS.CARD_IN_USE = false;
-                    ConsoleManager.WriteLine(releaseContextIssue);
-                    return retStr;
-                }
-            }
-            catch (Exception)
-            {
-                GLOBALS.CARD_IN_USE = false;
-                ConsoleManager.WriteLine(unsuccessfulCommand);
-                return retStr;
-            }
-            GLOBALS.CARD_IN_USE = false;
-            return retStr;
-        }
-
         /// <summary>
         /// Failures before the command is sent return a one-element array, but a disconnect failure
         /// still returns the card's reply.

@@ -5,7 +5,7 @@ using System.Web.Http;
 
 namespace ZenvoZa
 {
-    public class AttentionController : ApiController
+    public partial class AttentionController : ApiController
     {
         /// <summary>
         /// A bad PIN is reported before a missing card. Both come back as HTTP 200 with the code in

@@ -2,6 +2,9 @@ using System;
 
 namespace ZenvoZa
 {
+    /// <summary>
+    /// Pairs an invoice request with its response so both can be stored together.
+    /// </summary>
     public class AuditDataModel
     {
         /// <summary>
@@ -11,12 +14,8 @@ namespace ZenvoZa
         public OdgovorModel result { get; set; } = new OdgovorModel();
     }
 
-    public class AuditPackData
+    public partial class AuditPackData
     {
         public Int32 Id { get; set; }
-        public string AuditData { get; set; }
-        public string Guid { get; set; }
-        public string InvNum { get; set; }
-        public Byte InAudit { get; set; }
     }
 }

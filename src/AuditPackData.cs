@@ -1,8 +1,7 @@
 namespace ZenvoZa
 {
-    public class AuditPackData
+    public partial class AuditPackData
     {
-        public int Id { get; set; }
         public string AuditData { get; set; }
         public string Guid { get; set; }
         public string InvNum { get; set; }

@@ -22,7 +22,7 @@ namespace ZenvoZa
     /// Boot sequence for the security card: reads its certificate, keeps one row per card in the
     /// Card table, and runs initialization until InitCompleted is set.
     /// </summary>
-    public class BootFunctions
+    public partial class BootFunctions
     {
         SQLControl Db = new SQLControl();
         TaxCoreApi Api = new TaxCoreApi();
@@ -616,7 +616,7 @@ namespace ZenvoZa
             // SetCertGlobals clears it only after this call.
             if (GLOBALS.PIN_OK)
             {
-                Program.ShowIfFiscalizationReadyMessage(true);
+                Program.FiscalizationPossible(true);
             }
         }
 
@@ -877,19 +877,5 @@ namespace ZenvoZa
             return (value ?? "").Replace("'", "''");
         }
 
-    }
-
-
-    internal static class PinHelper
-    {
-        public static void ApplyPinIfNeeded(System.Security.Cryptography.X509Certificates.X509Certificate2 cert)
-        {
-            // Does nothing without a private key or a stored PIN.
-            if (cert == null || !cert.HasPrivateKey) return;
-            if (!string.IsNullOrEmpty(GLOBALS.PIN))
-            {
-                cert.SetPinForPrivateKey(GLOBALS.PIN);
-            }
-        }
     }
 }

@@ -6,7 +6,7 @@ namespace ZenvoZa
     /// Decodes a fixed-layout card response: 8-byte timestamp, two 20-byte IDs, two type bytes,
     /// 7-byte amount, two 4-byte counters, then internal data and a 256-byte signature.
     /// </summary>
-    public class CardDataDecoder
+    public partial class CardDataDecoder
     {
         /// <summary>
         /// Data must hold at least 833 bytes, since offsets up to 832 are read and bytes 800 and
@@ -179,18 +179,6 @@ namespace ZenvoZa
         private int InvType(byte InvString)
         {
             return InvString;
-        }
-
-        private double InvoiceAmount(byte[] Amount)
-        {
-            Array.Reverse(Amount);
-
-            long invOg8Bajt = BitConverter.ToInt64(Amount, 0);
-
-            // Fixed point with four decimals: a raw value of 1234500 gives 123.45.
-            double invAmount = invOg8Bajt / 10000.00;
-
-            return Math.Round(invAmount,4,MidpointRounding.AwayFromZero);
         }
 
         private int SaleRefund(byte[] SaRe)

@@ -2,6 +2,9 @@ using System;
 
 namespace ZenvoZa
 {
+    /// <summary>
+    /// Reads the certificate from the smart card as raw bytes.
+    /// </summary>
     public class CertificateExtracter
     {
         /// <summary>

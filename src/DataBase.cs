@@ -11,7 +11,7 @@ namespace ZenvoZa
     /// Each instance holds one connection. ExecQuery opens and closes it on every call, and results
     /// stay in the public fields until the next call.
     /// </summary>
-    public class SQLControl
+    public partial class SQLControl
     {
         OleDbConnection DBCon;
         OleDbCommand DBCmd;
@@ -25,6 +25,10 @@ namespace ZenvoZa
             DBCon = new OleDbConnection(DatabaseConfig.ConnectionString);
         }
 
+        /// <summary>
+        /// Never throws. On failure RecordCount stays 0 and Exception holds the message, so callers
+        /// must check HasException or RecordCount before reading DBDT.
+        /// </summary>
         public void ExecQuery(string Query)
         {
             // Reset first so a failed call never reports the previous call's row count or error.
@@ -34,6 +38,10 @@ namespace ZenvoZa
             {
                 DBCon.Open();
                 DBCmd = new OleDbCommand(Query, DBCon);
+                foreach (OleDbParameter p in Params)
+                {
+                    DBCmd.Parameters.Add(p);
+                }
                 // These are replaced only after Open succeeds. If Open throws, DBDT still holds
                 // the previous query's table, so check RecordCount or HasException before reading
                 // it.
@@ -60,6 +68,7 @@ namespace ZenvoZa
             }
             finally
             {
+                Params.Clear();
                 // The state check keeps Close from running when Open itself failed.
                 if (DBCon.State == ConnectionState.Open)
                 {
@@ -67,18 +76,6 @@ namespace ZenvoZa
                 }
             }
 
-        }
-
-        /// <summary>
-        /// True only when the last ExecQuery caught an exception.
-        /// </summary>
-        public bool HasException()
-        {
-            if (string.IsNullOrEmpty(Exception))
-            {
-                return false;
-            }
-            return true;
         }
     }
 
@@ -97,7 +94,7 @@ namespace ZenvoZa
         /// <summary>
         /// Resolved against the application base directory, not the working directory.
         /// </summary>
-        internal static string dataFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
+        internal static string dataFolder = AppDomain.CurrentDomain.BaseDirectory;
         internal static string DatabasePath = Path.Combine(dataFolder, "DatabaseProc.accdb");
     }
 

@@ -10,7 +10,7 @@ namespace ZenvoZa
     /// initialised, and 1500 means PIN not verified.
     /// </summary>
     [Route("api/v3/environment-parameters")]
-    public class Environment_ParametersController : ApiController
+    public partial class Environment_ParametersController : ApiController
     {
         private SQLControl Db = new SQLControl();
         public HttpResponseMessage Get()

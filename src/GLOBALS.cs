@@ -9,7 +9,7 @@ namespace ZenvoZa
     /// Process-wide mutable state shared by the controllers, the checker and the coders, with no
     /// locking.
     /// </summary>
-    public static class GLOBALS
+    public static partial class GLOBALS
     {
         public static string MRC = "00-0000-YOUR_MRC_HERE";
         public static X509Certificate2 CERT;

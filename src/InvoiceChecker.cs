@@ -9,7 +9,7 @@ namespace ZenvoZa
     /// Sends stored audit packages that are not yet delivered, and sends new ones. A row counts as
     /// delivered once INAUDIT is 1.
     /// </summary>
-    public class InvoiceChecker
+    public partial class InvoiceChecker
     {
         private class InvoiceData
         {
@@ -97,76 +97,6 @@ namespace ZenvoZa
                 }
 
             }
-        }
-        /// <summary>
-        /// Returns false when offline, without a token, on a status other than 4, or on any
-        /// exception. RacId -1 means the package has no stored row yet.
-        /// </summary>
-        public bool SendInv(string Cont, bool FromChecker, string RacNum, int RacId = -1)
-        {
-            if (GLOBALS.WORK_OFFLINE)
-            {
-                string bsgeri = RacNum + " nije poslat, result code: 0 (OFFLINE WORK)";
-                ConsoleManager.WriteLine(bsgeri);
-               GLOBALS.ErrLog(bsgeri);
-               return false;
-            }
-            if (Api.RequestToken())
-            {
-                TaxCoreAuditDataStatus AuditRet = new TaxCoreAuditDataStatus { commands = new List<TaxCoreCommand>() };
-                try
-                {
-                    TaxCoreAuditPack auditPack = Newtonsoft.Json.JsonConvert.DeserializeObject<TaxCoreAuditPack>(Cont);
-                    AuditRet = Api.SendAudit(auditPack); if (AuditRet != null)
-                    {
-                        ConsoleManager.WriteLine(RacNum + " poslat, result code: " + AuditRet.status.ToString());
-                        GLOBALS.ErrLog(RacNum + " poslat, result code: " + AuditRet.status.ToString());
-                        // Status 4 is the only status treated as accepted.
-                        if (AuditRet.status == 4)
-                        {
-                            // Only resends from the checker update their row. A direct send has no
-                            // row yet, so its caller stores the package with INAUDIT set from the
-                            // return value.
-                            if (FromChecker)
-                            {
-                                if (RacId != -1)
-                                {
-                                    string query = $"UPDATE Invs SET INAUDIT = 1 WHERE ID = {RacId};";
-                                    Db.ExecQuery(query);
-                                }
-                               
-                            }
-
-                           
-                            TrayNotifier.ShowNotification("Uspešno slanje", "Račun " + RacNum + " uspešno poslat.", ToolTipIcon.Info, 3000);
-                            // Commands returned with the status are passed on as JSON to
-                            // NotifyOnlineControl.
-                            if (AuditRet.commands.Count > 0)
-                            {
-                                string LcomStr = Newtonsoft.Json.JsonConvert.SerializeObject(AuditRet.commands);
-                                NotifyOnlineControl Notify = new NotifyOnlineControl();
-                                Notify.ExecAnsCom(LcomStr);
-                            }
-
-                        }
-                        else
-                        {
-                            TrayNotifier.ShowError("Greška računa", "Greška u vezi računa " + RacNum + ".", 10000);
-                            TrayNotifier.SetStatus(TrayStatus.Normal);
-                           return false;
-                        }
-                    }
-                    return true;
-                }
-                catch (Exception)
-                {                  
-                    TrayNotifier.ShowError("Neuspešno slanje", "Račun " + RacNum + " nije poslat.", 10000);
-                    TrayNotifier.SetStatus(TrayStatus.Normal);
-                    return false;
-                }
-            }
-            else
-                return false;
         }
     }
 }

@@ -11,7 +11,7 @@ namespace ZenvoZa
     /// Builds the encrypted audit package for an issued invoice, tries to send it and stores it
     /// locally either way.
     /// </summary>
-    public class InvoiceCoder
+    public partial class InvoiceCoder
     {
         /// <summary>
         /// Rac is changed in place. Its two dates are rewritten before the request copy is made, so
@@ -128,16 +128,6 @@ namespace ZenvoZa
                 }
             }
             return encrypted;
-        }
-        /// <summary>
-        /// Data holds 512 hex characters of modulus followed by 6 of exponent, both big-endian as
-        /// RSAParameters expects. Anything after them is ignored.
-        /// </summary>
-        private RSAParameters PubKey(string Data)
-        {        
-            byte[] Mod = Bytes(Data.Substring(0, 512), 256);
-            byte[] Exp = Bytes(Data.Substring(512, 6), 3);
-            return new RSAParameters { Modulus = Mod, Exponent = Exp };
         }
         /// <summary>
         /// Reads Leng bytes from 2*Leng hex characters; "0A1B" with Leng 2 gives {0x0A, 0x1B}. A

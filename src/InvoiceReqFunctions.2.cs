@@ -8,7 +8,7 @@ namespace ZenvoZa
     /// Builds the hex request the card signs: a length prefix, header fields, tax entries and a
     /// trailing 0000.
     /// </summary>
-    public class InvoiceReqFunctions
+    public partial class InvoiceReqFunctions
     {
         public string InvReq(string BuyerId, int InvoiceType, int TransactioType, double TotalAmount, List<TaxCategoriAmaunt> Taxes)
         {
@@ -58,29 +58,6 @@ namespace ZenvoZa
             return dss;
         }
 
-        private string UserPib()
-        {
-            char[] pibC = GLOBALS.PIB.ToCharArray();
-
-            // Left-pads to 20 bytes; "3" plus a digit gives the ASCII hex for that digit, so this
-            // assumes a numeric PIB of at most 20 characters.
-            int noll = 20-pibC.Length;
-
-            string res = "";
-
-            for(int i = 0; i < noll; i++)
-            {
-                res += "00";
-            }
-
-            for (int j = 0; j < pibC.Length; j++)
-            {
-                res = res + "3" + pibC[j].ToString();
-            }
-
-            return res;
-        }
-
         private string BuyerIdenty(string BuyerId)
         {
             string ret = "";
@@ -114,21 +91,6 @@ namespace ZenvoZa
             return ret;
         }
 
-        private string TotalArray(double Total)
-        {
-            Total = Math.Round(Total,4,MidpointRounding.AwayFromZero);
-
-            // Fixed point with four decimals: 12.5 becomes 125000, and the cast truncates any
-            // leftover fraction.
-            double tmpQ = Total * 10000;
-
-            ulong TotalArray = (ulong)tmpQ;
-
-            byte[] tot = BitConverter.GetBytes(TotalArray);
-            
-            return Conv8To7(tot);
-        }
-
         private string TaxAmounts(List<TaxCategoriAmaunt> Taxes)
         {
            string ret = "";
@@ -147,20 +109,6 @@ namespace ZenvoZa
                 var unsignedTax = BitConverter.GetBytes(tax);
 
                 ret += Conv8To7(unsignedTax);
-            }
-
-            return ret;
-        }
-
-        private string Conv8To7(byte[] LongBytes)
-        {
-            string ret = "";
-
-            // Drops the top byte of a little-endian ulong and writes the other 7 bytes big-endian,
-            // so values must be below 2^56.
-            for (int i = LongBytes.Length - 2; i >= 0; i--)
-            {
-                ret += LongBytes[i].ToString("x2");
             }
 
             return ret;

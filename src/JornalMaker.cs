@@ -932,12 +932,4 @@ namespace ZenvoZa
             return result;
         }
     }
-
-    class Culombs
-    {
-        public string Col1 { get; set; }
-        public string Col2 { get; set; }
-        public string Col3 { get; set; }
-        public string Col4 { get; set; }
-    }
 }

@@ -3,20 +3,8 @@ using System;
 
 namespace ZenvoZa
 {
-    public class LastInvoiceMaker
+    public partial class LastInvoiceMaker
     {
-        /// <summary>
-        /// Overwrites any earlier file for the same UniqId, so only the last receipt per id is
-        /// kept.
-        /// </summary>
-        public void SaveLastInvoice(string UniqId, string Racun)
-        {
-            string fileName = UniqId + ".JSON";
-            string agent = System.Environment.CurrentDirectory;
-            System.IO.StreamWriter sw = new System.IO.StreamWriter(agent + "/" + fileName, false);
-            sw.WriteLine(Racun);
-            sw.Close();
-        }
 
         /// <summary>
         /// Returns an empty string when no file exists for UniqId. Text read back ends with the

@@ -69,7 +69,7 @@ namespace ZenvoZa
                 using (HttpClient client = new HttpClient())
                 {
                     client.Timeout = TimeSpan.FromSeconds(5);
-                    using (var request = new HttpRequestMessage(HttpMethod.Head, "https://vendor-site.example"))
+                    using (var request = new HttpRequestMessage(HttpMethod.Head, System.Configuration.ConfigurationManager.AppSettings["OnlineProbeUrl"] ?? "https://vendor-site.example"))
                     {
                         var response = client.SendAsync(request).Result;
                         if (response.IsSuccessStatusCode || response.StatusCode == System.Net.HttpStatusCode.Forbidden)

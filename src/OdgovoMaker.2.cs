@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ZenvoZa
 {
-    public class OdgovoMaker
+    public partial class OdgovoMaker
     {
         /// <summary>
         /// Builds the signed response for the cashier software from the card's answer. The counter

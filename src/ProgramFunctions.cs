@@ -9,7 +9,7 @@ namespace ZenvoZa
     /// Console menu actions for the card, audits, logs and licensing. Each instance keeps its own
     /// wrong-PIN counter.
     /// </summary>
-    internal class ProgramFunctions
+    internal partial class ProgramFunctions
     {
         public string Command = "";
 
@@ -37,36 +37,6 @@ namespace ZenvoZa
         public void FullNegLine()
         {
             ConsoleManager.WriteLine("-------------------------------------------------------------------------");
-        }
-
-        public void ShowCommands()
-        {
-            PartialCrossLine();
-            ConsoleManager.WriteLine("  #     Komande:                                            #");
-            PartialCrossLine();
-            ConsoleManager.WriteLine("  #     [0] - help -- Lista komandi                         #");
-            ConsoleManager.WriteLine("  #     [1] - ver -- Verzija programa                       #");
-            ConsoleManager.WriteLine("  #     [2] - time -- Korekcija NTP vremenske razlike       #");
-            ConsoleManager.WriteLine("  #     [3] - pin -- Unos PIN koda                          #");
-            ConsoleManager.WriteLine("  #     [4] - audit -- Lokalni audit                        #");
-            ConsoleManager.WriteLine("  #     [5] - log -- Pregled log fajla                      #");
-            ConsoleManager.WriteLine("  #     [6] - info -- Informacija o proizvođaču             #");
-            ConsoleManager.WriteLine("  #     [7] - restart -- Ponovo pokretanje aplikacije       #");
-            ConsoleManager.Write("  #     [8] - licens -- ");
-            // Both labels are 21 characters, including the trailing space on the second, so the
-            // right border lines up.
-            if (Register.DEMO || Register.NEAR_END_LICENS)
-            {
-                ConsoleManager.Write("Licenciranje programa");
-            }
-            else
-            {
-                ConsoleManager.Write("Opšti podaci licence ");
-            }
-            ConsoleManager.WriteLine("               #");
-            ConsoleManager.WriteLine("  #     [9] - o -- Promena online/offline režima            #");
-            ConsoleManager.WriteLine("  #     [x] - exit -- Zatvaranje aplikacije                 #");
-            PartialCrossLine();
         }
 
         public void ShowCommandsOnly()
@@ -115,7 +85,7 @@ namespace ZenvoZa
             // Each branch writes 4 characters ("DEMO", "VIP" plus a space, or 4 spaces) so the box
             // border stays aligned. For VIP the colour is reset before the space so the highlight
             // covers only the text.
-            if(Register.DEMO)
+            if(GLOBALS.DEMO)
             {
                 ConsoleManager.ForegroundColor(StatusLevel.Warning);
                 ConsoleManager.Write("DEMO");
@@ -137,10 +107,10 @@ namespace ZenvoZa
             ShowCommands();
             // The message depends on RemDays: below 0 it is expired, below 7 it adds a tray
             // warning, and below 30 it is shown in the warning colour.
-            if(Register.NEAR_END_LICENS)
+            if(GLOBALS.NEAR_END_LICENS)
             {
                 ConsoleManager.Write("  #        ");
-                if (Register.RemDays < 0)
+                if (GLOBALS.RemDays < 0)
                 {
                     TrayNotifier.ShowError("Registracija istekla", "Vaša registracija je istekla.", 10000);
                     ConsoleManager.ForegroundColor(StatusLevel.Error);
@@ -149,15 +119,15 @@ namespace ZenvoZa
                     ConsoleManager.WriteLine("                 #");
                     PartialCrossLine();
                 }
-                else if (Register.RemDays < 7)
+                else if (GLOBALS.RemDays < 7)
                 {
                     // The colour is set here and cleared inside ShowRemainingRegDays, after the
                     // day count is written.
                     ConsoleManager.ForegroundColor(StatusLevel.Error);
-                    TrayNotifier.ShowWarning("Registracija uskoro ističe", "Vaša registracija ističe za " + Register.RemDays.ToString() + " dana.", true, 8000);
+                    TrayNotifier.ShowWarning("Registracija uskoro ističe", "Vaša registracija ističe za " + GLOBALS.RemDays.ToString() + " dana.", true, 8000);
                     ShowRemainingRegDays();
                 }
-                else if (Register.RemDays < 30)
+                else if (GLOBALS.RemDays < 30)
                 {
                     ConsoleManager.ForegroundColor(StatusLevel.Warning);
                     ShowRemainingRegDays();
@@ -167,10 +137,10 @@ namespace ZenvoZa
         }
         private void ShowRemainingRegDays()
         {
-            ConsoleManager.Write("JOŠ " + Register.RemDays.ToString());
+            ConsoleManager.Write("JOŠ " + GLOBALS.RemDays.ToString());
             // Pads single-digit counts so the closing "#" stays aligned, for example "JOŠ 5  DANA"
             // versus "JOŠ 15 DANA".
-            if(Register.RemDays < 10) ConsoleManager.Write(" ");
+            if(GLOBALS.RemDays < 10) ConsoleManager.Write(" ");
             ConsoleManager.Write(" DANA DO ISTEKA VAŠE LICENCE");
             ConsoleManager.ResetColor();
             ConsoleManager.WriteLine("               #");
@@ -178,94 +148,6 @@ namespace ZenvoZa
         }
 
         #region Komande
-        public void InitKartica()
-        {
-            if (GLOBALS.CARD_HAVE)
-            {
-                ConsoleManager.WriteLine("------------------------------------------------------------------------");
-                ConsoleManager.WriteLine();
-                ConsoleManager.WriteLine("  Gde se nalaze komande za inicijalizaciju?");
-                ConsoleManager.WriteLine("  enter - Izaberi lokaciju");
-                ConsoleManager.WriteLine(" ");
-                ConsoleManager.WriteLine("------------------------------------------------------------------------");
-                ConsoleManager.WriteLine();
-
-                string tempInit = ConsoleManager.ReadLine();
-
-                InitChoice(tempInit);
-            }
-            else
-            {
-                ConsoleManager.ErrorMessage("Nema kartice.");
-            }
-        }
-        private void InitChoice(string ans)
-        {
-            switch (ans)
-            {
-                // Both "0" and a bare Enter choose the disk. Any other answer re-prompts by
-                // recursion.
-                case "0":
-                    InitFromDisk();
-                    break;
-
-                case "":
-                    InitFromDisk();
-                    break;
-
-                default:
-                    ConsoleManager.WriteLine("Molim vas odaberite jednu od navedenih akcija");
-                    InitKartica();
-                    break;
-            }
-        }
-        /// <summary>
-        /// Looks for the commands file first at
-        /// &lt;drive&gt;\&lt;serial&gt;\&lt;serial&gt;.commands, then at
-        /// &lt;drive&gt;\&lt;serial&gt;.commands. For serial "ABC" on E:\ that is
-        /// E:\ABC\ABC.commands, then E:\ABC.commands.
-        /// </summary>
-        private void InitFromDisk()
-        {
-            var Driver = DriverList();
-            // "" from DriverList means no valid drive was chosen, so the prompt starts over.
-            if (Driver == "")
-            {
-                InitKartica();
-            }
-            else
-            {
-                var path = Path.Combine(Driver, GLOBALS.CARD_SERIAL_NUM);
-                path = Path.Combine(path, GLOBALS.CARD_SERIAL_NUM + ".commands");
-
-                var path1 = Path.Combine(Driver, GLOBALS.CARD_SERIAL_NUM + ".commands");
-
-                if (File.Exists(path))
-                {
-                    StreamReader com = new StreamReader(path);
-                    string Com = com.ReadToEnd();
-                    com.Close();
-
-                    BootFunctions ExecCmd = new BootFunctions();
-                    ExecCmd.ExecCommands(Com, Driver);
-                }
-                else if (File.Exists(path1))
-                {
-                    StreamReader com = new StreamReader(path1);
-                    string Com = com.ReadToEnd();
-                    com.Close();
-
-                    BootFunctions ExecCmd = new BootFunctions();
-                    ExecCmd.ExecCommands(Com, Driver);
-                }
-                else
-                {
-                    ConsoleManager.ErrorMessage("Na izabranom uredjaju ne postoje komande za inicijalizaciju.");
-                    InitKartica();
-                }
-
-            }
-        }
         public void Pin()
         {
             if (GLOBALS.CARD_HAVE)
@@ -364,20 +246,6 @@ namespace ZenvoZa
                 Pin();
             }
         }
-        public void PrgVer()
-        {
-            ConsoleManager.WriteLine();
-            ConsoleManager.WriteLine("  ####################################################################");
-            ConsoleManager.WriteLine();
-            ConsoleManager.Write("  " + GLOBALS.MRC + " – ");
-            if (Register.DEMO)
-                ConsoleManager.Write("DEMO ");
-            ConsoleManager.Write("verzija: " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(4));
-            ConsoleManager.WriteLine();
-            ConsoleManager.WriteLine();
-            ConsoleManager.WriteLine("  ####################################################################");
-            ConsoleManager.WriteLine();
-        }
         /// <summary>
         /// Only flags change here. The card swap is left to whatever reads POWER and RESTART.
         /// </summary>
@@ -445,31 +313,6 @@ namespace ZenvoZa
             AllAudit(Driver);
         }
 
-        public void StartAudit()
-        {
-            var Driver = DriverList();
-            if (Driver == "")
-            {
-                AuditCommand();
-            }
-            else
-            {
-                ConsoleManager.WriteLine("Lokalni audit počeo");
-                GLOBALS.ErrLog("Lokalni audit počeo");
-                var au = AuditDane(Driver);
-                if (au == "")
-                {
-                    GLOBALS.ErrLog("Lokalni audit napravljen. Molim vas prenesite podatke u PU");
-                    ConsoleManager.WriteLine("Lokalni audit napravljen. Molim vas prenesite podatke u PU. Kada se vratite iz PU, napravite završetak audita");
-                }
-                else
-                {
-                    ConsoleManager.WriteLine(au);
-                    GLOBALS.ErrLog(au);
-                }
-            }
-        }
-
         /// <summary>
         /// Lists all drives and reads an index. Returns the chosen drive's root name, or "" for
         /// empty, non-numeric or out-of-range input. Every caller treats "" as going back. For
@@ -533,188 +376,6 @@ namespace ZenvoZa
             }
             // Cleared on every path, whether or not a drive was found.
             GLOBALS.HaveUsb = false;
-        }
-        /// <summary>
-        /// Exports every invoice of the current environment that has INAUDIT = 0 to Driver and
-        /// marks each one. Returns "" on success, or a message for the user and log. With a card,
-        /// it first runs any pending commands file from Driver.
-        /// </summary>
-        public string AuditDane(string Driver)
-        {
-            string Env = "";
-            if (GLOBALS.CARD_HAVE)
-            {
-                // Finish is false, so a missing commands file is skipped silently here rather than
-                // reported.
-                ExecComIf(Driver, false);
-                Env = GLOBALS.ENV_ID.ToString();
-            }
-            SQLControl sQLControl = new SQLControl();
-            // The Card table is read only when the card path left Env empty, for example when no
-            // card is present.
-            if (Env == "")
-            {
-                sQLControl.ExecQuery("SELECT EnvName FROM Card");
-                if (sQLControl.RecordCount > 0)
-                {
-                    if (sQLControl.DBDT.Rows[0]["EnvName"] != DBNull.Value)
-                    {
-                        Env = (string)sQLControl.DBDT.Rows[0]["EnvName"];
-                    }
-                }
-            }
-            if (Env == "")
-            {
-                return "Enviroment nije definisan";
-            }
-            // Single quotes are doubled because the value is spliced into a SQL string literal.
-            var tmpQuery = "SELECT * FROM Invs WHERE INAUDIT = 0 AND ENV = '" + Env.Replace("'", "''") + "';";
-            sQLControl.ExecQuery(tmpQuery);
-            if (sQLControl.RecordCount > 0)
-            {
-                ConsoleManager.WriteLine("Sačekajte. Čitam podatke iz baze...");
-                List<AuditPackData> Packs = new List<AuditPackData>();
-                for (int i = 0; i < sQLControl.DBDT.Rows.Count; i++)
-                {
-                    AuditPackData AP = new AuditPackData();
-                    // A row missing any of ID, AUDIT, GUID, INVNUM or INAUDIT is skipped. It keeps
-                    // INAUDIT = 0 and is picked up again by the next export.
-                    if (sQLControl.DBDT.Rows[i]["ID"] != DBNull.Value)
-                    {
-                        AP.Id = Convert.ToInt32(sQLControl.DBDT.Rows[i]["ID"]);
-                    }
-                    else
-                    {
-                        continue;
-                    }
-                    if (sQLControl.DBDT.Rows[i]["AUDIT"] != DBNull.Value)
-                    {
-                        AP.AuditData = (string)sQLControl.DBDT.Rows[i]["AUDIT"];
-                    }
-                    else
-                    {
-                        continue;
-                    }
-                    if (sQLControl.DBDT.Rows[i]["GUID"] != DBNull.Value)
-                    {
-                        AP.Guid = (string)sQLControl.DBDT.Rows[i]["GUID"];
-                    }
-                    else
-                    {
-                        continue;
-                    }
-                    if (sQLControl.DBDT.Rows[i]["INVNUM"] != DBNull.Value)
-                    {
-                        AP.InvNum = (string)sQLControl.DBDT.Rows[i]["INVNUM"];
-                    }
-                    else
-                    {
-                        continue;
-                    }
-                    if (sQLControl.DBDT.Rows[i]["INAUDIT"] != DBNull.Value)
-                    {
-                        AP.InAudit = Convert.ToByte(sQLControl.DBDT.Rows[i]["INAUDIT"]);
-                    }
-                    else
-                    {
-                        continue;
-                    }
-                    Packs.Add(AP);
-                    ConsoleManager.Write(".");
-                }
-                if (Packs.Count > 0)
-                {
-                    ConsoleManager.WriteLine("Kopiranje fajlova:");
-                    foreach (AuditPackData item in Packs)
-                    {
-                        // The file is written before the row is marked. If SaveOneAudit throws,
-                        // that invoice stays at INAUDIT = 0 and is exported again on the next run.
-                        SaveOneAudit(Driver, item);
-                        ConsoleManager.WriteLine(item.InvNum);
-                        string tmpUpdate = string.Format("UPDATE Invs SET INAUDIT = 1 WHERE ID = {0};", item.Id);
-                        sQLControl.ExecQuery(tmpUpdate);
-                    }
-                }
-                else
-                {
-                    return "Nema fajlova za audit.";
-                }
-            }
-            else
-            {
-                return "Nema fajlova za audit.";
-            }
-            if (GLOBALS.CARD_HAVE)
-            {
-                var testPath = Path.Combine(Driver, GLOBALS.CARD_SERIAL_NUM);
-                if (!Directory.Exists(testPath))
-                {
-                    // Without a <drive>\<serial> folder, the export counts as done, but no .arp
-                    // file is made and Pack is not updated.
-                    return "";
-                }
-                StartAuditMaker sam = new StartAuditMaker();
-                var ans = sam.StartAudit();
-                // An answer shorter than 10 characters is treated as a failed audit request, and
-                // no .arp file is written.
-                if (ans.Length < 10)
-                {
-                    var tmp = "Za " + GLOBALS.CARD_SERIAL_NUM + " arp file nije kreiran";
-                    ConsoleManager.WriteLine(tmp);
-                    GLOBALS.ErrLog(tmp);
-                }
-                else
-                {
-                    var path = Path.Combine(testPath, GLOBALS.CARD_SERIAL_NUM + ".arp");
-                    // Overwrites any earlier .arp file for this card.
-                    StreamWriter res = new StreamWriter(path, false);
-                    res.WriteLine(ans);
-                    res.Close();
-                    var tmp = "Za " + GLOBALS.CARD_SERIAL_NUM + " arp file napravljen na " + path;
-                    ConsoleManager.WriteLine(tmp);
-                    GLOBALS.ErrLog(tmp);
-                    ConsoleManager.WriteLine("Formiramo pack za ovaj audit...");
-                    var safeSerial = GLOBALS.CARD_SERIAL_NUM.Replace("'", "''");
-                    var tmpQuery1 = "SELECT * FROM Invs WHERE [GUID] = '" + safeSerial + "';";
-                    sQLControl.ExecQuery(tmpQuery1);
-                    if (sQLControl.RecordCount > 0)
-                    {
-                        // The ID list is comma-terminated, for example IDs 12 and 15 give
-                        // "12,15,".
-                        var testIds = "";
-                        for (int i = 0; i < sQLControl.DBDT.Rows.Count; i++)
-                        {
-                            if (Convert.ToByte(sQLControl.DBDT.Rows[i]["INAUDIT"]) == 1)
-                            {
-                                testIds += sQLControl.DBDT.Rows[i]["ID"]?.ToString() + ",";
-                            }
-                        }
-                        var tmpQueryPack = "SELECT * FROM Pack WHERE [GUID] = '" + safeSerial + "';";
-                        sQLControl.ExecQuery(tmpQueryPack);
-                        // Pack keeps one row per GUID: the existing row is updated, otherwise a
-                        // new row is inserted.
-                        if (sQLControl.RecordCount > 0)
-                        {
-                            tmpQueryPack = "UPDATE Pack SET INVIDS = '" + testIds.Replace("'", "''") + "' WHERE [GUID] = '" + safeSerial + "';";
-                            sQLControl.ExecQuery(tmpQueryPack);
-                            if (sQLControl.Exception != "")
-                            {
-                                ConsoleManager.WriteLine("Can't update Pack " + GLOBALS.CARD_SERIAL_NUM);
-                            }
-                        }
-                        else
-                        {
-                            tmpQueryPack = "INSERT INTO Pack ([GUID], INVIDS) VALUES ('" + safeSerial + "', '" + testIds.Replace("'", "''") + "');";
-                            sQLControl.ExecQuery(tmpQueryPack);
-                            if (sQLControl.Exception != "")
-                            {
-                                ConsoleManager.WriteLine("Can't insert Pack " + GLOBALS.CARD_SERIAL_NUM);
-                            }
-                        }
-                    }
-                }
-            }
-            return "";
         }
         /// <summary>
         /// Copies every invoice in the table regardless of INAUDIT or environment, and leaves
@@ -1060,7 +721,7 @@ namespace ZenvoZa
                 // The printed path is built separately from GetLPFRLogFilepath and relies on
                 // Driver, a drive root name, already ending in a separator.
                 ConsoleManager.WriteLine("Log file je napravjen na " + Driver +
-                    "LPFRLog" + Path.DirectorySeparatorChar + "LPFRLog.txt");
+                    "LPFR_log" + Path.DirectorySeparatorChar + "LPFRLog.txt");
             }
         }
         #endregion
@@ -1127,87 +788,6 @@ namespace ZenvoZa
             }
             return "";
         }
-        public void Licensing()
-        {
-            ConsoleManager.WriteLine();
-            FullStarLine();
-            ConsoleManager.WriteLine();
-            ConsoleManager.Write("  Naziv preduzeća na vašoj kartici je: ");
-            ConsoleManager.ForegroundColor(StatusLevel.Free);
-            ConsoleManager.Write(GLOBALS.PREDUZECE);
-            ConsoleManager.ResetColor();
-            ConsoleManager.WriteLine(".");
-            ConsoleManager.Write("  Vaš Poreski identifikacioni broj je: ");
-            ConsoleManager.ForegroundColor(StatusLevel.Free);
-            ConsoleManager.WriteLine(GLOBALS.PIB);
-            ConsoleManager.ResetColor();
-            ConsoleManager.WriteLine();
-            FullStarLine();
-            ConsoleManager.WriteLine();
-            ConsoleManager.WriteLine("Da li ste zadovoljni sa nazivom preduzeća sa kartice kao budući vlasnik registracije (D/N)?");
-            string regName;
-            // Only N asks for a custom name. Any other key keeps the company name from the card.
-            if (ConsoleManager.ReadKey(true) == ConsoleKey.N)
-            {
-                ConsoleManager.WriteLine();
-                ConsoleManager.WriteLine("Molim vas ukucajte ime ili naziv vlasnika, odnosno korisnika registracije:");
-                regName = ConsoleManager.ReadLine();
-                // An empty name cancels registration. A name shorter than 3 characters falls back
-                // to the card's company name.
-                if(regName == "") return;
-                if (regName.Length < 3) regName = GLOBALS.PREDUZECE;
-            }
-            else
-            {
-                regName = GLOBALS.PREDUZECE;
-            }
-            string regDateStr = pickRegistrationType();
-            if (regDateStr == "") return;
-            string vipStatus = "0";
-            // VIP is offered only for a periodic key and only when allowVipRegistration is set.
-            // Any key other than D leaves vipStatus at "0".
-            if (regDateStr != Register.LastDate && Register.allowVipRegistration)
-            {
-                ConsoleManager.WriteLine();
-                ConsoleManager.FreeMessage("VIP registracija dozvoljena.");
-                ConsoleManager.WriteLine("Da li ste VIP korisnik (D/N)?");
-                if (ConsoleManager.ReadKey(true) == ConsoleKey.D)
-                {
-                    vipStatus = "1";
-                }
-                ConsoleManager.WriteLine();
-            }
-            ConsoleManager.WriteLine();
-            FullStarLine();
-            ConsoleManager.WriteLine();
-            ConsoleManager.WriteLine("  Molim vas ukucajte licencu dobijenu od proizvođača programa");
-            ConsoleManager.WriteLine();
-            FullStarLine();
-            ConsoleManager.WriteLine();
-            string licKey = ConsoleManager.ReadLine();
-            if (Register.DoRegister(regName, regDateStr, licKey, vipStatus))
-            {
-                ConsoleManager.WriteLine();
-                FullStarLine();
-                ConsoleManager.WriteLine();
-                ConsoleManager.FreeMessage("  Uspešna registracija.");
-                ConsoleManager.WriteLine("  Hvala što ste legalan korisnik.");
-                ConsoleManager.WriteLine();
-                FullStarLine();
-                ConsoleManager.WriteLine();
-            }
-            else
-            {
-                ConsoleManager.WriteLine();
-                FullNegLine();
-                ConsoleManager.WriteLine();
-                ConsoleManager.WarningMessage("  Neuspešna registracija licence.");
-                ConsoleManager.WriteLine("  Pokušajte ponovo ili kontaktirajte proizvođača.");
-                ConsoleManager.WriteLine();
-                FullNegLine();
-                ConsoleManager.WriteLine();
-            }
-        }
         public void ShowLicenseData()
         {
             ConsoleManager.WriteLine();
@@ -1235,10 +815,10 @@ namespace ZenvoZa
             {
                 sRegExpDate = "trajna";
             }
-            else if(Register.RemDays > -1)
+            else if(GLOBALS.RemDays > -1)
             {
                 sRegExpDate = Operations.ConvertyyyyMMddStringToDateTime(AppConfiguration.RegExpDate).ToString("dd.MM.yyyy.");
-                exSpace += " (" + Register.RemDays.ToString() + " dana)";
+                exSpace += " (" + GLOBALS.RemDays.ToString() + " dana)";
             }
             else
             {
@@ -1246,9 +826,9 @@ namespace ZenvoZa
             }
             ConsoleManager.Write("Važi do:   ");
             // Colour bands: more than 30 days Free, 15–30 Warning, 8–14 Note, 7 or fewer Error.
-            if (Register.RemDays > 30) ConsoleManager.ForegroundColor(StatusLevel.Free);
-            else if (Register.RemDays > 14) ConsoleManager.ForegroundColor(StatusLevel.Warning);
-            else if (Register.RemDays > 7) ConsoleManager.ForegroundColor(StatusLevel.Note);
+            if (GLOBALS.RemDays > 30) ConsoleManager.ForegroundColor(StatusLevel.Free);
+            else if (GLOBALS.RemDays > 14) ConsoleManager.ForegroundColor(StatusLevel.Warning);
+            else if (GLOBALS.RemDays > 7) ConsoleManager.ForegroundColor(StatusLevel.Note);
             else ConsoleManager.ForegroundColor(StatusLevel.Error);
             ConsoleManager.WriteLine(sRegExpDate + exSpace);
             ConsoleManager.ResetColor();

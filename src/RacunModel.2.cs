@@ -6,9 +6,8 @@ namespace ZenvoZa
     /// Receipt request data. Strings defaulted to null stay null unless the incoming JSON supplies
     /// them, so consumers must handle null for those fields.
     /// </summary>
-    public class RacunModel
+    public partial class RacunModel
     {
-        public string dateAndTimeOfIssue { get; set; } = null;
         public string cashier { get; set; } = null;
         public string buyerId { get; set; } = null;
         public string buyerCostCenterId { get; set; } = null;
@@ -22,11 +21,6 @@ namespace ZenvoZa
         public InlineModel options { get; set; }//7
         public List<Item> items { get; set; } //9
 
-        public class InlineModel
-        {
-            public string omitQRCodeGen { get; set; } = null;
-            public string omitTextualRepresentation { get; set; } = null;
-        }
 
         public class PaymentModel
         {

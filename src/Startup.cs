@@ -6,7 +6,7 @@ namespace ZenvoZa
     /// <summary>
     /// OWIN startup class that WebApp.Start uses to build the local API.
     /// </summary>
-    class Startup
+    public class Startup
     {
         // Startup WEB API
         public void Configuration(IAppBuilder app)

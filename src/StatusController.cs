@@ -9,7 +9,7 @@ using System.Web.Http;
 
 namespace ZenvoZa
 {
-    public class StatusController : ApiController
+    public partial class StatusController : ApiController
     {
         /// <summary>
         /// Always answers 200 OK. Device problems are reported inside the body as status codes, not
@@ -72,65 +72,6 @@ namespace ZenvoZa
             List<string> msscCodes = new List<string>();
 
             return msscCodes;
-
-        }
-
-        /// <summary>
-        /// Always holds exactly one PIN code (0100 or 1500) and exactly one network code (0210 or
-        /// 0220). The list order follows the order of the checks.
-        /// </summary>
-        List<string> GscCodes(double prec)
-        {
-            List<string> gscCodes = new List<string>();
-
-            if (GLOBALS.PIN_OK)
-            {
-                string code = "0100";
-                gscCodes.Add(code);
-            }
-            else
-            {
-                string code = "1500";
-                gscCodes.Add(code);
-            }
-
-            if (GLOBALS.CARD_HAVE == false)
-            {
-                string code = "1300";
-                gscCodes.Add(code);
-            }
-
-            if (GLOBALS.INIT_COMPLETE == false && GLOBALS.CARD_HAVE == true)
-            {
-                string code = "2400";
-                gscCodes.Add(code);
-            }
-
-            // Same 75 threshold as AuditBool. For example, 750 filled of 1000 gives 75 and adds
-            // 1400. 900 of 1000 gives 90 and adds both 1400 and 1100.
-            if (prec >= 75)
-            {
-                string code = "1400";
-                gscCodes.Add(code);
-            }
-
-            if (prec >= 90)
-            {
-                string code = "1100";
-                gscCodes.Add(code);
-            }
-            if (HasNet())
-            {
-                string code = "0210";
-                gscCodes.Add(code);
-            }
-            else
-            {
-                string code = "0220";
-                gscCodes.Add(code);
-            }
-
-            return gscCodes;
 
         }
 
@@ -289,46 +230,6 @@ namespace ZenvoZa
             return languag;
         }
 
-        double NeedAudit()
-        {
-            if (GLOBALS.CARD_HAVE && GLOBALS.PIN_OK)
-            {
-                ApduCommands Apdu = new ApduCommands();
-
-                // The reply is read as two 14-character fields, filled then total, so it must be
-                // at least 28 characters long.
-                var scopeResov = Apdu.RunScript("8814040000", 300);
-                if (String.IsNullOrEmpty(scopeResov))
-                {
-                    return 0;
-                }
-
-                StartAuditMaker SAM = new StartAuditMaker();
-
-                ulong ScopeFilled = SAM.Limits(scopeResov.Substring(0, 14));
-                ulong ScopeTotal = SAM.Limits(scopeResov.Substring(14, 14));
-
-                // This flag is set here but never cleared in this method.
-                if (ScopeFilled >= ScopeTotal)
-                {
-                    GLOBALS.SE_BLOCKED = true;
-                }
-
-                // Zero filled returns 0 without dividing, so nothing is logged.
-                if (ScopeFilled != 0)
-                {
-                    decimal Prec = ((decimal)ScopeFilled / (decimal)ScopeTotal) * 100;
-
-                    ConsoleManager.WriteLine();
-                    ConsoleManager.WriteLine("SE-napunjen: " + Prec.ToString("n") + "%");
-
-                    return (double)Prec;
-                }
-                return 0;
-            }
-            return 0;
-        }
-
         bool AuditBool(double prec)
         {
             if (prec >= 75)
@@ -338,73 +239,11 @@ namespace ZenvoZa
             return false;
         }
 
-        string SeVersion()
-        {
-            if (GLOBALS.CARD_HAVE && GLOBALS.PIN_OK)
-            {
-                // The reply is read as three 8-hex-digit fields, so it must be at least 24
-                // characters long.
-                string vLicApdu = ApduResoult("8809040000");
-                if (String.IsNullOrEmpty(vLicApdu))
-                {
-                    return "";
-                }
-
-                var ResultMv = vLicApdu.Substring(0, 8);
-                var ResultLv = vLicApdu.Substring(8, 8);
-                var ResultL = vLicApdu.Substring(16, 8);
-
-                var ResultMvbyte = ConvToByte(ResultMv, 4);
-
-                var ResultLvByte = ConvToByte(ResultLv, 4);
-
-                var ResultLBte = ConvToByte(ResultL, 4);
-
-                // The card sends big-endian values. BitConverter reads in host order, which is
-                // little-endian on Windows. For example, "0000000C" becomes bytes 00 00 00 0C, is
-                // reversed to 0C 00 00 00, and reads as 12.
-                Array.Reverse(ResultMvbyte);
-                Array.Reverse(ResultLvByte);
-                Array.Reverse(ResultLBte);
-
-                var Mv = BitConverter.ToInt32(ResultMvbyte, 0);
-                var Lv = BitConverter.ToInt32(ResultLvByte, 0);
-                var L = BitConverter.ToInt32(ResultLBte, 0);
-
-                return Mv.ToString() + "." + Lv.ToString() + "." + L.ToString();
-            }
-            return "";
-        }
-
         string ApduResoult(string ApduCommand)
         {
             ApduCommands Apdu = new ApduCommands();
             var Result = Apdu.RunScript(ApduCommand, 300);
             return Result;
         }
-
-        /// <summary>
-        /// Turns each pair of hex digits into one byte. Input needs an even length of at most 2 ×
-        /// BytLenght. Shorter input leaves the trailing bytes zero.
-        /// </summary>
-        byte[] ConvToByte(string ToConv, int BytLenght)
-        {
-            byte[] cArray = new byte[BytLenght];
-            for (int i = 0, z = 0; i < ToConv.Length; i += 2, z++)
-            {
-                string number = ToConv.Substring(i, 2);
-                cArray[z] = Convert.ToByte(number, 16);
-            }
-
-            return cArray;
-        }
-
-        bool HasNet()
-        {
-            return NetworkStateMonitor.CheckInternet();
-        }
-
-
-
     }
 }

@@ -298,7 +298,7 @@ namespace ZenvoZa
             {
                 var client = new HttpClient();
                 client.Timeout = TimeSpan.FromSeconds(1);
-                var response = client.GetAsync("https://www.lpfr-vendor.example/home/").Result;
+                var response = client.GetAsync(System.Configuration.ConfigurationManager.AppSettings["OnlineProbeUrl"] ?? "https://www.lpfr-vendor.example/home/").Result;
                 if (response.IsSuccessStatusCode)
                 {
                     return true;

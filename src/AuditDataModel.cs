@@ -13,9 +13,4 @@ namespace ZenvoZa
         public FRacunModel request { get; set; } = new FRacunModel();
         public OdgovorModel result { get; set; } = new OdgovorModel();
     }
-
-    public partial class AuditPackData
-    {
-        public Int32 Id { get; set; }
-    }
 }

@@ -1,7 +1,8 @@
 namespace ZenvoZa
 {
-    public partial class AuditPackData
+    public class AuditPackData
     {
+        public int Id { get; set; }
         public string AuditData { get; set; }
         public string Guid { get; set; }
         public string InvNum { get; set; }

@@ -69,6 +69,8 @@ namespace ZenvoZa
             finally
             {
                 Params.Clear();
+                // Closing in finally ensures a failed query never leaves the shared connection
+                // open for the next call.
                 // The state check keeps Close from running when Open itself failed.
                 if (DBCon.State == ConnectionState.Open)
                 {

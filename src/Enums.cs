@@ -53,7 +53,7 @@ namespace ZenvoZa
         SetTaxRates = 0,
         SetTimeServerUrl = 1,
         SetVerificationURL = 2,
-        ForwardProofOfAudit = 4,
+        ForwardProofOfAudit = 5,
         SetTaxCoreConfiguration = 7,
         ForwardSecureElementDirective = 8
     }

@@ -8,7 +8,7 @@ namespace ZenvoZa
     /// Normalized invoice request built by InvoiceCoder.PutRac and embedded as the request part of
     /// the encrypted audit payload. Lower-case names are the JSON keys.
     /// </summary>
-    public class FRacunModel
+    public partial class FRacunModel
     {
         public string dateAndTimeOfIssue { get; set; }
         public string cashier { get; set; }
@@ -16,23 +16,10 @@ namespace ZenvoZa
         public string buyerCostCenterId { get; set; }
         public IT invoiceType { get; set; }
         public TT transactionType { get; set; }
-        public List<FRacunModel.PaymentModel> payment { get; set; }
         public string invoiceNumber { get; set; }
         public string referentDocumentNumber { get; set; }
         public string referentDocumentDT { get; set; }
-        public FRacunModel.InlineModel options { get; set; }
-        public List<FRacunModel.Item> items { get; set; }
 
-        public class InlineModel
-        {
-            public string omitQRCodeGen { get; set; }
-            public string omitTextualRepresentation { get; set; }
-        }
-        public class PaymentModel
-        {
-            public double amount { get; set; }
-            public int paymentType { get; set; }
-        }
         public class Item
         {
             public string name { get; set; }

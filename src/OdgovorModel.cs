@@ -8,6 +8,8 @@ namespace ZenvoZa
 {
     /// <summary>
     /// Newtonsoft writes these property names unchanged, so renaming one renames its JSON field.
+    /// The property names are the JSON field names sent to the cashier software, so renaming them
+    /// changes the wire format.
     /// </summary>
     public class OdgovorModel
     {

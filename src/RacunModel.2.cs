@@ -21,7 +21,6 @@ namespace ZenvoZa
         public InlineModel options { get; set; }//7
         public List<Item> items { get; set; } //9
 
-
         public class PaymentModel
         {
             public double amount { get; set; }

@@ -65,10 +65,15 @@ public class SecureElement
     {
         if (frame.Length == 1)
         {
-            // Power off, power on and reset all end the applet session.
+            // vpcd also asks for the ATR to see that the card is present; power off, power on
+            // and reset end the applet session.
+            if (frame[0] == 4)
+            {
+                return Atr();
+            }
             selected = false;
             pinVerified = false;
-            return frame[0] == 4 ? Atr() : null;
+            return null;
         }
         try
         {

@@ -136,7 +136,9 @@ namespace ZenvoZa
                 // The window is first shrunk to 1x1 because SetBufferSize throws if the buffer
                 // would become smaller than the current window.
                 Console.SetWindowSize(1, 1);
-                Console.SetBufferSize(77, Console.LargestWindowHeight);
+                // Mono's terminal console has no buffer to size (NotImplementedException).
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                    Console.SetBufferSize(77, Console.LargestWindowHeight);
                 // Width 77 matches the buffer width set above; a window wider than the buffer
                 // throws.
                 Console.SetWindowSize(77, 15);

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -22,6 +24,10 @@ namespace ZenvoZa.Tests
 
         public WebApiTests()
         {
+            // The database Program.Main creates at its start, beside the exe.
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            if (!File.Exists(Path.Combine(dir, "DatabaseProc.accdb")))
+                ZipFile.ExtractToDirectory(Path.Combine(dir, "emptyDb.zip"), dir);
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -86,7 +92,7 @@ namespace ZenvoZa.Tests
         }
 
         [Fact]
-        public void Environment_parameters_checks_card_then_init_then_pin()
+        public void Environment_parameters_checks_card_then_init_then_pin_and_answers_the_stored_environment()
         {
             State(card: false, init: false, pin: false);
             Assert.Equal((HttpStatusCode.BadRequest, "1300"), Send(HttpMethod.Get, "api/v3/environment-parameters"));
@@ -94,10 +100,21 @@ namespace ZenvoZa.Tests
             Assert.Equal((HttpStatusCode.BadRequest, "2400"), Send(HttpMethod.Get, "api/v3/environment-parameters"));
             State(card: true, init: true, pin: false);
             Assert.Equal((HttpStatusCode.BadRequest, "1500"), Send(HttpMethod.Get, "api/v3/environment-parameters"));
+
+            // The environment the init stored for this card, as it was stored.
+            GLOBALS.CARD_SERIAL_NUM = "WEBAPI-TEST";
+            var db = new SQLControl();
+            db.AddParam("@s", GLOBALS.CARD_SERIAL_NUM);
+            db.ExecQuery("DELETE FROM Card WHERE CardSerial = ?;");
+            db.AddParam("@s", GLOBALS.CARD_SERIAL_NUM);
+            db.AddParam("@e", "{\"environmentName\":\"Test\"}");
+            db.ExecQuery("INSERT INTO Card (CardSerial, Environment) VALUES (?, ?);");
+            State(card: true, init: true, pin: true);
+            Assert.Equal((HttpStatusCode.OK, "{\"environmentName\":\"Test\"}"), Send(HttpMethod.Get, "api/v3/environment-parameters"));
         }
 
         [Fact]
-        public void Invoices_check_card_then_init_then_pin()
+        public void Invoices_check_card_then_init_then_pin_and_get_answers_the_saved_invoice()
         {
             State(card: false, init: false, pin: false);
             Assert.Equal((HttpStatusCode.OK, "1300"), Send(HttpMethod.Post, "api/v3/invoices", "{}"));
@@ -108,6 +125,13 @@ namespace ZenvoZa.Tests
             State(card: true, init: true, pin: false);
             Assert.Equal((HttpStatusCode.OK, "1500"), Send(HttpMethod.Post, "api/v3/invoices", "{}"));
             Assert.Equal((HttpStatusCode.OK, "1500"), Send(HttpMethod.Get, "api/v3/invoices/r1"));
+
+            // GET answers the invoice that POST last saved under the request id.
+            State(card: true, init: true, pin: true);
+            new LastInvoiceMaker().SaveLastInvoice("webapi-r1", "{\"invoiceNumber\":\"T-1\"}");
+            var (code, body) = Send(HttpMethod.Get, "api/v3/invoices/webapi-r1");
+            File.Delete("webapi-r1.JSON");
+            Assert.Equal((HttpStatusCode.OK, "{\"invoiceNumber\":\"T-1\"}"), (code, body.Trim()));
         }
     }
 }

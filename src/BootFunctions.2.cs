@@ -48,6 +48,58 @@ namespace ZenvoZa
 
 
        
+        public static X509Certificate2 GetDefaultCertificateStoredOnTheCard()
+        {
+            string publickey;
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+            CspParameters csp = new CspParameters();
+            csp.ProviderType = 1;
+            csp.ProviderName = "Microsoft Base Smart Card Crypto Provider";
+
+            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(csp);
+
+            publickey = rsa.ToXmlString(false);
+            }
+            else
+            {
+                // Mono has no smart-card CSP (it would make a random key), so the public key comes
+                // from the card's own certificate (APDU 8804).
+                byte[] CardCert = new CertificateExtracter().Extract();
+                if (CardCert == null)
+                {
+                    return null;
+                }
+                publickey = new X509Certificate2(CardCert).PublicKey.Key.ToXmlString(false);
+            }
+
+            X509Store Xstor = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            Xstor.Open(OpenFlags.OpenExistingOnly);
+            bool StrictCheck = true;
+            String Issuer = "O=Poreska Uprava";
+            String Country = "C=RS";
+            String stcc = System.Configuration.ConfigurationManager.AppSettings["StrictX509Check"];
+            if (!String.IsNullOrEmpty(stcc))
+            {
+                bool.TryParse(stcc, out StrictCheck);                
+            }
+            String cis = System.Configuration.ConfigurationManager.AppSettings["X509CertIssuer"];
+            if (!String.IsNullOrEmpty(cis))
+                Issuer = cis;
+            String cc = System.Configuration.ConfigurationManager.AppSettings["X509CertCountry"];
+            if (!String.IsNullOrEmpty(cc))
+                Country = cc;
+
+            foreach (X509Certificate2 mc in Xstor.Certificates)
+            {
+                bool isPUValid = !StrictCheck || (mc.Issuer.Contains(Issuer) && mc.Issuer.Contains(Country));
+                if (mc.PublicKey.Key.ToXmlString(false) == publickey && isPUValid && mc.HasPrivateKey)
+                {
+                    return mc;
+                }
+            }
+            return null;
+        }
         //Provera da li je u Demo 
         public bool CheckDemo()
         {

@@ -38,34 +38,6 @@ namespace ZenvoZa
 
 
         /// <summary>
-        /// Finds the store certificate whose public key matches the key held by the smart card
-        /// provider and whose subject contains CARD_SERIAL_NUM. That global must be set first.
-        /// Returns null when nothing matches.
-        /// </summary>
-        public static X509Certificate2 GetDefaultCertificateStoredOnTheCard()
-        {
-            CspParameters cspParameters = new CspParameters(1, "Microsoft Base Smart Card Crypto Provider");
-            RSACryptoServiceProvider rSACryptoServiceProvider = new RSACryptoServiceProvider(cspParameters);
-            string text = rSACryptoServiceProvider.ToXmlString(false);
-            X509Store x509Store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            // OpenExistingOnly makes Open throw when the store is absent instead of creating an
-            // empty one.
-            x509Store.Open(OpenFlags.OpenExistingOnly);
-            foreach (X509Certificate2 item in x509Store.Certificates)
-            {
-                // With strictCheck on, the issuer must contain both configured parts. With it off,
-                // only the key and serial have to match.
-                if ((!AppConfiguration.strictCheck || (item.Issuer.Contains(AppConfiguration.issuerPart) && item.Issuer.Contains(AppConfiguration.countryPart))) && item.PublicKey.Key.ToXmlString(includePrivateParameters: false) == text && item.Subject.Contains(GLOBALS.CARD_SERIAL_NUM))
-                {
-                    return item;
-                }
-            }
-            return null;
-        }
-
-
-
-        /// <summary>
         /// Returns false only when the reader list is null. With exactly one reader it is chosen
         /// silently, and with several the user picks one. An empty list returns true and leaves
         /// READER unchanged.

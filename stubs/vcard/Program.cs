@@ -49,11 +49,18 @@ public static class Program
                 NetworkStream stream = tcp.GetStream();
                 Console.WriteLine("vcard: inserted into vpcd on port " + VpcdPort);
                 byte[] frame;
+                bool ready = false;
                 while ((frame = ReadFrame(stream)) != null)
                 {
                     byte[] answer = card.Process(frame);
                     if (answer != null)
                     {
+                        if (!ready && frame.Length == 1)
+                        {
+                            // pcscd has powered the card and read its ATR: it is in the reader.
+                            ready = true;
+                            Console.WriteLine("vcard: ATR read, card ready in the reader");
+                        }
                         stream.Write([(byte)(answer.Length >> 8), (byte)answer.Length]);
                         stream.Write(answer);
                     }

@@ -35,11 +35,12 @@ start)
     ZENVOZA_STUB_STATE="$state" nohup dotnet "$state/vcard-bin/vcard.dll" >"$state/vcard.log" 2>&1 &
     echo $! >"$state/vcard.pid"
     for i in $(seq 1 60); do
-        grep -q "inserted into vpcd" "$state/vcard.log" && break
+        grep -q "card ready in the reader" "$state/vcard.log" && break
         kill -0 "$(cat "$state/vcard.pid")" 2>/dev/null || { cat "$state/vcard.log" >&2; exit 1; }
         sleep 0.5
     done
-    grep -q "inserted into vpcd" "$state/vcard.log" || { echo "virtual card not inserted" >&2; exit 1; }
+    grep -q "card ready in the reader" "$state/vcard.log" || { echo "virtual card not in the reader" >&2; exit 1; }
+    sleep 1
     echo "virtual card in reader 'Virtual PCD 00 00' (log: $state/vcard.log)"
     ;;
 stop)

@@ -1,7 +1,7 @@
 // Stand-in for the tax authority's TaxCore API server (TaxCore.API, the /api/v3/sdc/... REST
 // service that the L-PFR reaches at the card certificate's PORTAL_URI) and for its time server,
-// so that ZenvoZa runs on a machine without them. HTTP on 127.0.0.1:$TAXCORE_PORT (7580), SNTP on
-// UDP 127.0.0.1:123 (Sntp.cs).
+// so that ZenvoZa runs on a machine without them. HTTP on $TAXCORE_HOST (127.0.0.1):$TAXCORE_PORT (7580), SNTP on
+// UDP $TAXCORE_HOST:123 (Sntp.cs).
 // It hands out tokens, the initialisation commands and pending commands, takes command
 // acknowledgements and status notices, decrypts and checks audit packages with the tax-authority
 // private key that the virtual card stand-in creates (<state>/taxauthority.xml), and answers a
@@ -20,7 +20,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using TaxCoreStub;
 
-const string Host = "127.0.0.1";
+string Host = Environment.GetEnvironmentVariable("TAXCORE_HOST") is { Length: > 0 } host ? host : "127.0.0.1";
 int port = int.TryParse(Environment.GetEnvironmentVariable("TAXCORE_PORT"), out int p) ? p : 7580;
 string baseUrl = $"http://{Host}:{port}";
 TimeSpan clockOffset = TimeSpan.FromMilliseconds(

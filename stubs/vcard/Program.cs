@@ -18,7 +18,8 @@ namespace VCard;
 
 public static class Program
 {
-    const int VpcdPort = 35963;
+    // vpcd serves two readers: "Virtual PCD 00 00" on 35963 and "Virtual PCD 00 01" on 35964.
+    static readonly int VpcdPort = int.TryParse(Environment.GetEnvironmentVariable("VPCD_PORT"), out int port) ? port : 35963;
 
     public static void Main()
     {

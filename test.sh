@@ -1,0 +1,12 @@
+#!/usr/bin/env bash
+# Installs what the build and tests need, builds, starts the stand-ins (virtual card with pcscd,
+# TaxCore stand-in) and runs the tests under Mono; the stand-ins stop afterwards.
+set -e
+root=$(cd "$(dirname "$0")" && pwd)
+cd "$root"
+bash .ci/install
+export ZENVOZA_STUB_STATE=${ZENVOZA_STUB_STATE:-$root/stubs/state}
+stubs/taxcore/run.sh start
+stubs/vcard/run.sh start
+trap 'stubs/vcard/run.sh stop; stubs/taxcore/run.sh stop' EXIT
+xvfb-run -a dotnet test tests/ZenvoZa.Tests

@@ -268,6 +268,9 @@ namespace ZenvoZa
                             do
                             {
                             } while (GLOBALS.ININIT == true);
+                            // The boot clears ININIT before its NTP step; wait for its end so the
+                            // first status line is the PIN or the ready one.
+                            while (GLOBALS.BOOTED == false && GLOBALS.CARD_HAVE) Thread.Sleep(100);
 
                             // Cleared here so that only a later request, such as a lost card,
                             // starts the outer loop again.

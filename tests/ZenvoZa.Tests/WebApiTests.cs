@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -48,6 +49,19 @@ namespace ZenvoZa.Tests
             GLOBALS.CARD_HAVE = card;
             GLOBALS.INIT_COMPLETE = init;
             GLOBALS.PIN_OK = pin;
+        }
+
+        // What the boot leaves with the virtual card (CardTests) in the reader and its PIN taken.
+        private static void Booted()
+        {
+            State(card: true, init: true, pin: true);
+            GLOBALS.READER = CardTests.Reader;
+            GLOBALS.PIN = "4321";
+            GLOBALS.PIB = "100000009";
+            GLOBALS.CARD_SERIAL_NUM = "VCARD001";
+            GLOBALS.PREDUZECE = GLOBALS.MESTO_PRODAJA = GLOBALS.ADRESA = GLOBALS.OPSTINA = "Test";
+            GLOBALS.VERIFY_URL = "http://127.0.0.1:7580/v/?vl=";
+            new BootFunctions().SetTaxToGlobal("[{\"validFrom\":\"2020-01-01T00:00:00\",\"groupId\":1,\"taxCategories\":[{\"name\":\"VAT\",\"categoryType\":0,\"taxRates\":[{\"rate\":20,\"label\":\"A\"},{\"rate\":10,\"label\":\"B\"}],\"orderId\":1}]}]");
         }
 
         private (HttpStatusCode, string) Send(HttpMethod method, string path, string body = null)
@@ -132,6 +146,62 @@ namespace ZenvoZa.Tests
             var (code, body) = Send(HttpMethod.Get, "api/v3/invoices/webapi-r1");
             File.Delete("webapi-r1.JSON");
             Assert.Equal((HttpStatusCode.OK, "{\"invoiceNumber\":\"T-1\"}"), (code, body.Trim()));
+        }
+
+        [Fact]
+        public void Pin_with_the_card_refuses_a_wrong_one_blocks_past_the_tries_and_takes_the_right_one()
+        {
+            Booted();
+            CardTests.RestoreTries();
+            try
+            {
+                Assert.Equal("\"2100\"", Send(HttpMethod.Post, "api/v3/pin", "1111").Item2);
+                Send(HttpMethod.Post, "api/v3/pin", "1111");
+                Assert.Equal("\"2110\"", Send(HttpMethod.Post, "api/v3/pin", "1111").Item2);
+                Assert.True(GLOBALS.CARD_BLOCKED);
+            }
+            finally
+            {
+                CardTests.RestoreTries();
+                GLOBALS.CARD_BLOCKED = false;
+            }
+            // A token still valid spares the TaxCore login.
+            GLOBALS.ALWAYS_AUTHENTICATE = false;
+            GLOBALS.TOKEN = "token";
+            GLOBALS.TokenLife = DateTime.Now.AddHours(1);
+            Assert.Equal("\"0100\"", Send(HttpMethod.Post, "api/v3/pin", "4321").Item2);
+            Assert.True(GLOBALS.PIN_OK);
+        }
+
+        [Fact]
+        public void Status_with_the_card_answers_its_version_and_the_tax_rates()
+        {
+            Booted();
+            JObject status = JObject.Parse(Send(HttpMethod.Get, "api/v3/status").Item2);
+            Assert.Equal("3.1.0", (string)status["secureElementVersion"]); // stubs/vcard/vcard.json
+            Assert.Equal("0100", (string)status["gsc"][0]);
+            Assert.Equal(new[] { "A", "B" }, status["currentTaxRates"]["taxCategories"][0]["taxRates"].Select(r => (string)r["label"]));
+        }
+
+        [Fact]
+        public void Invoice_with_two_items_is_signed_by_the_card_and_adds_an_invs_row()
+        {
+            Booted();
+            var db = new SQLControl();
+            db.ExecQuery("SELECT * FROM Invs;");
+            int rows = db.RecordCount;
+            string item = "{{\"name\":\"{0}\",\"quantity\":\"1\",\"unitPrice\":\"{1}\",\"labels\":[\"{2}\"],\"totalAmount\":{1}}}";
+            string body = Send(HttpMethod.Post, "api/v3/invoices", "{\"invoiceType\":\"Normal\",\"transactionType\":\"Sale\",\"payment\":[{\"amount\":350,\"paymentType\":\"Cash\"}],\"items\":["
+                + string.Format(item, "Hleb", 200, "A") + "," + string.Format(item, "Mleko", 150, "B") + "]}").Item2;
+            JObject inv = JObject.Parse(body);
+            Assert.Equal(350.0, (double)inv["totalAmount"]);
+            Assert.Equal("VCARD001-VCARD001-" + inv["totalCounter"], (string)inv["invoiceNumber"]);
+            Assert.Equal(new[] { 33.3333, 13.6364 }, inv["taxItems"].Select(t => (double)t["amount"]));
+            Assert.Contains("Mleko (B)", (string)inv["journal"]);
+            Assert.StartsWith(GLOBALS.VERIFY_URL, (string)inv["verificationUrl"]);
+            Assert.NotEmpty((string)inv["verificationQRCode"]);
+            db.ExecQuery("SELECT * FROM Invs;");
+            Assert.Equal(rows + 1, db.RecordCount);
         }
     }
 }

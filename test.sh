@@ -6,6 +6,7 @@ root=$(cd "$(dirname "$0")" && pwd)
 cd "$root"
 bash .ci/install
 export ZENVOZA_STUB_STATE=${ZENVOZA_STUB_STATE:-$root/stubs/state}
+export TAXCORE_CLOCK_OFFSET_MS=${TAXCORE_CLOCK_OFFSET_MS:-1500}   # the stand-in's clock ahead, for the NTP test
 stubs/taxcore/run.sh start
 stubs/vcard/run.sh start
 trap 'stubs/vcard/run.sh stop; stubs/taxcore/run.sh stop' EXIT

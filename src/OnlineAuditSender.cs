@@ -17,6 +17,8 @@ namespace ZenvoZa
         /// </summary>
         public void StartAudit()
         {
+            // Offline work sends nothing, also when a cached token spares RequestToken's probe.
+            if (GLOBALS.WORK_OFFLINE) return;
             string Guid = GLOBALS.CARD_SERIAL_NUM;
             string q = "SELECT * FROM Invs WHERE [GUID] = '" + SqlText(Guid) + "';";
             Db.ExecQuery(q);

@@ -718,6 +718,8 @@ namespace ZenvoZa
                 StreamWriter logNew = new StreamWriter(path);
                 logNew.Write(txt);
                 logNew.Close();
+                // Off Windows a drive's name (its mount point) has no separator at its end.
+                if (!Driver.EndsWith(Path.DirectorySeparatorChar.ToString())) Driver += Path.DirectorySeparatorChar;
                 // The printed path is built separately from GetLPFRLogFilepath and relies on
                 // Driver, a drive root name, already ending in a separator.
                 ConsoleManager.WriteLine("Log file je napravjen na " + Driver +

@@ -1,7 +1,7 @@
 #!/bin/sh
 # Starts and stops the card side of the stand-ins: pcscd with Debian's vsmartcard-vpcd reader
 # driver (readers "Virtual PCD 00 00" and "Virtual PCD 00 01") and the virtual secure element
-# (stand-in for the tax authority's smart card) in reader "Virtual PCD 00 00".
+# (stand-in for the tax authority's smart card) in reader "Virtual PCD 00 00" ($VPCD_PORT 35964: "00 01").
 #   stubs/vcard/run.sh start   builds and starts both (pcscd only when it is not running)
 #   stubs/vcard/run.sh stop    ends the virtual card, and pcscd when this script started it
 # Needs apt packages pcscd and vsmartcard-vpcd, and mono's certmgr (mono-devel) on first run.
@@ -41,15 +41,17 @@ start)
     done
     grep -q "card ready in the reader" "$state/vcard.log" || { echo "virtual card not in the reader" >&2; exit 1; }
     sleep 1
-    echo "virtual card in reader 'Virtual PCD 00 00' (log: $state/vcard.log)"
+    echo "virtual card in reader 'Virtual PCD 00 0$(( ${VPCD_PORT:-35963} - 35963 ))' (log: $state/vcard.log)"
     ;;
 stop)
+    own=$(cat "$state/vcard.pid" 2>/dev/null || echo none)
     if [ -f "$state/vcard.pid" ]; then
         kill "$(cat "$state/vcard.pid")" 2>/dev/null || true
         rm -f "$state/vcard.pid"
     fi
     if [ -f "$state/pcscd.pid" ]; then
-        kill "$(cat "$state/pcscd.pid")" 2>/dev/null || true
+        # pcscd stays while a second copy's virtual card (another state folder) still uses it.
+        pgrep -f "vcard-bin/vcard.dll" | grep -qvx "$own" || kill "$(cat "$state/pcscd.pid")" 2>/dev/null || true
         rm -f "$state/pcscd.pid"
     fi
     ;;

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -28,12 +26,6 @@ namespace ZenvoZa.Tests
 
         public TaxCoreTests()
         {
-            // The online probe goes to the stand-in, as run.sh's ZenvoZa.local.config sets it: the
-            // key goes into the configuration that Mono read once and answers AppSettings from.
-            object system = typeof(ConfigurationManager).GetProperty("ConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var config = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
-            config.AppSettings.Settings.Remove("OnlineProbeUrl");
-            config.AppSettings.Settings.Add("OnlineProbeUrl", Url + "/");
             string appDir = AppDomain.CurrentDomain.BaseDirectory;
             File.Delete(Path.Combine(appDir, "DatabaseProc.accdb"));
             ZipFile.ExtractToDirectory(Path.Combine(appDir, "emptyDb.zip"), appDir);

@@ -16,25 +16,28 @@ namespace ZenvoZa
         private static SynchronizationContext _context;
 
         /// <summary>
-        /// Sets the icon on the calling thread, not through _context. It does nothing before
-        /// Initialize has created the icon or after Dispose.
+        /// Sets the icon on the tray thread through _context, like ShowNotification. It does
+        /// nothing before Initialize has created the icon or after Dispose.
         /// </summary>
         public static void SetStatus(TrayStatus status)
         {
             if (_notifyIcon == null) return;
 
-            switch (status)
+            _context.Post(_ =>
             {
-                case TrayStatus.Normal:
-                    _notifyIcon.Icon = Properties.Resources.ZalvoLixTrayApp;
-                    break;
-                case TrayStatus.Warning:
-                    _notifyIcon.Icon = Properties.Resources.ZalvoLixTrayAppWarning;
-                    break;
-                case TrayStatus.Error:
-                    _notifyIcon.Icon = Properties.Resources.ZalvoLixTrayAppError;
-                    break;
-            }
+                switch (status)
+                {
+                    case TrayStatus.Normal:
+                        _notifyIcon.Icon = Properties.Resources.ZalvoLixTrayApp;
+                        break;
+                    case TrayStatus.Warning:
+                        _notifyIcon.Icon = Properties.Resources.ZalvoLixTrayAppWarning;
+                        break;
+                    case TrayStatus.Error:
+                        _notifyIcon.Icon = Properties.Resources.ZalvoLixTrayAppError;
+                        break;
+                }
+            }, null);
         }
 
         public static void Initialize()
@@ -192,14 +195,19 @@ namespace ZenvoZa
 
 
         /// <summary>
-        /// After the first call the field is null, so later calls do nothing.
+        /// After the first call the field is null, so later calls do nothing. The icon is removed
+        /// on the tray thread through _context and the caller waits for it (the console's exit
+        /// calls this from the main thread).
         /// </summary>
         public static void Dispose()
         {
             if (_notifyIcon != null)
             {
-                _notifyIcon.Visible = false;
-                _notifyIcon.Dispose();
+                _context.Send(_ =>
+                {
+                    _notifyIcon.Visible = false;
+                    _notifyIcon.Dispose();
+                }, null);
                 _notifyIcon = null;
             }
         }

@@ -31,6 +31,6 @@ cd "$app"
 if [ -n "$DISPLAY" ]; then
     MONO_IOMAP=all mono ZenvoZa.exe
 else
-    MONO_IOMAP=all xvfb-run -n "${ZENVOZA_DISPLAY:-99}" -f "$app/.Xauthority" \
+    MONO_IOMAP=all xvfb-run -n "${ZENVOZA_DISPLAY:-99}" -f "$PWD/.Xauthority" \
         sh -c 'trayer --edge top --align left --widthtype request --height 24 --SetDockType false >/dev/null 2>&1 & sleep 1; exec mono ZenvoZa.exe'
 fi

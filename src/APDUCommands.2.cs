@@ -75,6 +75,7 @@ namespace ZenvoZa
             catch (System.Exception)
             {
                 GLOBALS.CARD_IN_USE = false;
+                scWrapper.ReleaseContext();
                 Console.WriteLine(unsuccessfulCommand);
                 return Output;
             }

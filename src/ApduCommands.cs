@@ -70,6 +70,7 @@ namespace ZenvoZa
             catch (Exception)
             {
                 GLOBALS.CARD_IN_USE = false;
+                scWrapper.ReleaseContext();
                 ConsoleManager.WriteLine(unsuccessfulCommand);
                 return new byte[1];
             }
@@ -158,6 +159,7 @@ namespace ZenvoZa
             catch (Exception)
             {
                 GLOBALS.CARD_IN_USE = false;
+                scWrapper.ReleaseContext();
                 return retStr;
             }
             GLOBALS.CARD_IN_USE = false;

@@ -76,10 +76,11 @@ namespace ZenvoZa
             {
                 return false;
             }
-            X509Certificate2 Cert2 = new X509Certificate2(CertData);
+            X509Certificate2 Cert2;
 
             try
             {
+                Cert2 = new X509Certificate2(CertData);
                 if (!Cert2.Issuer.Contains(AppConfiguration.issuerPart))
                 {
                     // The flag is static and is not reset here, so repeated boot attempts show

@@ -59,7 +59,7 @@ namespace ZenvoZa
             }
             else
             {
-                // Code 1999 still goes out with status 200, because resMesg was created as OK.
+                resMesg = new HttpResponseMessage(System.Net.HttpStatusCode.BadRequest);
                 odg = "1999";
                 Console.WriteLine("Error 1999, Cant read data from database");
                 GLOBALS.ErrLog("Error 1999, Cant read data from database: enviroment parameters controller");

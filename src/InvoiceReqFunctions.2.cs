@@ -104,7 +104,7 @@ namespace ZenvoZa
 
                 rounedAmount *= 10000;
 
-                ulong tax = (ulong)rounedAmount;
+                ulong tax = (ulong)Math.Round(rounedAmount);
 
                 var unsignedTax = BitConverter.GetBytes(tax);
 

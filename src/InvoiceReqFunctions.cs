@@ -27,14 +27,14 @@ namespace ZenvoZa
             return Empt;
         }
         /// <summary>
-        /// Rounded to 4 decimals, scaled by 10000 and truncated, then written as 7 big-endian
+        /// Rounded to 4 decimals, scaled by 10000 and rounded, then written as 7 big-endian
         /// bytes. 12.5 gives 125000, written as "0000000001e848".
         /// </summary>
         private string TotalArray(double Total)
         {
             Total = Math.Round(Total, 4, MidpointRounding.AwayFromZero);
             double temp = Total * 10000;
-            ulong TempInt = (ulong)temp;
+            ulong TempInt = (ulong)Math.Round(temp);
             byte[] Long = BitConverter.GetBytes(TempInt);
             return Conv8To7(Long);
         }

@@ -120,7 +120,7 @@ namespace ZenvoZa
             int attstLast = DateTime.Compare(GLOBALS.LAST_INV_TIME, (DateTime.Now + GLOBALS.NTP_DIFERENCE));
             // The stored time of the last invoice is compared with the NTP-corrected local clock.
             // An older last time lets the request continue.
-            if (attstLast > 1)
+            if (attstLast > 0)
             {
                 Console.Beep();
                 Console.WriteLine(DateTime.Now.ToString() + " -- Request date in past code: 1999");
@@ -473,11 +473,19 @@ namespace ZenvoZa
                 return ModelErrors;
             }
             // A numeric payment type must be between 0 and 6 inclusive. A non-numeric type must be
-            // one of the listed names in any case. A null paymentType throws in the else branch.
+            // one of the listed names in any case. A missing paymentType is answered with 2800.
             if (Rac.payment.Count >= 1)
             {
                 for (int i = 0; i < Rac.payment.Count; i++)
                 {
+                    if (Rac.payment[i].paymentType == null)
+                    {
+                        ModelErrors.message = "Bad request";
+                        PropError.property = "payment[" + i + "].paymentType";
+                        PropError.errors.Add("2800");
+                        ModelErrors.modelState.Add(PropError);
+                        return ModelErrors;
+                    }
                     int pt;
                     bool isNumeric = int.TryParse(Rac.payment[i].paymentType, out pt);
                     if (isNumeric)
@@ -913,7 +921,7 @@ namespace ZenvoZa
                     int CountL = 0;
                     string Label = Rac.items[i].labels[iL].ToUpper();
                     CountL = Lab.Matches(Label).Count;
-                    if(CountL != 1)
+                    if(CountL != 1 || Label.Length != 1)
                     {
                         PropError = new ErrorMassageModel.ModelError();
                         ModelErrors.message = "Bad request";

@@ -451,7 +451,7 @@ namespace ZenvoZa
                 string txt = text.Substring(0, 39);
                 char[] labs = txt.ToCharArray();
 
-                string txt2 = text.Substring(39, 39);
+                string txt2 = text.Substring(39, 40);
                 string txt3 = text.Substring(79);
 
                 //line 1
@@ -513,8 +513,8 @@ namespace ZenvoZa
                 string txt = text.Substring(0, 39);
                 char[] labs = txt.ToCharArray();
 
-                string txt2 = text.Substring(39, 39);
-                string txt3 = text.Substring(79, 39);
+                string txt2 = text.Substring(39, 40);
+                string txt3 = text.Substring(79, 40);
                 string txt4 = text.Substring(119);
 
                 //line 1

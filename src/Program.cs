@@ -207,7 +207,7 @@ namespace ZenvoZa
                 Thread HaveCardThread = new Thread(HaveCard);
                 HaveCardThread.IsBackground = true;
                 Thread HaveUsbThread = new Thread(HaveUsb);
-                NotifyThread1.IsBackground = true;
+                HaveUsbThread.IsBackground = true;
 
                 // Demo mode is read only once, so it stays the same across restarts.
                 GLOBALS.DEMO = Boot.CheckDemo();
@@ -314,10 +314,13 @@ namespace ZenvoZa
                                     if (!GLOBALS.DEMO && Prg.Command == "licens")     // Licence
                                         Prg.Command = "";
                                 }
+                                else
+                                {
+                                    // POWER was cleared before the read: the loop ends without
+                                    // running the last command again.
+                                    continue;
+                                }
 
-
-                                // If POWER was cleared, Command keeps its last value and that
-                                // command runs once more before the loop ends.
                                 switch (Prg.Command)
                                 {
                                     case "help":

@@ -279,8 +279,14 @@ namespace ZenvoZa
                 {
                     var arpfile = Path.Combine(DriverPath, GLOBALS.CARD_SERIAL_NUM + ".arp");
                     StreamWriter sw = new StreamWriter(arpfile, false);
-                    sw.WriteLine(startAudit);
-                    sw.Close();
+                    try
+                    {
+                        sw.WriteLine(startAudit);
+                    }
+                    finally
+                    {
+                        sw.Close();
+                    }
                     Console.WriteLine("Za " + GLOBALS.CARD_SERIAL_NUM + " arp file napravljen na " + arpfile);
                     GLOBALS.ErrLog("Za " + GLOBALS.CARD_SERIAL_NUM + " arp file napravljen na " + arpfile);
                     Console.WriteLine("Formiramo pack za ovaj audit...");

@@ -465,8 +465,14 @@ namespace ZenvoZa
             if (!File.Exists(AuditPath))
             {
                 StreamWriter res = new StreamWriter(AuditPath);
-                res.Write(Audit.AuditData);
-                res.Close();
+                try
+                {
+                    res.Write(Audit.AuditData);
+                }
+                finally
+                {
+                    res.Close();
+                }
             }
         }
         /// <summary>
@@ -553,12 +559,19 @@ namespace ZenvoZa
             else
             {
                 StreamReader com = new StreamReader(path);
-                string Com = com.ReadToEnd();
-                com.Close();
+                string Com;
+                try
+                {
+                    Com = com.ReadToEnd();
+                }
+                finally
+                {
+                    com.Close();
+                }
                 List<TaxCoreCommand> Result = JsonConvert.DeserializeObject<List<TaxCoreCommand>>(Com);
                 List<TaxCoreCommandResult> sjmRes = new List<TaxCoreCommandResult>();
                 TaxCoreCommandExecutor jobCmd = new TaxCoreCommandExecutor();
-                if (Result.Count > 0)
+                if (Result != null && Result.Count > 0)
                 {
                     for (int i = 0; i < Result.Count; i++)
                     {
@@ -586,8 +599,14 @@ namespace ZenvoZa
                         var json = JsonConvert.SerializeObject(sjmRes);
                         var ResultCmd = Path.Combine(Driver, GLOBALS.CARD_SERIAL_NUM + ".results");
                         StreamWriter res = new StreamWriter(ResultCmd, false);
-                        res.WriteLine(json);
-                        res.Close();
+                        try
+                        {
+                            res.WriteLine(json);
+                        }
+                        finally
+                        {
+                            res.Close();
+                        }
                         if (Finish)
                         {
                             ConsoleManager.WriteLine("Lokalni audit završen, molim vas odnesite result file do Poreske Uprave.");
@@ -628,8 +647,14 @@ namespace ZenvoZa
                         var json = JsonConvert.SerializeObject(sjmRes);
                         var ResultCmd = Path.Combine(Driver, GLOBALS.CARD_SERIAL_NUM + ".results");
                         StreamWriter res = new StreamWriter(ResultCmd, false);
-                        res.WriteLine(json);
-                        res.Close();
+                        try
+                        {
+                            res.WriteLine(json);
+                        }
+                        finally
+                        {
+                            res.Close();
+                        }
                         var tmpRes = "Neke komande nisu uspešno izvršene,Id neuspešnih komandi: " + tempNotOk;
                         ConsoleManager.WriteLine(tmpRes);
                         GLOBALS.ErrLog(tmpRes);

@@ -31,6 +31,10 @@ namespace ZenvoZa
                 blob = ms.ToArray();
             }
             ret = System.Convert.ToBase64String(blob);
+            qrCodeImage.Dispose();
+            qrCode.Dispose();
+            qrCodeData.Dispose();
+            qrGenerator.Dispose();
 
             return ret;
         }

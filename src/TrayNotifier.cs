@@ -185,7 +185,7 @@ namespace ZenvoZa
                 };
 
                 // The PowerShell process is started and not awaited.
-                System.Diagnostics.Process.Start(psi);
+                System.Diagnostics.Process.Start(psi)?.Dispose();
             }
             catch (Exception ex)
             {

@@ -72,6 +72,12 @@ namespace ZenvoZa.Tests
             var cert = new X509Certificate2(new CertificateExtracter().Extract());
             var key = (RSACryptoServiceProvider)cert.PublicKey.Key;
             Assert.True(key.VerifyData(reply.Take(321).ToArray(), "SHA256", card.Signatura));
+
+            // Amounts whose scaled double falls just below the whole number (1.13, 0.57) keep their
+            // last unit: total, tax count, then the category and its amount.
+            taxes[0].CategoryAmount = 0.57;
+            string low = new InvoiceReqFunctions().InvReq("", 0, 0, 1.13, taxes);
+            Assert.Equal("00000000002c24" + "01" + "01" + "00000000001644", low.Substring(106, 32));
         }
     }
 }

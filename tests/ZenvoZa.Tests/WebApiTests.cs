@@ -125,11 +125,18 @@ namespace ZenvoZa.Tests
             db.ExecQuery("INSERT INTO Card (CardSerial, Environment) VALUES (?, ?);");
             State(card: true, init: true, pin: true);
             Assert.Equal((HttpStatusCode.OK, "{\"environmentName\":\"Test\"}"), Send(HttpMethod.Get, "api/v3/environment-parameters"));
+            // No row for the inserted card: the error code goes out as a failure.
+            GLOBALS.CARD_SERIAL_NUM = "WEBAPI-NONE";
+            Assert.Equal((HttpStatusCode.BadRequest, "1999"), Send(HttpMethod.Get, "api/v3/environment-parameters"));
         }
 
         [Fact]
         public void Invoices_check_card_then_init_then_pin_and_get_answers_the_saved_invoice()
         {
+            // A last invoice later than the clock refuses the request before any other check.
+            GLOBALS.LAST_INV_TIME = DateTime.Now.AddMinutes(5);
+            Assert.Equal((HttpStatusCode.OK, "1999"), Send(HttpMethod.Post, "api/v3/invoices", "{}"));
+            GLOBALS.LAST_INV_TIME = DateTime.Now;
             State(card: false, init: false, pin: false);
             Assert.Equal((HttpStatusCode.OK, "1300"), Send(HttpMethod.Post, "api/v3/invoices", "{}"));
             Assert.Equal((HttpStatusCode.BadRequest, "1300"), Send(HttpMethod.Get, "api/v3/invoices/r1"));
@@ -187,6 +194,9 @@ namespace ZenvoZa.Tests
         public void Invoice_with_two_items_is_signed_by_the_card_and_adds_an_invs_row()
         {
             Booted();
+            // Header fields of 80 to 159 characters are printed whole, over three and four lines.
+            GLOBALS.PREDUZECE = new string('p', 78) + "#" + new string('p', 21);
+            GLOBALS.ADRESA = new string('a', 78) + "#" + new string('a', 39) + "#" + new string('a', 21);
             var db = new SQLControl();
             db.ExecQuery("SELECT * FROM Invs;");
             int rows = db.RecordCount;
@@ -198,6 +208,7 @@ namespace ZenvoZa.Tests
             Assert.Equal("VCARD001-VCARD001-" + inv["totalCounter"], (string)inv["invoiceNumber"]);
             Assert.Equal(new[] { 33.3333, 13.6364 }, inv["taxItems"].Select(t => (double)t["amount"]));
             Assert.Contains("Mleko (B)", (string)inv["journal"]);
+            Assert.Equal(3, ((string)inv["journal"]).Count(c => c == '#'));
             Assert.StartsWith(GLOBALS.VERIFY_URL, (string)inv["verificationUrl"]);
             Assert.NotEmpty((string)inv["verificationQRCode"]);
             db.ExecQuery("SELECT * FROM Invs;");

@@ -65,7 +65,7 @@ namespace ZenvoZa
             {
                 // Mono has no smart-card CSP (it would make a random key), so the public key comes
                 // from the card's own certificate (APDU 8804).
-                byte[] CardCert = new CertificateExtracter().Extract();
+                byte[] CardCert = new CertificateExtractor().Extract();
                 if (CardCert == null)
                 {
                     return null;

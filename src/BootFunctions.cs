@@ -68,7 +68,7 @@ namespace ZenvoZa
         /// </summary>
         public bool BootStart()
         {
-            CertificateExtracter CerEx = new CertificateExtracter();
+            CertificateExtractor CerEx = new CertificateExtractor();
             byte[] CertData = CerEx.Extract();
 
 
@@ -404,9 +404,9 @@ namespace ZenvoZa
             if (GLOBALS.CURRENT_TAX != null)
             {
                 GLOBALS.CURRENT_TAX_LABELS = "";
-                foreach (Tax.TaxCategorie Tc in GLOBALS.CURRENT_TAX.taxCategories)
+                foreach (Tax.TaxCategory Tc in GLOBALS.CURRENT_TAX.taxCategories)
                 {
-                    foreach (Tax.TaxCategorie.TaxRate Tr in Tc.taxRates)
+                    foreach (Tax.TaxCategory.TaxRate Tr in Tc.taxRates)
                     {
                         // Labels are joined upper-cased with no separator; labels "a" and "b" give
                         // "AB".

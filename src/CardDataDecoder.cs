@@ -12,9 +12,9 @@ namespace ZenvoZa
         /// Data must hold at least 833 bytes, since offsets up to 832 are read and bytes 800 and
         /// 801 are tested.
         /// </summary>
-        public CardRecivedModel CardData(byte[] Data)
+        public CardReceivedModel CardData(byte[] Data)
         {
-            var crdm = new CardRecivedModel();
+            var crdm = new CardReceivedModel();
 
             #region Datum i vreme punjenja
 

@@ -10,7 +10,7 @@ namespace ZenvoZa
     /// </summary>
     public partial class InvoiceReqFunctions
     {
-        public string InvReq(string BuyerId, int InvoiceType, int TransactioType, double TotalAmount, List<TaxCategoriAmaunt> Taxes)
+        public string InvReq(string BuyerId, int InvoiceType, int TransactioType, double TotalAmount, List<TaxCategoryAmount> Taxes)
         {
             string Ret = "";
 
@@ -91,11 +91,11 @@ namespace ZenvoZa
             return ret;
         }
 
-        private string TaxAmounts(List<TaxCategoriAmaunt> Taxes)
+        private string TaxAmounts(List<TaxCategoryAmount> Taxes)
         {
            string ret = "";
 
-            foreach( TaxCategoriAmaunt tca in Taxes)
+            foreach( TaxCategoryAmount tca in Taxes)
             {
                 // The category ID is written as one byte in hex, followed by a 7-byte amount.
                 ret += tca.CategoryId.ToString("x2");

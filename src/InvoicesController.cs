@@ -243,7 +243,7 @@ namespace ZenvoZa
             // category orderId for the card request.
             Tax LabelsInUse = SelectTaxGroup(Rac);
             List<OdgovorModel.TaxItem> TaxLabel = CalcTaxOnLabel(Rac, LabelsInUse);            
-            List<TaxCategoriAmaunt> TaxByIDs = AmounsById(TaxLabel, LabelsInUse); //potrebna je EFRName                                                                               
+            List<TaxCategoryAmount> TaxByIDs = AmounsById(TaxLabel, LabelsInUse); //potrebna je EFRName                                                                               
             
             // A buyerId of a single space is replaced by "0", and a missing buyerId also becomes
             // "0". An empty string never gets here because validation rejects it.
@@ -330,17 +330,17 @@ namespace ZenvoZa
 
             //slog
             CardDataDecoder IIC = new CardDataDecoder();
-            CardRecivedModel IIC_Data = IIC.CardData(CardData);
+            CardReceivedModel IIC_Data = IIC.CardData(CardData);
 
             //jornal
-            JornalMaker Writer = new JornalMaker();
-            string SvFisc = Writer.MakeJornal(TaxLabel, Rac, IIC_Data);
+            JournalMaker Writer = new JournalMaker();
+            string SvFisc = Writer.MakeJournal(TaxLabel, Rac, IIC_Data);
                         
             //Ekspresni		
             VerifyUrlMaker VeUMaker = new VerifyUrlMaker();
             string VeUrl = VeUMaker.MakeUrl(IIC_Data);
                         
-            OdgovoMaker Responce = new OdgovoMaker();
+            OdgovorMaker Responce = new OdgovorMaker();
             // The response is built from the card answer. The verification URL and journal are
             // added afterwards, and they must be set before the audit copy is saved.
             OdgovorModel OdgovorNa = Responce.Odgovor(Rac, IIC_Data, TaxLabel, LabelsInUse.groupId);
@@ -1335,10 +1335,10 @@ namespace ZenvoZa
         /// order. A label missing from the rates adds nothing. Labels in one category are summed,
         /// for example two labels of 10 and 5 in the same category give 15.
         /// </summary>
-        private List<TaxCategoriAmaunt> AmounsById(List<OdgovorModel.TaxItem> TaxLabels, Tax TaxRates)
+        private List<TaxCategoryAmount> AmounsById(List<OdgovorModel.TaxItem> TaxLabels, Tax TaxRates)
         {
-            List<TaxCategoriAmaunt> CatIdAm = new List<TaxCategoriAmaunt>();
-            List<TaxCategoriAmaunt> Unsorted = new List<TaxCategoriAmaunt>();
+            List<TaxCategoryAmount> CatIdAm = new List<TaxCategoryAmount>();
+            List<TaxCategoryAmount> Unsorted = new List<TaxCategoryAmount>();
             foreach (var item in TaxLabels)
             {
                 foreach (var tc in TaxRates.taxCategories)
@@ -1347,7 +1347,7 @@ namespace ZenvoZa
                     {
                         if (tr.label == item.label)
                         {
-                            TaxCategoriAmaunt catpush = new TaxCategoriAmaunt();
+                            TaxCategoryAmount catpush = new TaxCategoryAmount();
                             catpush.CatName = tc.name;
                             catpush.CategoryId = tc.orderId;
                             catpush.CategoryAmount = item.amount;

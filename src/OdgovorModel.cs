@@ -16,7 +16,7 @@ namespace ZenvoZa
         public string requestedBy { get; set; }      // same as in request that we received
         public string sdcDateTime { get; set; }	       // current date and time of signing device in RFC-3339 format (i.e. yyyy-MM-ddTHH:mm:ss.ssssK), example: "2019-01-01T17:00:00.000+01:00"
         /// <summary>
-        /// OdgovoMaker also appends the counter extension after the total counter.
+        /// OdgovorMaker also appends the counter extension after the total counter.
         /// </summary>
         public string invoiceCounter { get; set; } // stanje poslovnog prostora: invoice counter + “/” + TotalInvoiceCounter
         public string invoiceCounterExtension { get; set; }    // broj dokumenta fixed 6 digits alfa numerical uppercase, + CORRECTIVE symbol (C) if request registered as refund.  This number MUST be present on invoice request if it is an correcting invoice of an existing invoice	
@@ -48,7 +48,7 @@ namespace ZenvoZa
         }
 
         /// <summary>
-        /// OdgovoMaker copies these items unchanged into the answer; amounts are not recalculated
+        /// OdgovorMaker copies these items unchanged into the answer; amounts are not recalculated
         /// there.
         /// </summary>
         public class TaxItem

@@ -83,7 +83,7 @@ namespace ZenvoZa
         StatusModel.TaxRates CurrRates()
         {
             StatusModel.TaxRates currRates = new StatusModel.TaxRates();
-            currRates.taxCategories = new List<StatusModel.TaxRates.TaxCategorie>();
+            currRates.taxCategories = new List<StatusModel.TaxRates.TaxCategory>();
 
             if (GLOBALS.CARD_HAVE && GLOBALS.PIN_OK)
             {
@@ -95,36 +95,36 @@ namespace ZenvoZa
 
                     if (GLOBALS.CURRENT_TAX.taxCategories.Count > 0)
                     {
-                        foreach (var Categorie in GLOBALS.CURRENT_TAX.taxCategories)
+                        foreach (var Category in GLOBALS.CURRENT_TAX.taxCategories)
                         {
-                            StatusModel.TaxRates.TaxCategorie taxCategorie = new StatusModel.TaxRates.TaxCategorie();
-                            taxCategorie.taxRates = new List<StatusModel.TaxRates.TaxCategorie.TaxRate>();
-                            taxCategorie.name = Categorie.name;
-                            taxCategorie.orderId = Categorie.orderId;
+                            StatusModel.TaxRates.TaxCategory taxCategory = new StatusModel.TaxRates.TaxCategory();
+                            taxCategory.taxRates = new List<StatusModel.TaxRates.TaxCategory.TaxRate>();
+                            taxCategory.name = Category.name;
+                            taxCategory.orderId = Category.orderId;
 
                             // Mapping: 0 is TaxOnNet, 1 is TaxOnTotal, 2 is AmountPerQuantity. Any
                             // other value leaves categoryType null.
-                            if (Categorie.categoryType == 0)
+                            if (Category.categoryType == 0)
                             {
-                                taxCategorie.categoryType = "TaxOnNet";
+                                taxCategory.categoryType = "TaxOnNet";
                             }
-                            if (Categorie.categoryType == 2)
+                            if (Category.categoryType == 2)
                             {
-                                taxCategorie.categoryType = "AmountPerQuantity";
+                                taxCategory.categoryType = "AmountPerQuantity";
                             }
-                            if (Categorie.categoryType == 1)
+                            if (Category.categoryType == 1)
                             {
-                                taxCategorie.categoryType = "TaxOnTotal";
+                                taxCategory.categoryType = "TaxOnTotal";
                             }
 
-                            foreach (var rates in Categorie.taxRates)
+                            foreach (var rates in Category.taxRates)
                             {
-                                StatusModel.TaxRates.TaxCategorie.TaxRate taxRates = new StatusModel.TaxRates.TaxCategorie.TaxRate();
+                                StatusModel.TaxRates.TaxCategory.TaxRate taxRates = new StatusModel.TaxRates.TaxCategory.TaxRate();
                                 taxRates.label = rates.label;
                                 taxRates.rate = rates.rate;
-                                taxCategorie.taxRates.Add(taxRates);
+                                taxCategory.taxRates.Add(taxRates);
                             }
-                            currRates.taxCategories.Add(taxCategorie);
+                            currRates.taxCategories.Add(taxCategory);
                         }
                     }
                     else
@@ -156,38 +156,38 @@ namespace ZenvoZa
                     foreach (var tax in GLOBALS.ALL_TAX)
                     {
                         StatusModel.TaxRates taxRates = new StatusModel.TaxRates();
-                        taxRates.taxCategories = new List<StatusModel.TaxRates.TaxCategorie>();
+                        taxRates.taxCategories = new List<StatusModel.TaxRates.TaxCategory>();
 
                         taxRates.groupId = tax.groupId;
                         taxRates.validFrom = tax.validFrom;
-                        foreach (var Categorie in tax.taxCategories)
+                        foreach (var Category in tax.taxCategories)
                         {
-                            StatusModel.TaxRates.TaxCategorie taxCategorie = new StatusModel.TaxRates.TaxCategorie();
-                            taxCategorie.taxRates = new List<StatusModel.TaxRates.TaxCategorie.TaxRate>();
-                            taxCategorie.name = Categorie.name;
-                            taxCategorie.orderId = Categorie.orderId;
+                            StatusModel.TaxRates.TaxCategory taxCategory = new StatusModel.TaxRates.TaxCategory();
+                            taxCategory.taxRates = new List<StatusModel.TaxRates.TaxCategory.TaxRate>();
+                            taxCategory.name = Category.name;
+                            taxCategory.orderId = Category.orderId;
 
-                            if (Categorie.categoryType == 0)
+                            if (Category.categoryType == 0)
                             {
-                                taxCategorie.categoryType = "TaxOnNet";
+                                taxCategory.categoryType = "TaxOnNet";
                             }
-                            if (Categorie.categoryType == 2)
+                            if (Category.categoryType == 2)
                             {
-                                taxCategorie.categoryType = "AmountPerQuantity";
+                                taxCategory.categoryType = "AmountPerQuantity";
                             }
-                            if (Categorie.categoryType == 1)
+                            if (Category.categoryType == 1)
                             {
-                                taxCategorie.categoryType = "TaxOnTotal";
+                                taxCategory.categoryType = "TaxOnTotal";
                             }
 
-                            foreach (var rates in Categorie.taxRates)
+                            foreach (var rates in Category.taxRates)
                             {
-                                StatusModel.TaxRates.TaxCategorie.TaxRate taxRates2 = new StatusModel.TaxRates.TaxCategorie.TaxRate();
+                                StatusModel.TaxRates.TaxCategory.TaxRate taxRates2 = new StatusModel.TaxRates.TaxCategory.TaxRate();
                                 taxRates2.label = rates.label;
                                 taxRates2.rate = rates.rate;
-                                taxCategorie.taxRates.Add(taxRates2);
+                                taxCategory.taxRates.Add(taxRates2);
                             }
-                            taxRates.taxCategories.Add(taxCategorie);
+                            taxRates.taxCategories.Add(taxCategory);
 
                         }
                         AllTaxList.Add(taxRates);

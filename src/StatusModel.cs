@@ -36,9 +36,9 @@ namespace ZenvoZa
         {
             public string validFrom { get; set; }
             public int groupId { get; set; }
-            public List<TaxCategorie> taxCategories { get; set; }          
+            public List<TaxCategory> taxCategories { get; set; }          
             
-            public class TaxCategorie
+            public class TaxCategory
             {
                 public string name { get; set; }
                 /// <summary>

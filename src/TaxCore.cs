@@ -10,7 +10,7 @@ namespace ZenvoZa
     /// </summary>
     public class Tax : IComparable<Tax>
     {
-        public class TaxCategorie
+        public class TaxCategory
         {
             public string name { get; set; }
             public int categoryType { get; set; }
@@ -25,7 +25,7 @@ namespace ZenvoZa
         }
         public string validFrom { get; set; }
         public int groupId { get; set; }
-        public List<TaxCategorie> taxCategories { get; set; }
+        public List<TaxCategory> taxCategories { get; set; }
 
         public int CompareTo(Tax other)
         {
@@ -39,7 +39,7 @@ namespace ZenvoZa
     }
 
 
-    public class TaxCategoriAmaunt
+    public class TaxCategoryAmount
     {
         public string CatName { get; set; }
         public int CategoryId { get; set; }

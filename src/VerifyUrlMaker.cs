@@ -13,7 +13,7 @@ namespace ZenvoZa
     /// </summary>
     public class VerifyUrlMaker
     {
-        public string MakeUrl(CardRecivedModel Data)
+        public string MakeUrl(CardReceivedModel Data)
         {
             MemoryStream ms = new MemoryStream();
             ms.WriteByte(3);

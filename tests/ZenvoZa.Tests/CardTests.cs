@@ -30,13 +30,13 @@ namespace ZenvoZa.Tests
         {
             Assert.Contains(Reader, new SCardWrapper(SCardScopes.System, SCardShareModes.Shared, SCardProtocol.T1).GetReaderList());
             GLOBALS.READER = Reader;
-            var cert = new X509Certificate2(new CertificateExtracter().Extract());
+            var cert = new X509Certificate2(new CertificateExtractor().Extract());
             Assert.Contains("O=Poreska Uprava", cert.Issuer);
             Assert.Contains("SERIALNUMBER=", cert.Subject);
 
             GLOBALS.READER = "Virtual PCD 09 09";
             Assert.Equal("", new ApduCommands().RunScript("8809040000"));
-            Assert.Null(new CertificateExtracter().Extract());
+            Assert.Null(new CertificateExtractor().Extract());
             Assert.False(GLOBALS.CARD_IN_USE);
         }
 
@@ -57,19 +57,19 @@ namespace ZenvoZa.Tests
             GLOBALS.READER = Reader;
             GLOBALS.PIN = "4321";
             GLOBALS.PIB = "100000009";
-            var taxes = new List<TaxCategoriAmaunt> { new TaxCategoriAmaunt { CategoryId = 1, CategoryAmount = 46.97 } };
+            var taxes = new List<TaxCategoryAmount> { new TaxCategoryAmount { CategoryId = 1, CategoryAmount = 46.97 } };
             string request = "88130400" + new InvoiceReqFunctions().InvReq("0", 0, 0, 350.25, taxes);
 
             byte[] first = new ApduCommands().Invoice(request, 900);
             byte[] reply = new ApduCommands().Invoice(request, 900);
             Assert.Equal(900, reply.Length);
-            CardRecivedModel card = new CardDataDecoder().CardData(reply);
+            CardReceivedModel card = new CardDataDecoder().CardData(reply);
             Assert.Equal("100000009", card.TaxpayerId);
             Assert.Equal(350.25, card.InvAmount);
             Assert.Equal(new CardDataDecoder().CardData(first).TotalCounter + 1, card.TotalCounter);
             Assert.InRange((DateTime.Now - card.RecDate).TotalMinutes, -1, 1);
 
-            var cert = new X509Certificate2(new CertificateExtracter().Extract());
+            var cert = new X509Certificate2(new CertificateExtractor().Extract());
             var key = (RSACryptoServiceProvider)cert.PublicKey.Key;
             Assert.True(key.VerifyData(reply.Take(321).ToArray(), "SHA256", card.Signatura));
 

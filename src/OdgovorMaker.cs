@@ -3,13 +3,13 @@ using System.Collections.Generic;
 
 namespace ZenvoZa
 {
-    public partial class OdgovoMaker
+    public partial class OdgovorMaker
     {
         /// <summary>
         /// Builds the signed response for the cashier software from the card's answer. The counter
         /// and number formats must match the journal.
         /// </summary>
-        public OdgovorModel Odgovor(RacunModel Rac,CardRecivedModel Card, List<OdgovorModel.TaxItem> Taxes, int TaxRevision)
+        public OdgovorModel Odgovor(RacunModel Rac,CardReceivedModel Card, List<OdgovorModel.TaxItem> Taxes, int TaxRevision)
         {
             OdgovorModel ansr = new OdgovorModel();
             ansr.taxItems = new List<OdgovorModel.TaxItem>(); //allStacks
@@ -17,7 +17,7 @@ namespace ZenvoZa
             DateTime date = Card.RecDate;
             // The "O" round-trip format keeps the DateTime offset and kind information.
             ansr.sdcDateTime = date.ToString("O");                      
-            JornalMaker jm = new JornalMaker();
+            JournalMaker jm = new JournalMaker();
             ansr.invoiceCounter = Card.SaleOrRefundCount.ToString() + "/" + Card.TotalCounter.ToString() + jm.KracRac(Rac);
             ansr.invoiceCounterExtension = jm.KracRac(Rac);
             ansr.invoiceNumber = GLOBALS.CARD_SERIAL_NUM+ "-" + GLOBALS.CARD_SERIAL_NUM + "-" + Card.TotalCounter.ToString();

@@ -5,7 +5,7 @@ namespace ZenvoZa
     /// <summary>
     /// Reads the certificate from the smart card as raw bytes.
     /// </summary>
-    public class CertificateExtracter
+    public class CertificateExtractor
     {
         /// <summary>
         /// Any failure returns null, which BootStart treats as no usable card.

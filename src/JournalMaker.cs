@@ -7,13 +7,13 @@ namespace ZenvoZa
     /// Builds the plain-text receipt journal, 40 characters per line, from the request, its tax
     /// items and the card's answer.
     /// </summary>
-    public class JornalMaker
+    public class JournalMaker
     {
         /// <summary>
         /// Rac.invoiceType, Rac.transactionType, items and payment must be non-null, because they
         /// are read without checks.
         /// </summary>
-        public string MakeJornal(List<OdgovorModel.TaxItem> Taxes, RacunModel Rac, CardRecivedModel CardAns)
+        public string MakeJournal(List<OdgovorModel.TaxItem> Taxes, RacunModel Rac, CardReceivedModel CardAns)
         {
             bool isFInv = true;
             string eol = Environment.NewLine;
@@ -35,11 +35,11 @@ namespace ZenvoZa
             result += eol;
 
             //Izdavac
-            result += PuInCenter(GLOBALS.PIB);
-            result += PuInCenter(GLOBALS.MESTO_PRODAJA);
-            result += PuInCenter(GLOBALS.PREDUZECE);
-            result += PuInCenter(GLOBALS.ADRESA);
-            result += PuInCenter(GLOBALS.OPSTINA);
+            result += PutInCenter(GLOBALS.PIB);
+            result += PutInCenter(GLOBALS.MESTO_PRODAJA);
+            result += PutInCenter(GLOBALS.PREDUZECE);
+            result += PutInCenter(GLOBALS.ADRESA);
+            result += PutInCenter(GLOBALS.OPSTINA);
             result += eol;
             if (Rac.cashier != null)
             {
@@ -248,7 +248,7 @@ namespace ZenvoZa
             result += $"=======================================" + eol;
             //reciver ans
             result += PutInLine("ПФР време:", CardAns.RecDate.ToString("dd/MM/yyyy HH:mm:ss"));
-            // This must match OdgovoMaker.invoiceNumber, which builds the same string.
+            // This must match OdgovorMaker.invoiceNumber, which builds the same string.
             string pfrnum = GLOBALS.CARD_SERIAL_NUM + "-" + GLOBALS.CARD_SERIAL_NUM + "-" + CardAns.TotalCounter.ToString();
             result += PutInLine("ПФР бр рачун:", pfrnum);
             // The counter text is sale-or-refund count / total count plus the two-letter suffix,
@@ -377,7 +377,7 @@ namespace ZenvoZa
         /// <summary>
         /// Put text to the center of the line, up to 40 charaters
         /// </summary>
-        private string PuInCenter(string text)
+        private string PutInCenter(string text)
         {
             char[] chrs = new char[40];
             char[] labels = text.ToCharArray();
@@ -674,10 +674,10 @@ namespace ZenvoZa
                 bool first1 = true, first2 = true, first3 = true, first4 = true;
 
                 bool fc1 = true, fc2 = true, fc3 = true, fc4 = true;
-                List<Culombs> Cols = new List<Culombs>();
+                List<Columns> Cols = new List<Columns>();
                 do
                 {
-                    Culombs col = new Culombs();
+                    Columns col = new Columns();
                     // Chunks are cut from the right, so the leftover head, shorter than a full
                     // chunk, comes out last. Reversed printing then puts it first.
                     if (Col1Len > 15 * c1)

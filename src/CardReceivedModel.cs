@@ -5,7 +5,7 @@ namespace ZenvoZa
     /// <summary>
     /// Fields decoded from the card response by CardDataDecoder.CardData.
     /// </summary>
-    public class CardRecivedModel
+    public class CardReceivedModel
     {
         /// <summary>
         /// Raw 8 bytes in card order, kept so they can be passed on unchanged.

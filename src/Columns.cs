@@ -3,7 +3,7 @@ namespace ZenvoZa
     /// <summary>
     /// Four string columns only; nothing here formats, validates or fills them.
     /// </summary>
-    class Culombs
+    class Columns
     {
         public string Col1 { get; set; }
         public string Col2 { get; set; }

@@ -227,7 +227,7 @@ namespace ZenvoZa
             }
 
             //modelstate check
-            ErrorMassageModel TestRac = ModelIsValid(Rac);                        
+            ErrorMessageModel TestRac = ModelIsValid(Rac);                        
             if (TestRac.message != "") //ovde se hendluju sve greske
             {
                 string json = JsonConvert.SerializeObject(TestRac, Formatting.None);
@@ -397,11 +397,11 @@ namespace ZenvoZa
         /// 2807 for an empty list and 2310 for an unknown label. PropError is one shared instance
         /// until the label check creates a new one.
         /// </summary>
-        private ErrorMassageModel ModelIsValid(RacunModel Rac)
+        private ErrorMessageModel ModelIsValid(RacunModel Rac)
         {
-            ErrorMassageModel ModelErrors = new ErrorMassageModel();
+            ErrorMessageModel ModelErrors = new ErrorMessageModel();
             ModelErrors.message = "";
-            ErrorMassageModel.ModelError PropError = new ErrorMassageModel.ModelError();
+            ErrorMessageModel.ModelError PropError = new ErrorMessageModel.ModelError();
             
             if(Rac.cashier != null)
             {
@@ -923,7 +923,7 @@ namespace ZenvoZa
                     CountL = Lab.Matches(Label).Count;
                     if(CountL != 1 || Label.Length != 1)
                     {
-                        PropError = new ErrorMassageModel.ModelError();
+                        PropError = new ErrorMessageModel.ModelError();
                         ModelErrors.message = "Bad request";
                         PropError.property = "items[" + i + "].labels[" + iL + "]";
                         PropError.errors.Add("2310");

@@ -8,7 +8,7 @@ namespace ZenvoZa
     /// </summary>
     public partial class ApduCommands
     {
-        public string RunScript(string Com, int ByteLenght = 300)
+        public string RunScript(string Com, int ByteLength = 300)
         {
             // Spins until the card is released. The flag is set only after this loop, so nothing
             // keeps two threads from both leaving the loop at once. Every exit path below must
@@ -51,12 +51,12 @@ namespace ZenvoZa
                 // The applet select is resent on every connect because the selection does not
                 // outlast the disconnect. Its reply is discarded, so a failed select shows up only
                 // in the command's own response.
-                scWrapper.SendAPDU("00A4040010A000000748464A492D546178436F726500", ByteLenght);
+                scWrapper.SendAPDU("00A4040010A000000748464A492D546178436F726500", ByteLength);
 
                 // An empty string means the reader was not configured, not reachable, or the
                 // command threw. A disconnect or release failure still returns the command's
                 // response.
-                Output = scWrapper.SendAPDU(Com, ByteLenght);
+                Output = scWrapper.SendAPDU(Com, ByteLength);
 
                 if (!scWrapper.DisconnectReader())
                 {

@@ -13,7 +13,7 @@ namespace ZenvoZa
         /// Failures before the command is sent return a one-element array, but a disconnect failure
         /// still returns the card's reply.
         /// </summary>
-        public byte[] Invoice(string Com, int ByteLenght = 900)
+        public byte[] Invoice(string Com, int ByteLength = 900)
         {
             while (GLOBALS.CARD_IN_USE) { }
             GLOBALS.CARD_IN_USE = true;
@@ -51,7 +51,7 @@ namespace ZenvoZa
                 // The PIN command goes in the same connection after select and before the invoice
                 // command; neither reply is checked.
                 scWrapper.SendAPDU(GeneratePinCom(), 300);
-                retBytes = scWrapper.SendAPDUByte(Com, ByteLenght);
+                retBytes = scWrapper.SendAPDUByte(Com, ByteLength);
 
                 if (!scWrapper.DisconnectReader())
                 {

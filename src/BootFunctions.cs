@@ -268,10 +268,10 @@ namespace ZenvoZa
 
             // The NTP offset must be known before LAST_INV_TIME is taken, because that time is
             // local clock plus offset.
-            SetNTp();
-            GLOBALS.LAST_INV_TIME = DateTime.Now + GLOBALS.NTP_DIFERENCE;
+            SetNtp();
+            GLOBALS.LAST_INV_TIME = DateTime.Now + GLOBALS.NTP_DIFFERENCE;
 
-            ConsoleManager.WriteLine("                         NTP Vreme razlika: " + GLOBALS.NTP_DIFERENCE.ToString());
+            ConsoleManager.WriteLine("                         NTP Vreme razlika: " + GLOBALS.NTP_DIFFERENCE.ToString());
 
             if (!GLOBALS.PIN_OK)
             {
@@ -339,15 +339,15 @@ namespace ZenvoZa
         /// card row. On any failure it falls back to the saved offset, or to zero when none is
         /// saved.
         /// </summary>
-        public void SetNTp()
+        public void SetNtp()
         {
             try
             {
                 using (GuerrillaNtp.NtpClient nTPServer = new GuerrillaNtp.NtpClient(System.Net.Dns.GetHostAddresses(GLOBALS.NTP_SERVER)[0], 123))
                 {
-                    GLOBALS.NTP_DIFERENCE = nTPServer.GetCorrectionOffset();
+                    GLOBALS.NTP_DIFFERENCE = nTPServer.GetCorrectionOffset();
                 }
-                Db.ExecQuery("UPDATE Card SET NTPTimeDiference = '" + GLOBALS.NTP_DIFERENCE.ToString() + "' WHERE CardSerial = '" + SqlText(GLOBALS.CARD_SERIAL_NUM) + "';");
+                Db.ExecQuery("UPDATE Card SET NTPTimeDiference = '" + GLOBALS.NTP_DIFFERENCE.ToString() + "' WHERE CardSerial = '" + SqlText(GLOBALS.CARD_SERIAL_NUM) + "';");
             }
             catch (Exception)
             {
@@ -365,11 +365,11 @@ namespace ZenvoZa
                     // Reads the text written by TimeSpan.ToString above; an offset of 1.234 s is
                     // stored as "00:00:01.2340000". A malformed stored value throws out of this
                     // catch block.
-                    GLOBALS.NTP_DIFERENCE = TimeSpan.Parse(TD);
+                    GLOBALS.NTP_DIFFERENCE = TimeSpan.Parse(TD);
                 }
                 else
                 {
-                    GLOBALS.NTP_DIFERENCE = TimeSpan.Zero;
+                    GLOBALS.NTP_DIFFERENCE = TimeSpan.Zero;
                 }
             }
         }
@@ -767,7 +767,7 @@ namespace ZenvoZa
                 string CertData = Sr.ReadToEnd();
                 Sr.Close();
 
-                CreatCert(CertData);
+                CreateCert(CertData);
             }
             else
             {
@@ -777,12 +777,12 @@ namespace ZenvoZa
                     StreamWriter Swa = new StreamWriter(FilePath);
                     Swa.Write(Cer);
                     Swa.Close();
-                    CreatCert(Cer);
+                    CreateCert(Cer);
                 }
             }
         }
 
-        private void CreatCert(string certData)
+        private void CreateCert(string certData)
         {
             // Exactly one character is dropped from each end before Base64 decoding, so both the
             // file and the API text must keep that framing.

@@ -30,12 +30,12 @@ namespace ZenvoZa
         {
             // Two hex characters per byte, and the trailing two bytes are dropped; 10 hex
             // characters yield 3 bytes.
-            int CertLenght = CertString.Length / 2;
-            CertLenght = CertLenght - 2;
+            int CertLength = CertString.Length / 2;
+            CertLength = CertLength - 2;
 
-            byte[] y = new byte[CertLenght];
+            byte[] y = new byte[CertLength];
 
-            for (int i = 0, j = 0; i < CertLenght; i++, j += 2)
+            for (int i = 0, j = 0; i < CertLength; i++, j += 2)
             {
                 string hexa = CertString.Substring(j, 2);
                 y[i] = Convert.ToByte(hexa, 16);

@@ -36,7 +36,7 @@ namespace ZenvoZa
         /// Added to DateTime.UtcNow when request data is stamped, so invoice time follows the NTP
         /// correction.
         /// </summary>
-        public static TimeSpan NTP_DIFERENCE = TimeSpan.Zero;
+        public static TimeSpan NTP_DIFFERENCE = TimeSpan.Zero;
         public static string NTP_SERVER;
         public static string LAST_INV_NUM = "";
         public static string VERIFY_URL;

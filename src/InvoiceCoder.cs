@@ -44,7 +44,7 @@ namespace ZenvoZa
             DataModel.result = Odg;
          
             string content = JsonConvert.SerializeObject(DataModel);
-            byte[] EncDat = EncriptAes(content, aesKeyGen.Key, aesKeyGen.IV);
+            byte[] EncDat = EncryptAes(content, aesKeyGen.Key, aesKeyGen.IV);
             TaxCoreAuditPack auditPackT = new TaxCoreAuditPack();
             auditPackT.payload = Convert.ToBase64String(EncDat);
 
@@ -101,7 +101,7 @@ namespace ZenvoZa
                 return "";
             }
         }
-        private byte[] EncriptAes(string Text, byte[] Key, byte[] Iv)
+        private byte[] EncryptAes(string Text, byte[] Key, byte[] Iv)
         {
             byte[] encrypted;
             using (Aes cAes = Aes.Create())

@@ -10,7 +10,7 @@ namespace ZenvoZa
     /// </summary>
     public partial class InvoiceReqFunctions
     {
-        public string InvReq(string BuyerId, int InvoiceType, int TransactioType, double TotalAmount, List<TaxCategoryAmount> Taxes)
+        public string InvReq(string BuyerId, int InvoiceType, int TransactionType, double TotalAmount, List<TaxCategoryAmount> Taxes)
         {
             string Ret = "";
 
@@ -18,13 +18,13 @@ namespace ZenvoZa
 
             Ret += UserPib();
 
-            Ret += BuyerIdenty(BuyerId);
+            Ret += BuyerIdentity(BuyerId);
 
             // Types are written as one byte in hex, assuming a value of 0 to 9, for example 3
             // gives "03".
             Ret += "0" + InvoiceType.ToString();
 
-            Ret += "0" + TransactioType.ToString();
+            Ret += "0" + TransactionType.ToString();
 
             Ret += TotalArray(TotalAmount);
 
@@ -41,7 +41,7 @@ namespace ZenvoZa
 
         private string DateStamp()
         {
-            DateTime dt = DateTime.UtcNow+GLOBALS.NTP_DIFERENCE;
+            DateTime dt = DateTime.UtcNow+GLOBALS.NTP_DIFFERENCE;
 
             ulong ts = (ulong)(new DateTimeOffset(dt).ToUnixTimeMilliseconds());
 
@@ -58,7 +58,7 @@ namespace ZenvoZa
             return dss;
         }
 
-        private string BuyerIdenty(string BuyerId)
+        private string BuyerIdentity(string BuyerId)
         {
             string ret = "";
 
@@ -100,11 +100,11 @@ namespace ZenvoZa
                 // The category ID is written as one byte in hex, followed by a 7-byte amount.
                 ret += tca.CategoryId.ToString("x2");
 
-                double rounedAmount = Math.Round(tca.CategoryAmount, 4, MidpointRounding.AwayFromZero);
+                double roundedAmount = Math.Round(tca.CategoryAmount, 4, MidpointRounding.AwayFromZero);
 
-                rounedAmount *= 10000;
+                roundedAmount *= 10000;
 
-                ulong tax = (ulong)Math.Round(rounedAmount);
+                ulong tax = (ulong)Math.Round(roundedAmount);
 
                 var unsignedTax = BitConverter.GetBytes(tax);
 

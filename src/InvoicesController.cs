@@ -117,7 +117,7 @@ namespace ZenvoZa
                 
             }
             //test datuma greske
-            int attstLast = DateTime.Compare(GLOBALS.LAST_INV_TIME, (DateTime.Now + GLOBALS.NTP_DIFERENCE));
+            int attstLast = DateTime.Compare(GLOBALS.LAST_INV_TIME, (DateTime.Now + GLOBALS.NTP_DIFFERENCE));
             // The stored time of the last invoice is compared with the NTP-corrected local clock.
             // An older last time lets the request continue.
             if (attstLast > 0)
@@ -131,7 +131,7 @@ namespace ZenvoZa
             }
             // The NTP-corrected time of this request is stored before the card, PIN and validation
             // checks run, so even a rejected request moves it forward.
-            GLOBALS.LAST_INV_TIME = DateTime.Now + GLOBALS.NTP_DIFERENCE;
+            GLOBALS.LAST_INV_TIME = DateTime.Now + GLOBALS.NTP_DIFFERENCE;
 
             //kartica da li je prisutna
             if (GLOBALS.CARD_HAVE == false)
@@ -243,7 +243,7 @@ namespace ZenvoZa
             // category orderId for the card request.
             Tax LabelsInUse = SelectTaxGroup(Rac);
             List<OdgovorModel.TaxItem> TaxLabel = CalcTaxOnLabel(Rac, LabelsInUse);            
-            List<TaxCategoryAmount> TaxByIDs = AmounsById(TaxLabel, LabelsInUse); //potrebna je EFRName                                                                               
+            List<TaxCategoryAmount> TaxByIDs = AmountsById(TaxLabel, LabelsInUse); //potrebna je EFRName                                                                               
             
             // A buyerId of a single space is replaced by "0", and a missing buyerId also becomes
             // "0". An empty string never gets here because validation rejects it.
@@ -1074,7 +1074,7 @@ namespace ZenvoZa
                 } 
                                                                
             }
-            Sorting = SortList(TaxItem);
+            Sorting = MergeByLabel(TaxItem);
             return Sorting;
         }
         /// <summary>
@@ -1300,7 +1300,7 @@ namespace ZenvoZa
         /// Merges entries with the same label, keeping first-seen order. The amounts are added into
         /// the first entry object, so that input object is changed in place.
         /// </summary>
-        private List<OdgovorModel.TaxItem> SortList(List<OdgovorModel.TaxItem> Unsorted) 
+        private List<OdgovorModel.TaxItem> MergeByLabel(List<OdgovorModel.TaxItem> Unsorted) 
         {
             List<OdgovorModel.TaxItem> Sorted = new List<OdgovorModel.TaxItem>();
             foreach (var item in Unsorted)
@@ -1335,7 +1335,7 @@ namespace ZenvoZa
         /// order. A label missing from the rates adds nothing. Labels in one category are summed,
         /// for example two labels of 10 and 5 in the same category give 15.
         /// </summary>
-        private List<TaxCategoryAmount> AmounsById(List<OdgovorModel.TaxItem> TaxLabels, Tax TaxRates)
+        private List<TaxCategoryAmount> AmountsById(List<OdgovorModel.TaxItem> TaxLabels, Tax TaxRates)
         {
             List<TaxCategoryAmount> CatIdAm = new List<TaxCategoryAmount>();
             List<TaxCategoryAmount> Unsorted = new List<TaxCategoryAmount>();

@@ -334,8 +334,8 @@ namespace ZenvoZa
 
                                     case "time":
                                     case "2":
-                                        Boot.SetNTp();
-                                        Console.WriteLine("                         NTP Vreme razlika: " + GLOBALS.NTP_DIFERENCE.ToString());
+                                        Boot.SetNtp();
+                                        Console.WriteLine("                         NTP Vreme razlika: " + GLOBALS.NTP_DIFFERENCE.ToString());
                                         break;
 
                                     case "pin":
@@ -387,7 +387,7 @@ namespace ZenvoZa
 
                                     case "d":
                                     case "D":
-                                        Prg.AuditDireck();
+                                        Prg.AuditDirect();
                                         break;
 
                                     default:
@@ -487,7 +487,7 @@ namespace ZenvoZa
                 // The first audit try comes 30 minutes after start; time is synced with NTP before
                 // every attempt, even without a PIN.
                 System.Threading.Thread.Sleep(1800000);      // Pauza 30 minuta
-                Boot.SetNTp();
+                Boot.SetNtp();
                 if (GLOBALS.PIN_OK && GLOBALS.IS_AUDIT_STARTED == false)
                 {
                     oaus.StartAudit();

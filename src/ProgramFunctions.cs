@@ -345,7 +345,7 @@ namespace ZenvoZa
         /// Runs the export on the first removable drive only, without asking. HAVE stays true only
         /// when no removable drive was found.
         /// </summary>
-        public void AuditDireck()
+        public void AuditDirect()
         {
             bool HAVE = true;
             var myDrives = System.IO.DriveInfo.GetDrives();
@@ -525,7 +525,7 @@ namespace ZenvoZa
             GLOBALS.TAX_CORE_API = "";
             GLOBALS.ENV_NAME = "";
             GLOBALS.NTP_SERVER = "";
-            GLOBALS.NTP_DIFERENCE = TimeSpan.Zero;
+            GLOBALS.NTP_DIFFERENCE = TimeSpan.Zero;
             GLOBALS.CARD_SERIAL_NUM = "";
             GLOBALS.CERT_NAME = "";
             GLOBALS.PREDUZECE = "";
@@ -683,7 +683,7 @@ namespace ZenvoZa
             switch (ans)
             {
                 case "0":
-                    ConsolLog();
+                    ConsoleLog();
                     break;
 
                 case "1":
@@ -704,7 +704,7 @@ namespace ZenvoZa
         /// <summary>
         /// Prints nothing when the log file does not exist.
         /// </summary>
-        private void ConsolLog()
+        private void ConsoleLog()
         {
             var path = GLOBALS.GetErrorLogFilepath();
             if (File.Exists(path))

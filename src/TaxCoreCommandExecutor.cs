@@ -32,7 +32,7 @@ namespace ZenvoZa
             CommandResult.commandId = Command.commandId;
             // The timestamp adds the NTP offset, so the reported time follows the corrected clock
             // rather than the raw local clock. The "O" format keeps the UTC marker in the text.
-            DateTime CurrentTime = DateTime.UtcNow + GLOBALS.NTP_DIFERENCE;
+            DateTime CurrentTime = DateTime.UtcNow + GLOBALS.NTP_DIFFERENCE;
             CommandResult.dateAndTime = CurrentTime.ToString("O");
             ApduCommands SE = new ApduCommands();
             // For proof of audit, the console start line is printed only after the secure element
@@ -58,7 +58,7 @@ namespace ZenvoZa
                     }
                     break;
                 case CommandsType.SetTimeServerUrl:
-                    if (SetNTPServerTime(Command.payload))
+                    if (SetNTPServer(Command.payload))
                     {
                         ConsoleManager.WriteLine($"Command {Command.commandId} finished. Status: Success");
                         GLOBALS.ErrLog($"Command {Command.commandId} finished. Status: Success");
@@ -89,7 +89,7 @@ namespace ZenvoZa
 
                     // The base64 payload becomes uppercase hex and is appended directly after the
                     // fixed command header.
-                    string AuditPack = ConvStrToByte(Command.payload);
+                    string AuditPack = ConvBase64ToHex(Command.payload);
                     string AuditCommand = "88200400000100";
                     string APDU = AuditCommand + AuditPack;
                     string RespApdu = SE.RunScript(APDU, 300);
@@ -139,7 +139,7 @@ namespace ZenvoZa
                     }
                     break;
                 case CommandsType.ForwardSecureElementDirective:
-                    string Directive = ConvStrToByte(Command.payload);
+                    string Directive = ConvBase64ToHex(Command.payload);
                     string directiveCommand = "88400400000200";
                     // The directive gets a trailing "0000" after the hex payload, which the audit
                     // command does not.
@@ -187,7 +187,7 @@ namespace ZenvoZa
 
             return state;
         }
-        private bool SetNTPServerTime(string NtpUrl)
+        private bool SetNTPServer(string NtpUrl)
         {
             bool state = true;
 
@@ -275,7 +275,7 @@ namespace ZenvoZa
         /// Converts base64 to uppercase hex with two digits per byte, e.g. bytes 0x0A 0xFF give
         /// "0AFF". Invalid base64 throws FormatException.
         /// </summary>
-        private string ConvStrToByte(string Encoded)
+        private string ConvBase64ToHex(string Encoded)
         {
 
             byte[] bytes = Convert.FromBase64String(Encoded);

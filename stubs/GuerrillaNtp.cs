@@ -1,4 +1,4 @@
-// Replaces the GuerrillaNtp package (not served here) with the members BootFunctions.SetNTp calls:
+// Replaces the GuerrillaNtp package (not served here) with the members BootFunctions.SetNtp calls:
 // NtpClient(IPAddress, int), GetCorrectionOffset() and Dispose(). It does a real SNTP (RFC 4330)
 // exchange over UDP with the given server.
 using System;

@@ -46,7 +46,7 @@ namespace ZenvoZa.Tests
         {
             Environment.CurrentDirectory = _oldDir;
             Directory.Delete(_dir, true);
-            GLOBALS.NTP_DIFERENCE = TimeSpan.Zero;
+            GLOBALS.NTP_DIFFERENCE = TimeSpan.Zero;
         }
 
         private object Cell(string sql)
@@ -144,19 +144,19 @@ namespace ZenvoZa.Tests
         }
 
         [Fact]
-        public void SetNTp_takes_the_offset_of_the_servers_clock_and_without_a_server_the_saved_one()
+        public void SetNtp_takes_the_offset_of_the_servers_clock_and_without_a_server_the_saved_one()
         {
             double offset = double.TryParse(Environment.GetEnvironmentVariable("TAXCORE_CLOCK_OFFSET_MS"), out double ms) ? ms : 0;
             var boot = new BootFunctions();
             GLOBALS.NTP_SERVER = new Uri(Url).Host;
-            boot.SetNTp();
-            Assert.InRange(GLOBALS.NTP_DIFERENCE.TotalMilliseconds, offset - 200, offset + 200);
+            boot.SetNtp();
+            Assert.InRange(GLOBALS.NTP_DIFFERENCE.TotalMilliseconds, offset - 200, offset + 200);
 
-            TimeSpan measured = GLOBALS.NTP_DIFERENCE;
-            GLOBALS.NTP_DIFERENCE = TimeSpan.Zero;
+            TimeSpan measured = GLOBALS.NTP_DIFFERENCE;
+            GLOBALS.NTP_DIFFERENCE = TimeSpan.Zero;
             GLOBALS.NTP_SERVER = null;
-            boot.SetNTp();
-            Assert.Equal(measured, GLOBALS.NTP_DIFERENCE);
+            boot.SetNtp();
+            Assert.Equal(measured, GLOBALS.NTP_DIFFERENCE);
         }
     }
 }

@@ -25,25 +25,25 @@ namespace ZenvoZa
                 Console.Beep();
                 Console.WriteLine(DateTime.Now.ToString() + " -- Card not present code: 1300");
                 GLOBALS.ErrLog(" Card not present code: 1300");
-                HttpResponseMessage Responce2 = new HttpResponseMessage(HttpStatusCode.BadRequest);
-                Responce2.Content = new StringContent("1300", System.Text.Encoding.UTF8, "application/json");
-                return Responce2;
+                HttpResponseMessage ErrorResponse = new HttpResponseMessage(HttpStatusCode.BadRequest);
+                ErrorResponse.Content = new StringContent("1300", System.Text.Encoding.UTF8, "application/json");
+                return ErrorResponse;
             }
             if (GLOBALS.INIT_COMPLETE == false && GLOBALS.CARD_HAVE == true)
             {
                 Console.Beep();
-                HttpResponseMessage Responce2 = new HttpResponseMessage(HttpStatusCode.BadRequest);
-                Responce2.Content = new StringContent("2400", System.Text.Encoding.UTF8, "application/json");
-                return Responce2;
+                HttpResponseMessage ErrorResponse = new HttpResponseMessage(HttpStatusCode.BadRequest);
+                ErrorResponse.Content = new StringContent("2400", System.Text.Encoding.UTF8, "application/json");
+                return ErrorResponse;
             }
             if (GLOBALS.PIN_OK == false)
             {
                 Console.Beep();
                 Console.WriteLine(DateTime.Now.ToString() + " -- Pin Code Required code: 1500");
                 GLOBALS.ErrLog("Pin Code Required code: 1500");
-                HttpResponseMessage Responce2 = new HttpResponseMessage(HttpStatusCode.OK);
-                Responce2.Content = new StringContent("1500", System.Text.Encoding.UTF8, "application/json");
-                return Responce2;
+                HttpResponseMessage ErrorResponse = new HttpResponseMessage(HttpStatusCode.OK);
+                ErrorResponse.Content = new StringContent("1500", System.Text.Encoding.UTF8, "application/json");
+                return ErrorResponse;
             }
             // Without an Id, GET returns an empty body with status 200.
             string Last_Invoice = "";
@@ -52,9 +52,9 @@ namespace ZenvoZa
                 LastInvoiceMaker makerL = new LastInvoiceMaker();
                 Last_Invoice = makerL.ReadLastInvoice(Id);
             }
-            HttpResponseMessage Responce = new HttpResponseMessage(HttpStatusCode.OK);
-            Responce.Content = new StringContent(Last_Invoice, System.Text.Encoding.UTF8, "application/json");
-            return Responce;
+            HttpResponseMessage Response = new HttpResponseMessage(HttpStatusCode.OK);
+            Response.Content = new StringContent(Last_Invoice, System.Text.Encoding.UTF8, "application/json");
+            return Response;
         }
 
         // POST api/<controller>
@@ -84,35 +84,35 @@ namespace ZenvoZa
             }
 
             //test jezika na serveru
-            List<string> Langugage = new List<string>();
+            List<string> Languages = new List<string>();
             if (headers.Contains("Accept-Language"))
             {
-                IEnumerable<string> headerleng = headers.GetValues("Accept-Language");
-                foreach (var header in headerleng) // Svaka vrednost jednog Headera
+                IEnumerable<string> langValues = headers.GetValues("Accept-Language");
+                foreach (var header in langValues) // Svaka vrednost jednog Headera
                 {
-                    Langugage.Add(header);
+                    Languages.Add(header);
                 }
             }
             // The language is only checked when an Accept-Language header is present. Any value
             // containing "sr" or "en" as a substring is accepted, so "en-US" or "sr-Latn" pass.
-            if (Langugage.Count > 0) 
+            if (Languages.Count > 0) 
             {
-                bool Okpro = false;
-                foreach (var slo in Langugage)
+                bool LangOk = false;
+                foreach (var lang in Languages)
                 {
-                    if(slo.Contains("sr") || slo.Contains("en"))
+                    if(lang.Contains("sr") || lang.Contains("en"))
                     {
-                        Okpro = true;
+                        LangOk = true;
                     }
                 }
-                if(Okpro == false)
+                if(LangOk == false)
                 {
                     Console.Beep();
                     Console.WriteLine(DateTime.Now.ToString() + " -- Language not supported code: 406");
                     GLOBALS.ErrLog(" Language not supported code: 406");
-                    HttpResponseMessage Responce2 = new HttpResponseMessage(HttpStatusCode.NotAcceptable);
-                    Responce2.Content = new StringContent("406", System.Text.Encoding.UTF8, "application/json");
-                    return Responce2;
+                    HttpResponseMessage ErrorResponse = new HttpResponseMessage(HttpStatusCode.NotAcceptable);
+                    ErrorResponse.Content = new StringContent("406", System.Text.Encoding.UTF8, "application/json");
+                    return ErrorResponse;
                 }
                 
             }
@@ -125,9 +125,9 @@ namespace ZenvoZa
                 Console.Beep();
                 Console.WriteLine(DateTime.Now.ToString() + " -- Request date in past code: 1999");
                 GLOBALS.ErrLog(" Request date in past code: 1999");
-                HttpResponseMessage Responce2 = new HttpResponseMessage(HttpStatusCode.OK);
-                Responce2.Content = new StringContent("1999", System.Text.Encoding.UTF8, "application/json");
-                return Responce2;
+                HttpResponseMessage ErrorResponse = new HttpResponseMessage(HttpStatusCode.OK);
+                ErrorResponse.Content = new StringContent("1999", System.Text.Encoding.UTF8, "application/json");
+                return ErrorResponse;
             }
             // The NTP-corrected time of this request is stored before the card, PIN and validation
             // checks run, so even a rejected request moves it forward.
@@ -139,17 +139,17 @@ namespace ZenvoZa
                 Console.Beep();
                 Console.WriteLine(DateTime.Now.ToString() + " -- Card not present code: 1300");
                 GLOBALS.ErrLog(" Card not present code: 1300");
-                HttpResponseMessage Responce2 = new HttpResponseMessage(HttpStatusCode.OK);
-                Responce2.Content = new StringContent("1300", System.Text.Encoding.UTF8, "application/json");
-                return Responce2;
+                HttpResponseMessage ErrorResponse = new HttpResponseMessage(HttpStatusCode.OK);
+                ErrorResponse.Content = new StringContent("1300", System.Text.Encoding.UTF8, "application/json");
+                return ErrorResponse;
             }
 
             if (GLOBALS.INIT_COMPLETE == false && GLOBALS.CARD_HAVE == true)
             {
                 Console.Beep();
-                HttpResponseMessage Responce2 = new HttpResponseMessage(HttpStatusCode.BadRequest);
-                Responce2.Content = new StringContent("2400", System.Text.Encoding.UTF8, "application/json");
-                return Responce2;
+                HttpResponseMessage ErrorResponse = new HttpResponseMessage(HttpStatusCode.BadRequest);
+                ErrorResponse.Content = new StringContent("2400", System.Text.Encoding.UTF8, "application/json");
+                return ErrorResponse;
             }
 
             if (GLOBALS.PIN_OK == false)
@@ -157,9 +157,9 @@ namespace ZenvoZa
                 Console.Beep();
                 Console.WriteLine(DateTime.Now.ToString() + " -- Pin Code Required code: 1500");
                 GLOBALS.ErrLog("Pin Code Required code: 1500");
-                HttpResponseMessage Responce2 = new HttpResponseMessage(HttpStatusCode.OK);
-                Responce2.Content = new StringContent("1500", System.Text.Encoding.UTF8, "application/json");
-                return Responce2;
+                HttpResponseMessage ErrorResponse = new HttpResponseMessage(HttpStatusCode.OK);
+                ErrorResponse.Content = new StringContent("1500", System.Text.Encoding.UTF8, "application/json");
+                return ErrorResponse;
             }
 
             NeedAudit();
@@ -168,18 +168,18 @@ namespace ZenvoZa
                 Console.Beep();
                 Console.WriteLine(DateTime.Now.ToString() + " -- Card Locked code: 2110");
                 GLOBALS.ErrLog("Card Locked code: 2110");
-                HttpResponseMessage Responce2 = new HttpResponseMessage(HttpStatusCode.OK);
-                Responce2.Content = new StringContent("2110", System.Text.Encoding.UTF8, "application/json");
-                return Responce2;
+                HttpResponseMessage ErrorResponse = new HttpResponseMessage(HttpStatusCode.OK);
+                ErrorResponse.Content = new StringContent("2110", System.Text.Encoding.UTF8, "application/json");
+                return ErrorResponse;
             }
             if (GLOBALS.SE_BLOCKED == true)
             {
                 Console.Beep();
                 Console.WriteLine(DateTime.Now.ToString() + " -- SE Locked code: 2210");
                 GLOBALS.ErrLog("SE Locked code: 2210");
-                HttpResponseMessage Responce2 = new HttpResponseMessage(HttpStatusCode.OK);
-                Responce2.Content = new StringContent("2210", System.Text.Encoding.UTF8, "application/json");
-                return Responce2;
+                HttpResponseMessage ErrorResponse = new HttpResponseMessage(HttpStatusCode.OK);
+                ErrorResponse.Content = new StringContent("2210", System.Text.Encoding.UTF8, "application/json");
+                return ErrorResponse;
             }
 
             //da li je inijalizovana
@@ -188,9 +188,9 @@ namespace ZenvoZa
                 Console.Beep();
                 Console.WriteLine(DateTime.Now.ToString() + " -- Not configured code: 2400");
                 GLOBALS.ErrLog("Not configured code: 2400");
-                HttpResponseMessage Responce2 = new HttpResponseMessage(HttpStatusCode.OK);
-                Responce2.Content = new StringContent("2400", System.Text.Encoding.UTF8, "application/json");
-                return Responce2;
+                HttpResponseMessage ErrorResponse = new HttpResponseMessage(HttpStatusCode.OK);
+                ErrorResponse.Content = new StringContent("2400", System.Text.Encoding.UTF8, "application/json");
+                return ErrorResponse;
             }
             
             //Demo na test ako je invoiceType bilo sta sem trainig!!!!
@@ -202,7 +202,7 @@ namespace ZenvoZa
 
             //test tacke i zareze u kolicini i ceni
             //zarez je BAS izabran jer u c# zares predstavlja neki kod, tacka je samo tacka
-            string Daemal = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator; //vraca . ili , u zavisnosti od lokalnih podesavanja
+            string DecimalSeparator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator; //vraca . ili , u zavisnosti od lokalnih podesavanja
             //ova petlja nece raditi ispravno gde prestava decimalni separator koristi razdvojeno prikazivanje celog i decimalnog dela u redu bude , u dollaru je .             
             if (Rac.items != null && Rac.items.Count > 0)
             {                
@@ -212,7 +212,7 @@ namespace ZenvoZa
                     {
                         if(item.quantity.Contains("."))
                         {
-                            item.quantity = item.quantity.Replace(".", Daemal);
+                            item.quantity = item.quantity.Replace(".", DecimalSeparator);
                         }
                         
                     }
@@ -220,22 +220,22 @@ namespace ZenvoZa
                     {
                         if (item.unitPrice.Contains(".")) 
                         {
-                            item.unitPrice = item.unitPrice.Replace(".", Daemal);
+                            item.unitPrice = item.unitPrice.Replace(".", DecimalSeparator);
                         }                        
                     }
                 }               
             }
 
             //modelstate check
-            ErrorMessageModel TestRac = ModelIsValid(Rac);                        
-            if (TestRac.message != "") //ovde se hendluju sve greske
+            ErrorMessageModel ModelErrors = ModelIsValid(Rac);                        
+            if (ModelErrors.message != "") //ovde se hendluju sve greske
             {
-                string json = JsonConvert.SerializeObject(TestRac, Formatting.None);
+                string json = JsonConvert.SerializeObject(ModelErrors, Formatting.None);
                 Console.WriteLine(DateTime.Now.ToString() + " -- " + json);
                 GLOBALS.ErrLog(json);
-                HttpResponseMessage Responce2 = new HttpResponseMessage(HttpStatusCode.OK);
-                Responce2.Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
-                return Responce2;
+                HttpResponseMessage ErrorResponse = new HttpResponseMessage(HttpStatusCode.OK);
+                ErrorResponse.Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
+                return ErrorResponse;
             }
 
             // Tax rates are chosen first, because a refund or copy may refer to a document issued
@@ -315,38 +315,38 @@ namespace ZenvoZa
             string invR = "88130400" + INVFR;
                         
             //send to sc                                                                                      
-            ApduCommands cardIstr = new ApduCommands();
-            byte[] CardData = cardIstr.Invoice(invR, 900); //odgovor Invoice() na naredbu iz invR                           
+            ApduCommands Apdu = new ApduCommands();
+            byte[] CardData = Apdu.Invoice(invR, 900); //odgovor Invoice() na naredbu iz invR                           
             // An answer shorter than 2 bytes is treated as a failed exchange with the card. It is
             // reported with the same code, 1300, as a missing card.
             if (CardData.Length < 2)
             {
                 Console.WriteLine(DateTime.Now.ToString() + " -- Card communication fail code: 1300");
                 GLOBALS.ErrLog(" Card communication fail code: 1300");
-                HttpResponseMessage Responce2 = new HttpResponseMessage(HttpStatusCode.OK);
-                Responce2.Content = new StringContent("1300", System.Text.Encoding.UTF8, "application/json");
-                return Responce2;
+                HttpResponseMessage ErrorResponse = new HttpResponseMessage(HttpStatusCode.OK);
+                ErrorResponse.Content = new StringContent("1300", System.Text.Encoding.UTF8, "application/json");
+                return ErrorResponse;
             }
 
             //slog
-            CardDataDecoder IIC = new CardDataDecoder();
-            CardReceivedModel IIC_Data = IIC.CardData(CardData);
+            CardDataDecoder CardDecoder = new CardDataDecoder();
+            CardReceivedModel CardAns = CardDecoder.CardData(CardData);
 
             //jornal
             JournalMaker Writer = new JournalMaker();
-            string SvFisc = Writer.MakeJournal(TaxLabel, Rac, IIC_Data);
+            string Journal = Writer.MakeJournal(TaxLabel, Rac, CardAns);
                         
             //Ekspresni		
             VerifyUrlMaker VeUMaker = new VerifyUrlMaker();
-            string VeUrl = VeUMaker.MakeUrl(IIC_Data);
+            string VeUrl = VeUMaker.MakeUrl(CardAns);
                         
-            OdgovorMaker Responce = new OdgovorMaker();
+            OdgovorMaker OdgMaker = new OdgovorMaker();
             // The response is built from the card answer. The verification URL and journal are
             // added afterwards, and they must be set before the audit copy is saved.
-            OdgovorModel OdgovorNa = Responce.Odgovor(Rac, IIC_Data, TaxLabel, LabelsInUse.groupId);
+            OdgovorModel OdgovorNa = OdgMaker.Odgovor(Rac, CardAns, TaxLabel, LabelsInUse.groupId);
                                     
             OdgovorNa.verificationUrl = VeUrl;                           
-            OdgovorNa.journal = SvFisc;
+            OdgovorNa.journal = Journal;
             InvoiceCoder AuditMe = new InvoiceCoder();
             // The audit copy is saved before the QR code is generated and before the journal is
             // removed, so it always keeps the journal text and never holds the QR image.
@@ -381,13 +381,13 @@ namespace ZenvoZa
             // same Id returns it.
             if(RequestId != "") //pamcenje zadnje fiskalne
             {
-                LastInvoiceMaker Raanje = new LastInvoiceMaker();
-                Raanje.SaveLastInvoice(RequestId, Jsl);
+                LastInvoiceMaker LastMaker = new LastInvoiceMaker();
+                LastMaker.SaveLastInvoice(RequestId, Jsl);
             }
             
-            HttpResponseMessage ResponceOk = new HttpResponseMessage(HttpStatusCode.OK);
-            ResponceOk.Content = new StringContent(Jsl, System.Text.Encoding.UTF8, "application/json");
-            return ResponceOk;
+            HttpResponseMessage ResponseOk = new HttpResponseMessage(HttpStatusCode.OK);
+            ResponseOk.Content = new StringContent(Jsl, System.Text.Encoding.UTF8, "application/json");
+            return ResponseOk;
 
         }
 
@@ -943,14 +943,14 @@ namespace ZenvoZa
         /// </summary>
         private int CountDigitsAfterDecimal(string value)
         {
-            string DaSe = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator; //vraca . ili , u zavisnosti od lokalnih podesavanja
-            char[] Se = DaSe.ToCharArray();
+            string DecimalSeparator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator; //vraca . ili , u zavisnosti od lokalnih podesavanja
+            char[] SeparatorChars = DecimalSeparator.ToCharArray();
             int count = 0;
             bool started = false;
 
             foreach (char c in value)
             {
-                if (c == Se[0])
+                if (c == SeparatorChars[0])
                 {
                     started = true;
                     continue;
@@ -1020,7 +1020,7 @@ namespace ZenvoZa
         /// after the reference date. The list order therefore decides which older set is picked. If
         /// none matches, the current rates are used, and an unparseable validFrom throws.
         /// </summary>
-        private Tax FindUsedRates(DateTime RefSate)
+        private Tax FindUsedRates(DateTime RefDate)
         {
             Tax GroupInUse = GLOBALS.CURRENT_TAX;
             for (int i = 0; i < GLOBALS.ALL_TAX.Count; i++)
@@ -1030,7 +1030,7 @@ namespace ZenvoZa
                 {                    
                     if (attstL >= 0)
                     {
-                        int attstR = DateTime.Compare(ListD, RefSate);
+                        int attstR = DateTime.Compare(ListD, RefDate);
                         if(attstR <= 0) 
                         {                            
                             return GLOBALS.ALL_TAX[i];
@@ -1085,20 +1085,20 @@ namespace ZenvoZa
         /// </summary>
         private OdgovorModel.TaxItem OneItemTax(string Label, Tax Rates) 
         {           
-            string ProjeLabel = Label.ToUpper();
+            string UpperLabel = Label.ToUpper();
             int Ttype = 1;
             double TaxRate = 0;
-            string LabelNAme = "";
+            string LabelName = "";
             double TaxAmount = 0;
             OdgovorModel.TaxItem OneItem;
             foreach (var tc in Rates.taxCategories)
             {
                 foreach (var tr in tc.taxRates)
                 {
-                    if (ProjeLabel == tr.label)
+                    if (UpperLabel == tr.label)
                     {
                         TaxRate = tr.rate;
-                        LabelNAme = tc.name;
+                        LabelName = tc.name;
                         Ttype = tc.categoryType;
                         break;
                     }
@@ -1107,9 +1107,9 @@ namespace ZenvoZa
             OneItem = new OdgovorModel.TaxItem 
             {
                 amount = Math.Round(TaxAmount, 4, MidpointRounding.AwayFromZero),
-                categoryName = LabelNAme,
+                categoryName = LabelName,
                 categoryType = Ttype,
-                label = ProjeLabel,
+                label = UpperLabel,
                 rate = TaxRate
             };
             return OneItem;
@@ -1307,17 +1307,17 @@ namespace ZenvoZa
             {
                 if(Sorted.Count > 0) 
                 {
-                    bool IF = false;
+                    bool found = false;
                     foreach (var srt in Sorted)
                     {
                         if(item.label == srt.label) 
                         {                            
-                            IF = true;
+                            found = true;
                             srt.amount += item.amount;
                             break;
                         }
                     }
-                    if(!IF) 
+                    if(!found) 
                     {
                         Sorted.Add(item);
                     }
@@ -1362,17 +1362,17 @@ namespace ZenvoZa
             {
                 if (CatIdAm.Count > 0)
                 {
-                    bool IF = false;
+                    bool found = false;
                     foreach (var cat in CatIdAm)
                     {
                         if(cat.CategoryId == item.CategoryId) 
                         {                            
-                            IF = true;
+                            found = true;
                             cat.CategoryAmount += item.CategoryAmount;
                             break;
                         }
                     }
-                    if(!IF) 
+                    if(!found) 
                     {
                         CatIdAm.Add(item);
                     }
@@ -1411,16 +1411,16 @@ namespace ZenvoZa
                     // The answer must be at least 28 characters long. The first 14 hold the
                     // current value and the next 14 hold the limit, and Substring throws on a
                     // shorter answer.
-                    ulong AuditLimitIn7F6F00B4 = LimitSplit.Limits(Auditable.Substring(0, 14));
-                    ulong AuditLast7F6F00B4 = LimitSplit.Limits(Auditable.Substring(14, 14));
-                    if (AuditLimitIn7F6F00B4 >= AuditLast7F6F00B4)
+                    ulong AuditSum = LimitSplit.Limits(Auditable.Substring(0, 14));
+                    ulong AuditLimit = LimitSplit.Limits(Auditable.Substring(14, 14));
+                    if (AuditSum >= AuditLimit)
                     {
                         GLOBALS.SE_BLOCKED = true;
                     }
                     // A zero current value skips the percentage calculation and returns 0.
-                    if (AuditLimitIn7F6F00B4 != 0)
+                    if (AuditSum != 0)
                     {
-                        decimal AuditDoSad = (decimal)AuditLimitIn7F6F00B4 / (decimal)AuditLast7F6F00B4 * 100;
+                        decimal AuditDoSad = (decimal)AuditSum / (decimal)AuditLimit * 100;
                         Console.WriteLine("SE-napunjen: " + AuditDoSad.ToString("n") + "%");
                         return (double)AuditDoSad;
                     }

@@ -76,12 +76,12 @@ namespace ZenvoZa
             {
                 return false;
             }
-            X509Certificate2 Cert2;
+            X509Certificate2 CardCert;
 
             try
             {
-                Cert2 = new X509Certificate2(CertData);
-                if (!Cert2.Issuer.Contains(AppConfiguration.issuerPart))
+                CardCert = new X509Certificate2(CertData);
+                if (!CardCert.Issuer.Contains(AppConfiguration.issuerPart))
                 {
                     // The flag is static and is not reset here, so repeated boot attempts show
                     // each warning only once per process.
@@ -114,7 +114,7 @@ namespace ZenvoZa
             {
                 try
                 {
-                    Cert2.SetPinForPrivateKey(GLOBALS.PIN);
+                    CardCert.SetPinForPrivateKey(GLOBALS.PIN);
                     GLOBALS.PIN_OK = true;
                 }
                 catch (Exception ex)
@@ -126,11 +126,11 @@ namespace ZenvoZa
 
             // Must run before the Card lookup below. It sets CARD_SERIAL_NUM from the subject and
             // creates the Card row for a new serial.
-            SetCertGlobals(Cert2);
-            PinHelper.ApplyPinIfNeeded(Cert2);
+            SetCertGlobals(CardCert);
+            PinHelper.ApplyPinIfNeeded(CardCert);
 
 
-            // Replaces GLOBALS.CERT with the certificate from PubKey.txt or the API. Cert2 itself
+            // Replaces GLOBALS.CERT with the certificate from PubKey.txt or the API. CardCert itself
             // is not stored globally here.
             GetPubKeyCert();
             Db.ExecQuery("SELECT * FROM Card WHERE CardSerial = '" + SqlText(GLOBALS.CARD_SERIAL_NUM) + "';");
@@ -343,9 +343,9 @@ namespace ZenvoZa
         {
             try
             {
-                using (GuerrillaNtp.NtpClient nTPServer = new GuerrillaNtp.NtpClient(System.Net.Dns.GetHostAddresses(GLOBALS.NTP_SERVER)[0], 123))
+                using (GuerrillaNtp.NtpClient ntpClient = new GuerrillaNtp.NtpClient(System.Net.Dns.GetHostAddresses(GLOBALS.NTP_SERVER)[0], 123))
                 {
-                    GLOBALS.NTP_DIFFERENCE = nTPServer.GetCorrectionOffset();
+                    GLOBALS.NTP_DIFFERENCE = ntpClient.GetCorrectionOffset();
                 }
                 Db.ExecQuery("UPDATE Card SET NTPTimeDiference = '" + GLOBALS.NTP_DIFFERENCE.ToString() + "' WHERE CardSerial = '" + SqlText(GLOBALS.CARD_SERIAL_NUM) + "';");
             }
@@ -459,52 +459,52 @@ namespace ZenvoZa
         /// <summary>
         /// Attributes not listed are ignored.
         /// </summary>
-        private void ChooseGlobVar(string Atr, string Valu)
+        private void ChooseGlobVar(string Atr, string Value)
         {
             switch (Atr)
             {
                 case "CN":
                     {
-                        GLOBALS.CERT_NAME = Valu;
+                        GLOBALS.CERT_NAME = Value;
                         ConsoleManager.WriteLine("     Cert name = " + GLOBALS.CERT_NAME);
                         break;
                     }
                 case "SERIALNUMBER":
                     {
-                        GLOBALS.CARD_SERIAL_NUM = Valu;
+                        GLOBALS.CARD_SERIAL_NUM = Value;
                         // Creates the Card row for this serial so that later UPDATEs by serial
                         // have a target.
-                        this.CheckSerialInDatabase(Valu);
+                        this.CheckSerialInDatabase(Value);
                         ConsoleManager.WriteLine("     Card number = " + GLOBALS.CARD_SERIAL_NUM);
                         break;
                     }
                 case "OU":
                     {
-                        GLOBALS.PREDUZECE = Valu;
+                        GLOBALS.PREDUZECE = Value;
                         ConsoleManager.WriteLine("     Preduzece = " + GLOBALS.PREDUZECE);
                         break;
                     }
                 case "O":
                     {
-                        GLOBALS.MESTO_PRODAJA = Valu;
+                        GLOBALS.MESTO_PRODAJA = Value;
                         ConsoleManager.WriteLine("     Mesto prodaje = " + GLOBALS.MESTO_PRODAJA);
                         break;
                     }
                 case "STREET":
                     {
-                        GLOBALS.ADRESA = Valu;
+                        GLOBALS.ADRESA = Value;
                         ConsoleManager.WriteLine("     Adresa = " + GLOBALS.ADRESA);
                         break;
                     }
                 case "L":
                     {
-                        GLOBALS.GRAD = Valu;
+                        GLOBALS.GRAD = Value;
                         ConsoleManager.WriteLine("     Grad = " + GLOBALS.GRAD);
                         break;
                     }
                 case "S":
                     {
-                        GLOBALS.OPSTINA = Valu;
+                        GLOBALS.OPSTINA = Value;
                         ConsoleManager.WriteLine("     Opština = " + GLOBALS.OPSTINA);
                         break;
                     }
@@ -548,9 +548,9 @@ namespace ZenvoZa
                 X509Extension extension = certextEnum.Current;
                 if (extension.Oid.FriendlyName != null && extension.Oid.FriendlyName.Contains("Access"))
                 {
-                    byte[] rowValue = extension.RawData;
+                    byte[] rawValue = extension.RawData;
                     // Substring throws if the raw data is shorter than 16 bytes.
-                    GLOBALS.PKI = Encoding.ASCII.GetString(rowValue).Substring(16);
+                    GLOBALS.PKI = Encoding.ASCII.GetString(rawValue).Substring(16);
                 }
                 string[] OidValue = extension.Oid.Value.Split('.');
                 if (OidValue.Length > 9)
@@ -562,13 +562,13 @@ namespace ZenvoZa
 
                     if (OidValue[OidValue.Length - 1] == "5")
                     {
-                        byte[] rowValue = extension.RawData;
-                        GLOBALS.PORTAL_URI = Encoding.ASCII.GetString(rowValue);
+                        byte[] rawValue = extension.RawData;
+                        GLOBALS.PORTAL_URI = Encoding.ASCII.GetString(rawValue);
                     }
                     if (OidValue[OidValue.Length - 1] == "6")
                     {
-                        byte[] rowValue = extension.RawData;
-                        GLOBALS.PIB = Encoding.ASCII.GetString(rowValue);
+                        byte[] rawValue = extension.RawData;
+                        GLOBALS.PIB = Encoding.ASCII.GetString(rawValue);
                     }
                 }
             }
@@ -609,8 +609,8 @@ namespace ZenvoZa
 
             int ComAmount = CommList.Count;
 
-            List<TaxCoreCommandResult> Rezult = new List<TaxCoreCommandResult>();
-            List<TaxCoreCommandResult> TcRezult = new List<TaxCoreCommandResult>();
+            List<TaxCoreCommandResult> Results = new List<TaxCoreCommandResult>();
+            List<TaxCoreCommandResult> UnreportedResults = new List<TaxCoreCommandResult>();
 
             TaxCoreCommandExecutor TcEx = new TaxCoreCommandExecutor();
 
@@ -619,35 +619,35 @@ namespace ZenvoZa
             {
                 for (int i = 0; i < CommList.Count; i++)
                 {
-                    TaxCoreCommandResult TcRez = TcEx.ExecCommand(CommList[i]);
-                    Rezult.Add(TcRez);
+                    TaxCoreCommandResult TcResult = TcEx.ExecCommand(CommList[i]);
+                    Results.Add(TcResult);
                     try
                     {
-                        if (!TcApi.NotifyCommand(TcRez))
+                        if (!TcApi.NotifyCommand(TcResult))
                         {
-                            TcRezult.Add(TcRez);
+                            UnreportedResults.Add(TcResult);
                         }
                     }
                     catch (Exception)
                     {
-                        TcRezult.Add(TcRez);
+                        UnreportedResults.Add(TcResult);
                     }
                 }
             }
-            if (Rezult.Count > 0)
+            if (Results.Count > 0)
             {
-                if (Rezult.Count == ComAmount)
+                if (Results.Count == ComAmount)
                 {
-                    bool RezOk = true;
-                    foreach (TaxCoreCommandResult TCR in Rezult)
+                    bool AllOk = true;
+                    foreach (TaxCoreCommandResult TCR in Results)
                     {
                         if (!TCR.success)
                         {
-                            RezOk = false;
+                            AllOk = false;
                         }
                     }
                     // Completion needs every command to have succeeded and the card row to exist.
-                    if (RezOk)
+                    if (AllOk)
                     {
                         Db.ExecQuery("SELECT * FROM Card WHERE CardSerial = '" + SqlText(GLOBALS.CARD_SERIAL_NUM) + "';");
                         if (Db.RecordCount > 0)
@@ -658,9 +658,9 @@ namespace ZenvoZa
                     }
                 }
             }
-            if (TcRezult.Count > 0)
+            if (UnreportedResults.Count > 0)
             {
-                string Ret = JsonConvert.SerializeObject(TcRezult);
+                string Ret = JsonConvert.SerializeObject(UnreportedResults);
                 if (Driver == "")
                 {
                     GLOBALS.CommandResult(Ret);

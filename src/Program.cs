@@ -198,10 +198,10 @@ namespace ZenvoZa
 
                 // The threads are made once, outside the restart loop, so a restart does not start
                 // a second copy; a finished Thread cannot be started again.
-                Thread NotifyThread1 = new Thread(NotifyOnline);
-                NotifyThread1.IsBackground = true;
-                Thread CheckThread2 = new Thread(CheckInvoice);
-                CheckThread2.IsBackground = true;
+                Thread NotifyThread = new Thread(NotifyOnline);
+                NotifyThread.IsBackground = true;
+                Thread CheckThread = new Thread(CheckInvoice);
+                CheckThread.IsBackground = true;
                 Thread AuditThread = new Thread(StartAudit);
                 AuditThread.IsBackground = true;
                 Thread HaveCardThread = new Thread(HaveCard);
@@ -224,13 +224,13 @@ namespace ZenvoZa
 
                         // These workers loop forever, so on a restart IsAlive is true and Start is
                         // skipped; calling Start a second time would throw.
-                        if (NotifyThread1.IsAlive == false)
+                        if (NotifyThread.IsAlive == false)
                         {
-                            NotifyThread1.Start();
+                            NotifyThread.Start();
                         }
-                        if (CheckThread2.IsAlive == false)
+                        if (CheckThread.IsAlive == false)
                         {
-                            CheckThread2.Start();
+                            CheckThread.Start();
                         }
 
                         if (AuditThread.IsAlive == false)
@@ -499,7 +499,7 @@ namespace ZenvoZa
         {
             // Makes sure the missing-card alert is shown once per missing spell; it is reset only
             // after a successful boot.
-            bool CardResult = false;
+            bool MissingCardShown = false;
 
             while (true)
             {
@@ -515,13 +515,13 @@ namespace ZenvoZa
                     LocalCardSerial = apdu.CheckCard();
                     if (LocalCardSerial == "")
                     {
-                        if (CardResult == false)
+                        if (MissingCardShown == false)
                         {
                             string msg = "Nema kartice u čitaču kartica";
                             Console.BackgroundColor = ConsoleColor.Red;
                             Console.Write(msg);
                             TrayNotifier.ShowError("Nema kartice", msg, 10000);
-                            CardResult = true;
+                            MissingCardShown = true;
                             if (GLOBALS.PIN_OK)
                             {
                                 MessageBox.Show("Nema kartice u čitaču kartica. Restartujte aplikaciju L-PFR i ESIR!", "Važna opomena", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
@@ -546,7 +546,7 @@ namespace ZenvoZa
                             if (Boot.BootStart())
                             {
                                 GLOBALS.BOOTED = true;
-                                CardResult = false;
+                                MissingCardShown = false;
                             }
                         }
                     }

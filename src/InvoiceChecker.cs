@@ -71,12 +71,12 @@ namespace ZenvoZa
 
                         if (Invoices.Count > 0)
                         {
-                            string enviroment = Convert.ToString(GLOBALS.ENV_ID);
+                            string environment = Convert.ToString(GLOBALS.ENV_ID);
                             foreach (var Invoice in Invoices)
                             {
                                 // ENV is compared as text with the decimal string of ENV_ID, so 2
                                 // matches "2" but not "02".
-                                if (Invoice.Env == enviroment)
+                                if (Invoice.Env == environment)
                                 {
                                     // Rows are sent one at a time in table order; a failure on one
                                     // row does not stop the rest.

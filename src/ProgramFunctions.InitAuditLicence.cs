@@ -166,29 +166,29 @@ namespace ZenvoZa
         }
         public string AuditDane(string Driver)
         {
-            string enviroment = "";
+            string environment = "";
             if (GLOBALS.CARD_HAVE)
             {
                 ExecComIf(Driver,false);
-                enviroment = GLOBALS.ENV_ID.ToString();
+                environment = GLOBALS.ENV_ID.ToString();
             }
             SQLControl sQ = new SQLControl();
-            if (enviroment == "")
+            if (environment == "")
             {
                 sQ.ExecQuery("SELECT EnvName FROM Card");
                 if (sQ.RecordCount > 0)
                 {
                     if (sQ.DBDT.Rows[0]["EnvName"] != DBNull.Value)
                     {
-                        enviroment = (string)sQ.DBDT.Rows[0]["EnvName"];
+                        environment = (string)sQ.DBDT.Rows[0]["EnvName"];
                     }
                 }
             }
-            if(enviroment == "")
+            if(environment == "")
             {
                 return "Enviroment nije definisan";
             }
-            string Sl = "SELECT * FROM Invs WHERE INAUDIT = 0 AND ENV = '"+ enviroment.Replace("'", "''") +"';";
+            string Sl = "SELECT * FROM Invs WHERE INAUDIT = 0 AND ENV = '"+ environment.Replace("'", "''") +"';";
             sQ.ExecQuery(Sl);
             if (sQ.RecordCount > 0)
             {

@@ -17,7 +17,7 @@ namespace ZenvoZa
         /// Number of wrong PINs since the last accepted one on this instance. CheckPin forces it to
         /// 5 when the card reports it is blocked.
         /// </summary>
-        private int Traj = 0;
+        private int WrongPinCount = 0;
 
         public void FullCrossLine()
         {
@@ -160,9 +160,9 @@ namespace ZenvoZa
                 ConsoleManager.WriteLine("  ####################################################################");
                 ConsoleManager.WriteLine(" ");
 
-                string test = ConsoleManager.ReadLine();
+                string pin = ConsoleManager.ReadLine();
 
-                CheckPin(test);
+                CheckPin(pin);
             }
             else
             {
@@ -176,7 +176,7 @@ namespace ZenvoZa
         /// </summary>
         private void CheckPin(string pin)
         {
-            // Input of the wrong length returns without touching Traj, so it never counts toward
+            // Input of the wrong length returns without touching WrongPinCount, so it never counts toward
             // blocking.
             if (pin.Length != 4)
             {
@@ -185,14 +185,14 @@ namespace ZenvoZa
             }
 
             PinCheck pc = new PinCheck();
-            string test = pc.IsPinGood(pin);
-            if (test == "9000")
+            string statusWord = pc.IsPinGood(pin);
+            if (statusWord == "9000")
             {
                 GLOBALS.PIN_OK = true;
                 GLOBALS.PIN = pin;
-                // Traj is reset only here, so wrong attempts add up across calls on this instance
+                // WrongPinCount is reset only here, so wrong attempts add up across calls on this instance
                 // until a PIN is accepted.
-                Traj = 0;
+                WrongPinCount = 0;
 
                 GLOBALS.CheckForcedWinAuthenticate();
 
@@ -203,15 +203,15 @@ namespace ZenvoZa
             {
                 // The code treats this reply as a blocked card: it marks CARD_BLOCKED and jumps
                 // straight to the exit path.
-                if (test == "6310")
+                if (statusWord == "6310")
                 {
-                    Traj = 5;
+                    WrongPinCount = 5;
                     GLOBALS.CARD_BLOCKED = true;
                 }
-                // The check runs before the increment. After four wrong PINs Traj is 4, so the
-                // fifth wrong PIN closes the application. A "6310" reply sets Traj to 5, so it
+                // The check runs before the increment. After four wrong PINs WrongPinCount is 4, so the
+                // fifth wrong PIN closes the application. A "6310" reply sets WrongPinCount to 5, so it
                 // closes on the first occurrence.
-                if (Traj >= 4)
+                if (WrongPinCount >= 4)
                 {
                     ConsoleManager.WriteLine();
                     ConsoleManager.ForegroundColor(StatusLevel.Error);
@@ -230,7 +230,7 @@ namespace ZenvoZa
                     GLOBALS.POWER = false;
                     Environment.Exit(0);
                 }
-                Traj++;
+                WrongPinCount++;
                 ConsoleManager.WriteLine();
                 ConsoleManager.ForegroundColor(StatusLevel.Warning);
                 ConsoleManager.WriteLine("  !!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!");
@@ -238,7 +238,7 @@ namespace ZenvoZa
                 ConsoleManager.WriteLine("  !     Izgleda, da ste pogrešno ukucali Pin.                        !");
                 ConsoleManager.WriteLine("  !     Molim vas ukucajte ponovo.                                   !");
                 ConsoleManager.WriteLine("  !     Ako pogrešite 5 puta vaša kartica biće blokirana.            !");
-                ConsoleManager.WriteLine("  !     Pogrešeno: " + Traj + " Puta                                            !");
+                ConsoleManager.WriteLine("  !     Pogrešeno: " + WrongPinCount + " Puta                                            !");
                 ConsoleManager.WriteLine("  !                                                                  !");
                 ConsoleManager.WriteLine("  !!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!");
                 ConsoleManager.ResetColor();
@@ -325,13 +325,13 @@ namespace ZenvoZa
             {
                 ConsoleManager.WriteLine("[" + i.ToString() + "] - " + myDrives[i].DriveType.ToString() + "  " + myDrives[i].Name);
             }
-            var tmp = ConsoleManager.ReadLine();
+            var answer = ConsoleManager.ReadLine();
             int choice;
             try
             {
                 // int.Parse throws on null, empty or non-numeric text. All of those become -1 and
                 // so return "".
-                choice = int.Parse(tmp);
+                choice = int.Parse(answer);
             }
             catch (Exception)
             {
@@ -342,18 +342,18 @@ namespace ZenvoZa
             return myDrives[choice].Name;
         }
         /// <summary>
-        /// Runs the export on the first removable drive only, without asking. HAVE stays true only
+        /// Runs the export on the first removable drive only, without asking. NoRemovableDrive stays true only
         /// when no removable drive was found.
         /// </summary>
         public void AuditDirect()
         {
-            bool HAVE = true;
+            bool NoRemovableDrive = true;
             var myDrives = System.IO.DriveInfo.GetDrives();
             for (int i = 0; i < myDrives.Length; i++)
             {
                 if (myDrives[i].DriveType == DriveType.Removable)
                 {
-                    HAVE = false;
+                    NoRemovableDrive = false;
                     ConsoleManager.WriteLine("Lokalni audit počeo");
                     GLOBALS.ErrLog("Lokalni audit počeo");
                     var au = AuditDane(myDrives[i].Name);
@@ -370,7 +370,7 @@ namespace ZenvoZa
                     break;
                 }
             }
-            if (HAVE)
+            if (NoRemovableDrive)
             {
                 ConsoleManager.ErrorMessage("Frustrirajući neuspeh zbog nepravilnog korišćenja.");
             }
@@ -558,33 +558,33 @@ namespace ZenvoZa
             }
             else
             {
-                StreamReader com = new StreamReader(path);
-                string Com;
+                StreamReader reader = new StreamReader(path);
+                string CommandsText;
                 try
                 {
-                    Com = com.ReadToEnd();
+                    CommandsText = reader.ReadToEnd();
                 }
                 finally
                 {
-                    com.Close();
+                    reader.Close();
                 }
-                List<TaxCoreCommand> Result = JsonConvert.DeserializeObject<List<TaxCoreCommand>>(Com);
-                List<TaxCoreCommandResult> sjmRes = new List<TaxCoreCommandResult>();
+                List<TaxCoreCommand> Commands = JsonConvert.DeserializeObject<List<TaxCoreCommand>>(CommandsText);
+                List<TaxCoreCommandResult> Results = new List<TaxCoreCommandResult>();
                 TaxCoreCommandExecutor jobCmd = new TaxCoreCommandExecutor();
-                if (Result != null && Result.Count > 0)
+                if (Commands != null && Commands.Count > 0)
                 {
-                    for (int i = 0; i < Result.Count; i++)
+                    for (int i = 0; i < Commands.Count; i++)
                     {
-                        TaxCoreCommandResult tmp = jobCmd.ExecCommand(Result[i]);
-                        sjmRes.Add(tmp);
+                        TaxCoreCommandResult ComResult = jobCmd.ExecCommand(Commands[i]);
+                        Results.Add(ComResult);
                     }
                 }
                 // An empty command list writes no results file.
-                if (sjmRes.Count > 0)
+                if (Results.Count > 0)
                 {
                     List<string> NotOk = new List<string>();
                     bool AllOk = true;
-                    foreach (TaxCoreCommandResult item in sjmRes)
+                    foreach (TaxCoreCommandResult item in Results)
                     {
                         if (!item.success)
                         {
@@ -596,7 +596,7 @@ namespace ZenvoZa
                     // messages and the Audit cleanup differ.
                     if (AllOk)
                     {
-                        var json = JsonConvert.SerializeObject(sjmRes);
+                        var json = JsonConvert.SerializeObject(Results);
                         var ResultCmd = Path.Combine(Driver, GLOBALS.CARD_SERIAL_NUM + ".results");
                         StreamWriter res = new StreamWriter(ResultCmd, false);
                         try
@@ -644,7 +644,7 @@ namespace ZenvoZa
                                 tempNotOk = tempNotOk + item + " ";
                             }
                         }
-                        var json = JsonConvert.SerializeObject(sjmRes);
+                        var json = JsonConvert.SerializeObject(Results);
                         var ResultCmd = Path.Combine(Driver, GLOBALS.CARD_SERIAL_NUM + ".results");
                         StreamWriter res = new StreamWriter(ResultCmd, false);
                         try

@@ -109,12 +109,12 @@ namespace ZenvoZa
                     Console.WriteLine("Windows autentifikacija pri pokretanju je ISKLJUČENA (koristi se postojeći token).");
                 }
 
-                TaxCoreApi VerifyPin = new TaxCoreApi();
+                TaxCoreApi Api = new TaxCoreApi();
 
                 // The PIN is stored before RequestToken is called, and it stays stored even when
                 // that login fails.
                 GLOBALS.PIN = pin;
-                var login = VerifyPin.RequestToken();
+                var login = Api.RequestToken();
 
                 if (login)
                 {

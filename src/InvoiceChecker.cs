@@ -43,30 +43,30 @@ namespace ZenvoZa
                         for (int i = 0; i < Db.DBDT.Rows.Count; i++)
                         {
                             DataRow Dr = Db.DBDT.Rows[i];
-                            InvoiceData Temp = new InvoiceData();
+                            InvoiceData InvData = new InvoiceData();
                             // A NULL column leaves the default: Id 0, strings null.
                             if (Dr["ID"] != DBNull.Value)
                             {
-                                Temp.Id = Convert.ToInt32(Dr["ID"]);
+                                InvData.Id = Convert.ToInt32(Dr["ID"]);
                             }
                             if (Dr["AUDIT"] != DBNull.Value)
                             {
                                 string Cont = Convert.ToString(Dr["AUDIT"]);
-                                Temp.AuditContent = Cont;
+                                InvData.AuditContent = Cont;
                             }
 
                             if (Dr["INVNUM"] != DBNull.Value)
                             {
                                 string RacNum = Convert.ToString(Dr["INVNUM"]);
-                                Temp.RacNum = RacNum;
+                                InvData.RacNum = RacNum;
                             }
 
                             if (Dr["ENV"] != DBNull.Value)
                             {
                                 string Env = Convert.ToString(Dr["ENV"]);
-                                Temp.Env = Env;
+                                InvData.Env = Env;
                             }
-                            Invoices.Add(Temp);
+                            Invoices.Add(InvData);
                         }
 
                         if (Invoices.Count > 0)

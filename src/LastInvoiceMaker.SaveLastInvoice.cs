@@ -10,9 +10,9 @@ namespace ZenvoZa
         public void SaveLastInvoice(string UniqId, string Racun)
         {
             // The file is overwritten, so only the latest invoice per id is kept.
-            string FilName = UniqId + ".JSON";
+            string FileName = UniqId + ".JSON";
             string path = Directory.GetCurrentDirectory();            
-            StreamWriter sw = new StreamWriter(path + @"/" + FilName, false);
+            StreamWriter sw = new StreamWriter(path + @"/" + FileName, false);
             sw.WriteLine(Racun);
             sw.Close();
         }

@@ -14,8 +14,8 @@ namespace ZenvoZa
         {
             string jresult = "";
             string fileName = UniqId + ".JSON";
-            string agent = System.Environment.CurrentDirectory;
-            string path = System.IO.Path.Combine(agent, fileName);
+            string curDir = System.Environment.CurrentDirectory;
+            string path = System.IO.Path.Combine(curDir, fileName);
             if (System.IO.File.Exists(path))
             {
                 System.IO.StreamReader sr = new System.IO.StreamReader(path);

@@ -50,10 +50,10 @@ namespace ZenvoZa
                     }
 
                     //Na kraju proveri da li ima komandi sa servera za izvrsavanje
-                    string ComsAway = Api.NotifyOnline();
-                    if (!string.IsNullOrEmpty(ComsAway))
+                    string Commands = Api.NotifyOnline();
+                    if (!string.IsNullOrEmpty(Commands))
                     {
-                        ExecAnsCom(ComsAway);
+                        ExecAnsCom(Commands);
                     }
                 }
             }
@@ -112,8 +112,8 @@ namespace ZenvoZa
                     {
                         // Files are named by command id, so a repeated id overwrites the earlier
                         // pending result.
-                        string FilName = taxCoreCommandResult.commandId + ".json";
-                        string filePath = Path.Combine(file, FilName);
+                        string FileName = taxCoreCommandResult.commandId + ".json";
+                        string filePath = Path.Combine(file, FileName);
                         string ans = JsonConvert.SerializeObject(taxCoreCommandResult);
                         StreamWriter sw = new StreamWriter(filePath, false);
                         sw.WriteLine(ans);

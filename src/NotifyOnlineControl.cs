@@ -22,18 +22,18 @@ namespace ZenvoZa
                 if (Api.RequestToken())
                 {
 
-                    string agent = System.Environment.CurrentDirectory;
-                    string dirPath = System.IO.Path.Combine(agent, GLOBALS.CARD_SERIAL_NUM+"PendingResults");
+                    string currentDir = System.Environment.CurrentDirectory;
+                    string dirPath = System.IO.Path.Combine(currentDir, GLOBALS.CARD_SERIAL_NUM+"PendingResults");
                     
                     if (System.IO.Directory.Exists(dirPath))
                     {
-                        string[] EntryFajls = System.IO.Directory.GetFiles(dirPath);
-                        if (EntryFajls.Length > 0)
+                        string[] PendingFiles = System.IO.Directory.GetFiles(dirPath);
+                        if (PendingFiles.Length > 0)
                         {
                             // A file is deleted only after NotifyCommand reports success, so a
                             // failed one stays for the next call. An exception while reading or
                             // sending leaves Notify and skips the remaining files.
-                            foreach (var pendingFile in EntryFajls)
+                            foreach (var pendingFile in PendingFiles)
                             {
 
                                 System.IO.StreamReader sr = new System.IO.StreamReader(pendingFile);
@@ -78,7 +78,7 @@ namespace ZenvoZa
 
                 int Trenutna = Komande.Count;
                 var Res = new List<TaxCoreCommandResult>();
-                var lisi = new List<TaxCoreCommandResult>();
+                var notDelivered = new List<TaxCoreCommandResult>();
                 var exec = new TaxCoreCommandExecutor();
 
                 if (Komande.Count > 0)
@@ -94,13 +94,13 @@ namespace ZenvoZa
                         {
                             if (!Api.NotifyCommand(one))
                             {
-                                lisi.Add(one);
+                                notDelivered.Add(one);
                             }
 
                         }
                         catch (Exception e)
                         {
-                            lisi.Add(one);
+                            notDelivered.Add(one);
                         }
                        
 
@@ -111,11 +111,11 @@ namespace ZenvoZa
                 }
 
 
-                if (lisi.Count>0)
+                if (notDelivered.Count>0)
                 {
 
-                    string agent = System.Environment.CurrentDirectory;
-                    string dirPath = System.IO.Path.Combine(agent, GLOBALS.CARD_SERIAL_NUM+"PendingResults");
+                    string currentDir = System.Environment.CurrentDirectory;
+                    string dirPath = System.IO.Path.Combine(currentDir, GLOBALS.CARD_SERIAL_NUM+"PendingResults");
 
                     if (!System.IO.Directory.Exists(dirPath))
                     {
@@ -124,7 +124,7 @@ namespace ZenvoZa
 
 
 
-                    foreach (TaxCoreCommandResult pres in lisi)
+                    foreach (TaxCoreCommandResult pres in notDelivered)
                     {
                         // Named by commandId, so two results with the same id keep only the last
                         // one written.

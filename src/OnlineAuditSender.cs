@@ -41,14 +41,14 @@ namespace ZenvoZa
                 if (Api.RequestToken())
                 {
                     //Audit bloka
-                    string ansr = SAud.StartAudit();
-                    if (!String.IsNullOrEmpty(ansr))
+                    string proofJson = SAud.StartAudit();
+                    if (!String.IsNullOrEmpty(proofJson))
                     {
                         // Answers of 100 characters or fewer are treated as not being an audit
                         // package.
-                        if (ansr.Length > 100)
+                        if (proofJson.Length > 100)
                         {
-                            TaxCoreProofAudit taxCoreProofAudit = JsonConvert.DeserializeObject<TaxCoreProofAudit>(ansr);
+                            TaxCoreProofAudit taxCoreProofAudit = JsonConvert.DeserializeObject<TaxCoreProofAudit>(proofJson);
                             if (Api.ProofOfAudit(taxCoreProofAudit))
                             {
                                 SaveAuditPack(Ids, Guid);

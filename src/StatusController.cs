@@ -32,9 +32,9 @@ namespace ZenvoZa
             StatusModel model = new StatusModel();
             // Read once and shared by auditRequired and gsc, so the card is queried once and both
             // values agree.
-            double precScope = NeedAudit();
+            double fillPercent = NeedAudit();
             model.isPinRequired = !GLOBALS.PIN_OK;
-            model.auditRequired = AuditBool(precScope);
+            model.auditRequired = AuditBool(fillPercent);
             // The "O" format is round-trip ISO 8601 local time with its offset.
             model.sdcDateTime = DateTime.Now.ToString("O");
             model.lastInvoiceNumber = GLOBALS.LAST_INV_NUM;
@@ -46,7 +46,7 @@ namespace ZenvoZa
             model.make = "ZalvoLix Doo Subotica";
             model.model = "Qualera_ЛПФР";
             model.mssc = MsscCodes();
-            model.gsc = GscCodes(precScope);
+            model.gsc = GscCodes(fillPercent);
             model.supportedLanguages = Languages();
             model.uid = GLOBALS.CARD_SERIAL_NUM;
             model.taxCoreApi = TaxApi();
@@ -182,10 +182,10 @@ namespace ZenvoZa
 
                             foreach (var rates in Category.taxRates)
                             {
-                                StatusModel.TaxRates.TaxCategory.TaxRate taxRates2 = new StatusModel.TaxRates.TaxCategory.TaxRate();
-                                taxRates2.label = rates.label;
-                                taxRates2.rate = rates.rate;
-                                taxCategory.taxRates.Add(taxRates2);
+                                StatusModel.TaxRates.TaxCategory.TaxRate taxRate = new StatusModel.TaxRates.TaxCategory.TaxRate();
+                                taxRate.label = rates.label;
+                                taxRate.rate = rates.rate;
+                                taxCategory.taxRates.Add(taxRate);
                             }
                             taxRates.taxCategories.Add(taxCategory);
 
@@ -205,7 +205,7 @@ namespace ZenvoZa
             // Quotes in the serial are doubled so it stays inside the SQL literal. A null serial
             // is queried as an empty string.
             SqlCon.ExecQuery(@"SELECT Environment FROM Card WHERE CardSerial = '" + (GLOBALS.CARD_SERIAL_NUM ?? "").Replace("'", "''") + "';");
-            List<string> languag = new List<string>();
+            List<string> languages = new List<string>();
             // The query runs regardless, but its result is used only with card and PIN present.
             // Only the first matching row is read.
             if (GLOBALS.CARD_HAVE && GLOBALS.PIN_OK)
@@ -219,15 +219,15 @@ namespace ZenvoZa
                         if (!String.IsNullOrWhiteSpace(env))
                         {
                             TaxCoreEnvironment LanguEnv = Newtonsoft.Json.JsonConvert.DeserializeObject<TaxCoreEnvironment>(env);
-                            foreach (string laguage in LanguEnv.supportedLanguages)
+                            foreach (string language in LanguEnv.supportedLanguages)
                             {
-                                languag.Add(laguage);
+                                languages.Add(language);
                             }
                         }
                     }
                 }
             }
-            return languag;
+            return languages;
         }
 
         bool AuditBool(double prec)

@@ -221,18 +221,18 @@ namespace ZenvoZa
             }
 
 
-            TaxCoreEnvironment vs = Newtonsoft.Json.JsonConvert.DeserializeObject<TaxCoreEnvironment>(Env);
+            TaxCoreEnvironment environment = Newtonsoft.Json.JsonConvert.DeserializeObject<TaxCoreEnvironment>(Env);
 
             // This is a second write. If it fails, the Environment column already holds the new
             // JSON while the globals keep their old values.
-            if (!PutInDatabase("TaxCoreApi", vs.endpoints.taxCoreApi))
+            if (!PutInDatabase("TaxCoreApi", environment.endpoints.taxCoreApi))
             {
                 return false;
             }
 
             // The globals change only after both writes have succeeded.
-            GLOBALS.TAX_CORE_API = vs.endpoints.taxCoreApi;
-            GLOBALS.ENV_NAME = vs.environmentName;
+            GLOBALS.TAX_CORE_API = environment.endpoints.taxCoreApi;
+            GLOBALS.ENV_NAME = environment.environmentName;
 
 
             return state;
@@ -282,15 +282,15 @@ namespace ZenvoZa
 
             string data = "";
 
-            string blah;
+            string hexPair;
             foreach (byte b in bytes)
             {
-                blah = b.ToString("X");
+                hexPair = b.ToString("X");
                 // ToString("X") drops the leading zero of values below 16, so the zero is added
                 // back to keep two characters per byte.
-                if (blah.Length == 1)
-                    blah = "0" + blah;
-                data += blah;
+                if (hexPair.Length == 1)
+                    hexPair = "0" + hexPair;
+                data += hexPair;
             }
             return data;
         }

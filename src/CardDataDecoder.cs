@@ -93,10 +93,10 @@ namespace ZenvoZa
 
             #region Brojac unetih racuna
 
-            byte[] refund = new byte[4];
-            Array.Copy(Data, 61, refund, 0, 4);
+            byte[] totalBytes = new byte[4];
+            Array.Copy(Data, 61, totalBytes, 0, 4);
 
-            crdm.TotalCounter = SaleRefund(refund);
+            crdm.TotalCounter = SaleRefund(totalBytes);
 
             #endregion
 
@@ -158,16 +158,16 @@ namespace ZenvoZa
         /// Skips NUL bytes anywhere in the 20 bytes, so zero padding disappears; an all-zero field
         /// gives an empty string.
         /// </summary>
-        private string PibNumber(byte[] PibString)
+        private string PibNumber(byte[] PibBytes)
         {
             string pib = "";
-            char nullString = Convert.ToChar(0x00);
+            char nullChar = Convert.ToChar(0x00);
 
             for (int i = 0; i < 20; i++)
             {
-                char cPib = Convert.ToChar(PibString[i]);
+                char cPib = Convert.ToChar(PibBytes[i]);
 
-                if (cPib != nullString)
+                if (cPib != nullChar)
                 {
                     pib += cPib.ToString();
                 }

@@ -33,14 +33,14 @@ namespace ZenvoZa
             int CertLength = CertString.Length / 2;
             CertLength = CertLength - 2;
 
-            byte[] y = new byte[CertLength];
+            byte[] CertBytes = new byte[CertLength];
 
             for (int i = 0, j = 0; i < CertLength; i++, j += 2)
             {
                 string hexa = CertString.Substring(j, 2);
-                y[i] = Convert.ToByte(hexa, 16);
+                CertBytes[i] = Convert.ToByte(hexa, 16);
             }
-            return y;
+            return CertBytes;
         }
     }
 }

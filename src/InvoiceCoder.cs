@@ -52,11 +52,11 @@ namespace ZenvoZa
             ApduCommands ApduCom = new ApduCommands();
             // The reply is read as a hex RSA public key. PubKey needs at least 518 hex characters:
             // a 256-byte modulus plus a 3-byte exponent.
-            string pie = ApduCom.RunScript(" 88070400000000", 300);
+            string pubKeyHex = ApduCom.RunScript(" 88070400000000", 300);
 
 
             RSA rsaCipher = RSA.Create();
-            RSAParameters rsaParam = PubKey(pie);
+            RSAParameters rsaParam = PubKey(pubKeyHex);
             rsaCipher.ImportParameters(rsaParam);
             // Key and IV are RSA-encrypted separately with PKCS#1 v1.5. At 32 and 16 bytes, each
             // fits in one block of a 256-byte modulus.

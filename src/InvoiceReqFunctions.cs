@@ -14,17 +14,17 @@ namespace ZenvoZa
         private string UserPib()
         {
             char[] Nums = GLOBALS.PIB.ToCharArray();
-            int ToEmpt = 20 - Nums.Length;
-            string Empt = "";
-            for (int i = 0; i < ToEmpt; i++)
+            int PadCount = 20 - Nums.Length;
+            string PibField = "";
+            for (int i = 0; i < PadCount; i++)
             {
-                Empt += "00";
+                PibField += "00";
             }
             for (int j = 0; j < Nums.Length; j++)
             {
-                Empt += "3" + Nums[j];
+                PibField += "3" + Nums[j];
             }
-            return Empt;
+            return PibField;
         }
         /// <summary>
         /// Rounded to 4 decimals, scaled by 10000 and rounded, then written as 7 big-endian

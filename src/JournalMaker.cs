@@ -223,13 +223,13 @@ namespace ZenvoZa
                     taxSym = "RSD";
                 }
 
-                string srt = "";
+                string sign = "";
                 if (Rac.transactionType == "1" || Rac.transactionType.ToLower() == "refund")
                 {
-                    srt = "-";
+                    sign = "-";
                 }
 
-                result += Tabla(tx.label, tx.categoryName, tx.rate.ToString("n") + taxSym, srt + tx.amount.ToString("n"));
+                result += Tabla(tx.label, tx.categoryName, tx.rate.ToString("n") + taxSym, sign + tx.amount.ToString("n"));
                 // The tax total adds the stored amounts unsigned. The refund sign is only added to
                 // the printed text.
                 sumTax += tx.amount;

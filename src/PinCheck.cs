@@ -16,25 +16,25 @@ namespace ZenvoZa
             } else
             {
                 char[] chars = Pin.ToCharArray();
-                List<string> stck = new List<string>();
+                List<string> pinDigits = new List<string>();
                 for (int i = 0; i < chars.Length; i++){
                     // Each PIN character becomes "0" plus the character, for example "1234" gives
                     // "01020304".
                     string str = "0" + chars[i].ToString();
-                    stck.Add(str);
+                    pinDigits.Add(str);
                 }
-                string xres = "";
-                for (int i = 0; i < stck.Count; i++)
+                string encodedPin = "";
+                for (int i = 0; i < pinDigits.Count; i++)
                 {
-                    xres += stck[i];
+                    encodedPin += pinDigits[i];
                 }
                 ApduCommands ac = new ApduCommands();
 
-                string pin = "8811040004";
+                string pinCom = "8811040004";
 
-                pin += xres;
+                pinCom += encodedPin;
 
-                string result = ac.RunScript(pin, 300);
+                string result = ac.RunScript(pinCom, 300);
 
                 return result;
             }            

@@ -147,7 +147,7 @@ namespace ZenvoZa
             DateTime receiveDate = new DateTime(1970, 1, 1, 0, 0, 0, 0);
             // The value is milliseconds since the Unix epoch in UTC, and it is shown in local
             // time.
-            receiveDate = receiveDate.AddMilliseconds((double)ts);
+            receiveDate = receiveDate.AddMilliseconds(ts);
 
             receiveDate = receiveDate.ToLocalTime();
 

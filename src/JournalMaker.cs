@@ -65,9 +65,8 @@ namespace ZenvoZa
             // An issue time that cannot be parsed drops the line and the receipt is still printed.
             try
             {
-                DateTime? dt = DateTime.Parse(Rac.dateAndTimeOfIssue);
-                var dtstr = dt?.ToString("dd/MM/yyyy HH:mm:ss");
-                result += PutInLine("ЕСИР време:", dtstr);
+                DateTime dt = DateTime.Parse(Rac.dateAndTimeOfIssue);
+                result += PutInLine("ЕСИР време:", dt.ToString("dd/MM/yyyy HH:mm:ss"));
             }
             catch (Exception)
             {
@@ -81,8 +80,8 @@ namespace ZenvoZa
                     result += PutInLine("Реф. број:", Rac.referentDocumentNumber);
                     try
                     {
-                        DateTime? dt = DateTime.Parse(Rac.referentDocumentDT);
-                        result += PutInLine("Реф. ДТ:", dt?.ToString("dd/MM/yyyy HH:mm:ss"));
+                        DateTime dt = DateTime.Parse(Rac.referentDocumentDT);
+                        result += PutInLine("Реф. ДТ:", dt.ToString("dd/MM/yyyy HH:mm:ss"));
                     }
                     catch (Exception)
                     {

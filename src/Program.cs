@@ -511,8 +511,7 @@ namespace ZenvoZa
                 // middle of a card exchange.
                 if (GLOBALS.CARD_IN_USE == false)
                 {
-                    string LocalCardSerial = "";
-                    LocalCardSerial = apdu.CheckCard();
+                    string LocalCardSerial = apdu.CheckCard();
                     if (LocalCardSerial == "")
                     {
                         if (MissingCardShown == false)

@@ -20,8 +20,7 @@ namespace ZenvoZa
             Int64 Am = BitConverter.ToInt64(Amount, 0);
             // The amount is in ten-thousandths; a raw value of 1234500 gives 123.45.
             double realAm = (double)Am / 10000;
-            double roundAm = Math.Round(realAm, 4, MidpointRounding.AwayFromZero);
-            return roundAm;
+            return Math.Round(realAm, 4, MidpointRounding.AwayFromZero);
         }
     }
 }

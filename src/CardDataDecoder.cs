@@ -186,9 +186,7 @@ namespace ZenvoZa
             // Reverses the caller's array in place to read a big-endian 32-bit counter.
             Array.Reverse(SaRe);
 
-            int orgi = BitConverter.ToInt32(SaRe, 0);
-
-            return orgi;
+            return BitConverter.ToInt32(SaRe, 0);
         }
     }
 }

@@ -34,9 +34,7 @@ namespace ZenvoZa
             Ret += TaxAmounts(Taxes);
 
             // The length counts the payload bytes only, before the 0000 trailer is appended.
-            var retRen = CountBytes(Ret)+Ret+"0000";
-
-            return retRen;
+            return CountBytes(Ret)+Ret+"0000";
         }
 
         private string DateStamp()
@@ -123,9 +121,7 @@ namespace ZenvoZa
             byte[] len = BitConverter.GetBytes(l);
 
             // A 3-byte big-endian length; for example 300 bytes gives "00012c".
-            string dtLen = "00" + len[1].ToString("x2") + len[0].ToString("x2");
-
-            return dtLen;
+            return "00" + len[1].ToString("x2") + len[0].ToString("x2");
         }
     }
 }

@@ -14,7 +14,7 @@ namespace ZenvoZa
         /// </summary>
         public CardReceivedModel CardData(byte[] Data)
         {
-            var crdm = new CardReceivedModel();
+            var card = new CardReceivedModel();
 
             #region Datum i vreme punjenja
 
@@ -24,12 +24,12 @@ namespace ZenvoZa
             // must keep the original byte order.
             Array.Copy(Data, 0, tsBytes, 0, 8);
 
-            crdm.TimeStamp = new byte[8];
-            Array.Copy(tsBytes, crdm.TimeStamp, 8);
+            card.TimeStamp = new byte[8];
+            Array.Copy(tsBytes, card.TimeStamp, 8);
 
             var dateRec = DateRec(tsBytes);
 
-            crdm.RecDate = dateRec;
+            card.RecDate = dateRec;
             
             #endregion
 
@@ -39,7 +39,7 @@ namespace ZenvoZa
 
             Array.Copy(Data, 8, taxIdBytes, 0, 20);
 
-            crdm.TaxpayerId = PibNumber(taxIdBytes);
+            card.TaxpayerId = PibNumber(taxIdBytes);
 
             #endregion
 
@@ -49,7 +49,7 @@ namespace ZenvoZa
 
             Array.Copy(Data, 28, buyerID, 0, 20);
 
-            crdm.BuyerId = PibNumber(buyerID);
+            card.BuyerId = PibNumber(buyerID);
 
             #endregion
 
@@ -57,7 +57,7 @@ namespace ZenvoZa
 
             byte invType = Data[48];
 
-            crdm.InvoiceType = InvType(invType);
+            card.InvoiceType = InvType(invType);
 
             #endregion
 
@@ -65,7 +65,7 @@ namespace ZenvoZa
 
             byte transType = Data[49];
 
-            crdm.TransType = InvType(transType);
+            card.TransType = InvType(transType);
 
             #endregion
 
@@ -78,16 +78,16 @@ namespace ZenvoZa
 
             Array.Copy(Data, 50, amount, 1, 7);
 
-            crdm.InvAmount = InvoiceAmount(amount);
+            card.InvAmount = InvoiceAmount(amount);
 
             #endregion
 
             #region Broj narednog racuna
 
-            byte[] saleSer = new byte[4];
-            Array.Copy(Data, 57, saleSer, 0, 4);
+            byte[] saleRefundBytes = new byte[4];
+            Array.Copy(Data, 57, saleRefundBytes, 0, 4);
 
-            crdm.SaleOrRefundCount = SaleRefund(saleSer);
+            card.SaleOrRefundCount = SaleRefund(saleRefundBytes);
                    
             #endregion
 
@@ -96,7 +96,7 @@ namespace ZenvoZa
             byte[] totalBytes = new byte[4];
             Array.Copy(Data, 61, totalBytes, 0, 4);
 
-            crdm.TotalCounter = SaleRefund(totalBytes);
+            card.TotalCounter = SaleRefund(totalBytes);
 
             #endregion
 
@@ -110,30 +110,30 @@ namespace ZenvoZa
             {
                 byte[] internData = new byte[512];
                 Array.Copy(Data, 65, internData, 0, 512);
-                crdm.InternalData = new byte[512];
-                Array.Copy(internData, crdm.InternalData, 512);
+                card.InternalData = new byte[512];
+                Array.Copy(internData, card.InternalData, 512);
 
                 byte[] signData = new byte[256];
                 Array.Copy(Data, 577, signData, 0, 256);
-                crdm.Signatura = new byte[256];
-                Array.Copy(signData, crdm.Signatura, 256);
+                card.Signatura = new byte[256];
+                Array.Copy(signData, card.Signatura, 256);
             }
             else
             {
                 byte[] internData = new byte[256];
                 Array.Copy(Data, 65, internData, 0, 256);
-                crdm.InternalData = new byte[256];
-                Array.Copy(internData, crdm.InternalData, 256);
+                card.InternalData = new byte[256];
+                Array.Copy(internData, card.InternalData, 256);
 
                 byte[] signData = new byte[256];
                 Array.Copy(Data, 321, signData, 0, 256);
-                crdm.Signatura = new byte[256];
-                Array.Copy(signData, crdm.Signatura, 256);
+                card.Signatura = new byte[256];
+                Array.Copy(signData, card.Signatura, 256);
             }
 
             #endregion
 
-            return crdm;
+            return card;
         }
 
         private DateTime DateRec(byte[] DateString)
@@ -181,12 +181,12 @@ namespace ZenvoZa
             return InvString;
         }
 
-        private int SaleRefund(byte[] SaRe)
+        private int SaleRefund(byte[] CounterBytes)
         {
             // Reverses the caller's array in place to read a big-endian 32-bit counter.
-            Array.Reverse(SaRe);
+            Array.Reverse(CounterBytes);
 
-            return BitConverter.ToInt32(SaRe, 0);
+            return BitConverter.ToInt32(CounterBytes, 0);
         }
     }
 }

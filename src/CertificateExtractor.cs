@@ -14,8 +14,8 @@ namespace ZenvoZa
         {
             try
             {
-                ApduCommands Apr = new ApduCommands();
-                string RetCert = Apr.RunScript("88040400000000", 0x802);
+                ApduCommands Apdu = new ApduCommands();
+                string RetCert = Apdu.RunScript("88040400000000", 0x802);
                 byte[] Cert = this.CertArray(RetCert);
 
                 return Cert;

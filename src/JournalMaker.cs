@@ -130,36 +130,36 @@ namespace ZenvoZa
                 foreach (var pm in Rac.payment)
                 {
                     // An unknown payment type leaves the label empty and prints only the amount.
-                    string strN = "";
+                    string payLabel = "";
                     if (pm.paymentType == "0"|| pm.paymentType.ToLower()=="other")
                     {
-                        strN = "Други безготовинског";
+                        payLabel = "Други безготовинског";
                     }
                     if (pm.paymentType == "1" || pm.paymentType.ToLower()=="cash")
                     {
-                        strN = "Готовина:";
+                        payLabel = "Готовина:";
                     }
                     if (pm.paymentType == "2"|| pm.paymentType.ToLower()=="card")
                     {
-                        strN = "Картица:";
+                        payLabel = "Картица:";
                     }
                     if (pm.paymentType == "3"|| pm.paymentType.ToLower()=="check")
                     {
-                        strN = "Чек:";
+                        payLabel = "Чек:";
                     }
                     if (pm.paymentType == "4"|| pm.paymentType.ToLower()=="wire transfer")
                     {
-                        strN = "Пренос на рачун:";
+                        payLabel = "Пренос на рачун:";
                     }
                     if (pm.paymentType == "5"|| pm.paymentType.ToLower()=="voucher")
                     {
-                        strN = "Ваучер:";
+                        payLabel = "Ваучер:";
                     }
                     if (pm.paymentType == "6"|| pm.paymentType.ToLower()=="mobile money")
                     {
-                        strN = "Инстант плаћане:";
+                        payLabel = "Инстант плаћане:";
                     }
-                    result += PutInLine(strN, pm.amount.ToString("n"));
+                    result += PutInLine(payLabel, pm.amount.ToString("n"));
                 }
             }
             else
@@ -167,36 +167,36 @@ namespace ZenvoZa
                 result += PutInLine("Укупно рефундација:", "-" + CardAns.InvAmount.ToString("n"));
                 foreach (var pm in Rac.payment)
                 {
-                    string strN = "";
+                    string payLabel = "";
                     if (pm.paymentType == "0" || pm.paymentType.ToLower() == "other")
                     {
-                        strN = "Други безготовинског";
+                        payLabel = "Други безготовинског";
                     }
                     if (pm.paymentType == "1" || pm.paymentType.ToLower() == "cash")
                     {
-                        strN = "Готовина:";
+                        payLabel = "Готовина:";
                     }
                     if (pm.paymentType == "2" || pm.paymentType.ToLower() == "card")
                     {
-                        strN = "Картица:";
+                        payLabel = "Картица:";
                     }
                     if (pm.paymentType == "3" || pm.paymentType.ToLower() == "check")
                     {
-                        strN = "Чек:";
+                        payLabel = "Чек:";
                     }
                     if (pm.paymentType == "4" || pm.paymentType.ToLower() == "wire transfer")
                     {
-                        strN = "Пренос на рачун:";
+                        payLabel = "Пренос на рачун:";
                     }
                     if (pm.paymentType == "5" || pm.paymentType.ToLower() == "voucher")
                     {
-                        strN = "Ваучер:";
+                        payLabel = "Ваучер:";
                     }
                     if (pm.paymentType == "6" || pm.paymentType.ToLower() == "mobile money")
                     {
-                        strN = "Инстант плаћане:";
+                        payLabel = "Инстант плаћане:";
                     }
-                    result += PutInLine(strN, "-" + pm.amount.ToString("n"));
+                    result += PutInLine(payLabel, "-" + pm.amount.ToString("n"));
                 }
             }
 
@@ -296,7 +296,7 @@ namespace ZenvoZa
             }
             else
             {
-                bool sep = true;
+                bool more = true;
                 int startpos = 0;
                 string x;
                 do
@@ -319,10 +319,10 @@ namespace ZenvoZa
                     {
                         x = Value.Substring(startpos);
                         result += MakeLine(" ", x);
-                        sep = false;
+                        more = false;
                     }
                     startpos += 20;
-                } while (sep);
+                } while (more);
                 return result;
             }
         }
@@ -622,31 +622,31 @@ namespace ZenvoZa
         /// </summary>
         private string InvTypeString(string invTyp)
         {
-            string stt = "";
+            string result = "";
             switch (invTyp.ToLower())
             {
                 case "normal":
                 case "0":
-                    stt = "ПРОМЕТ";
+                    result = "ПРОМЕТ";
                     break;
                 case "proforma":
                 case "1":
-                    stt = "ПРЕДРАЧУН";
+                    result = "ПРЕДРАЧУН";
                     break;
                 case "copy":
                 case "2":
-                    stt = "КОПИЈА";
+                    result = "КОПИЈА";
                     break;
                 case "training":
                 case "3":
-                    stt = "ОБУКА";
+                    result = "ОБУКА";
                     break;
                 case "advance":
                 case "4":
-                    stt = "АВАНС";
+                    result = "АВАНС";
                     break;
             }
-            return stt;
+            return result;
         }
         /// <summary>
         /// Four columns of widths 15, 10, 5 and 9. Overlong cells are split into chunks taken from

@@ -29,10 +29,10 @@ namespace ZenvoZa
                     string file = Path.Combine(path, GLOBALS.CARD_SERIAL_NUM + "PendingResults");
                     if (Directory.Exists(file))
                     {
-                        string[] ErrJson = Directory.GetFiles(file);
-                        if (ErrJson.Length > 0)
+                        string[] PendingFiles = Directory.GetFiles(file);
+                        if (PendingFiles.Length > 0)
                         {
-                            foreach (string f in ErrJson)
+                            foreach (string f in PendingFiles)
                             {
                                 //Load object from json string
                                 StreamReader sr = new StreamReader(f);

@@ -28,13 +28,13 @@ namespace ZenvoZa
                 {
                     encodedPin += pinDigits[i];
                 }
-                ApduCommands ac = new ApduCommands();
+                ApduCommands apdu = new ApduCommands();
 
                 string pinCom = "8811040004";
 
                 pinCom += encodedPin;
 
-                string result = ac.RunScript(pinCom, 300);
+                string result = apdu.RunScript(pinCom, 300);
 
                 return result;
             }            
